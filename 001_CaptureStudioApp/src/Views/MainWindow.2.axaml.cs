@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace CaptureStudio.App.Views;
+
+public partial class MainWindow : Window
+{
+}

@@ -1,0 +1,211 @@
+using System;
+using System.Collections.Specialized;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Media;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using CommunityToolkit.Mvvm.Input;
+using CaptureStudio.App.ViewModels;
+
+namespace CaptureStudio.App.Views;
+
+public partial class RecordView : UserControl
+{
+    /// <summary>
+    /// Shared by every RecordView, so at most one monitor picker is tracked across the whole app.
+    /// </summary>
+    private static MonitorPickerWindow? s_openMonitorPicker;
+
+    public RecordView()
+    {
+        InitializeComponent();
+        DataContextChanged += (_, _) =>
+        {
+            if (DataContext is RecordViewModel vm)
+                vm.FocusPickerRequested = OpenMonitorPicker;
+        };
+        AttachedToVisualTree += OnViewAttached;
+        DetachedFromVisualTree += (_, _) => UnhookFromMapVm();
+        AttachedToVisualTree += (_, _) => Dispatcher.UIThread.Post(RefreshTaskbarMaps, DispatcherPriority.Loaded);
+    }
+
+    private void OnViewAttached(object? sender, VisualTreeAttachmentEventArgs e)
+        => Dispatcher.UIThread.Post(RefreshTaskbarMaps, DispatcherPriority.Loaded);
+
+    protected override void OnDataContextChanged(EventArgs e)
+    {
+        base.OnDataContextChanged(e);
+        // Drop the handlers on the previous view model first, so it stops driving refreshes of
+        // this view.
+        UnhookFromMapVm();
+        if (DataContext is RecordViewModel vm)
+        {
+            _mapVmListenTarget = vm;
+            vm.PropertyChanged += OnVmPropertyChanged;
+            vm.Monitors.CollectionChanged += OnMonitorsChanged;
+            if (vm.TaskbarMap != null)
+                vm.TaskbarMap.PropertyChanged += OnTaskbarMapPropertyChanged;
+            Dispatcher.UIThread.Post(RefreshTaskbarMaps, DispatcherPriority.Loaded);
+        }
+    }
+
+    private RecordViewModel? _mapVmListenTarget;
+
+    private void UnhookFromMapVm()
+    {
+        // Does nothing when nothing is hooked, so it is safe to call more than once.
+        if (_mapVmListenTarget != null)
+        {
+            _mapVmListenTarget.PropertyChanged -= OnVmPropertyChanged;
+            _mapVmListenTarget.Monitors.CollectionChanged -= OnMonitorsChanged;
+            if (_mapVmListenTarget.TaskbarMap != null)
+                _mapVmListenTarget.TaskbarMap.PropertyChanged -= OnTaskbarMapPropertyChanged;
+        }
+        _mapVmListenTarget = null;
+    }
+
+    private void OnVmPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName is nameof(RecordViewModel.TaskbarMap)
+            or nameof(RecordViewModel.MonitorCountText)
+            or nameof(RecordViewModel.Monitors))
+        {
+            // TaskbarMap may now be a different instance; unhook everything and hook it again so
+            // that no handler is attached twice.
+            UnhookFromMapVm();
+            if (sender is RecordViewModel vm)
+            {
+                _mapVmListenTarget = vm;
+                vm.PropertyChanged += OnVmPropertyChanged;
+                vm.Monitors.CollectionChanged += OnMonitorsChanged;
+                if (vm.TaskbarMap != null)
+                    vm.TaskbarMap.PropertyChanged += OnTaskbarMapPropertyChanged;
+            }
+            if (e.PropertyName is nameof(RecordViewModel.TaskbarMap)
+                or nameof(RecordViewModel.MonitorCountText))
+                Dispatcher.UIThread.Post(RefreshTaskbarMaps, DispatcherPriority.Loaded);
+        }
+    }
+
+    private void OnMonitorsChanged(object? sender, NotifyCollectionChangedEventArgs e)
+        => Dispatcher.UIThread.Post(RefreshTaskbarMaps, DispatcherPriority.Loaded);
+
+    private void OnTaskbarMapPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName is nameof(TaskbarMapViewModel.ShowMap)
+            or nameof(TaskbarMapViewModel.ScreenW)
+            or nameof(TaskbarMapViewModel.ScreenH)
+            or nameof(TaskbarMapViewModel.PrimaryHLeft)
+            or nameof(TaskbarMapViewModel.PrimaryHRight)
+            or nameof(TaskbarMapViewModel.PrimaryVTop)
+            or nameof(TaskbarMapViewModel.PrimaryVBottom)
+            or nameof(TaskbarMapViewModel.FocusX)
+            or nameof(TaskbarMapViewModel.FocusY))
+            Dispatcher.UIThread.Post(RefreshTaskbarMaps, DispatcherPriority.Loaded);
+    }
+
+    private void RefreshTaskbarMaps()
+    {
+        // Any failure only skips this refresh.
+        try
+        {
+            var vm = DataContext as RecordViewModel;
+            if (vm == null)
+                return;
+            var map = vm.TaskbarMap;
+            if (map == null)
+                return;
+
+            var rows = this.FindControl<ItemsControl>("MonitorRowList");
+            if (rows != null && vm.Monitors.Count > 0)
+            {
+                foreach (var item in vm.Monitors)
+                {
+                    // Rows without a container yet are skipped; a later refresh picks them up.
+                    var cc = rows.ContainerFromItem(item) as ContentPresenter;
+                    if (cc == null)
+                        continue;
+                    var mapC = FindDescendantByName<TaskbarMapControl>(cc, "MonitorRowMap");
+                    if (mapC != null)
+                        BindMapControl(mapC, map);
+                }
+                // When per-monitor rows exist, the single edge map is left unchanged.
+                return;
+            }
+
+            var single = this.FindControl<TaskbarMapControl>("TaskbarMapEdge");
+            if (single != null)
+                BindMapControl(single, map);
+        }
+        catch
+        {
+            /* non-fatal UI refresh */
+        }
+    }
+
+    private static void BindMapControl(TaskbarMapControl mapC, TaskbarMapViewModel map)
+    {
+        mapC.ScreenW = map.ScreenW;
+        mapC.ScreenH = map.ScreenH;
+        mapC.OriginX = map.OriginX;
+        mapC.Edge = map.Edge;
+        mapC.HLeft = map.HLeft;
+        mapC.HRight = map.HRight;
+        mapC.VTop = map.VTop;
+        mapC.VBottom = map.VBottom;
+        mapC.FocusX = map.FocusX;
+        mapC.FocusY = map.FocusY;
+        // Redraw once, after every value has been copied.
+        mapC.InvalidateVisual();
+    }
+
+    /// <summary>
+    /// Depth-first search that returns the first match and skips visuals that are not Controls.
+    /// </summary>
+    private static T? FindDescendantByName<T>(Control root, string name) where T : Control
+    {
+        if (root is T match && match.Name == name)
+            return match;
+        foreach (var child in root.GetVisualChildren())
+        {
+            if (child is not Control control)
+                continue;
+            var found = FindDescendantByName<T>(control, name);
+            if (found != null)
+                return found;
+        }
+        return null;
+    }
+
+    public static void OpenMonitorPicker(RecordViewModel vm)
+    {
+        // A picker that is already showing is brought to the front instead of opening a second
+        // one.
+        if (s_openMonitorPicker is { IsVisible: true })
+        {
+            s_openMonitorPicker.Activate();
+            return;
+        }
+
+        // A tracked picker that is no longer visible is closed before it is replaced.
+        var existing = s_openMonitorPicker;
+        if (existing != null)
+            existing.Close();
+
+        var picker = new MonitorPickerWindow(new MonitorPickerViewModel(vm));
+        s_openMonitorPicker = picker;
+        picker.Closed += (_, _) =>
+        {
+            // A late Closed from an earlier picker must not clear the reference to a newer one, so
+            // only the window still registered resets the field.
+            if (ReferenceEquals(s_openMonitorPicker, picker))
+                s_openMonitorPicker = null;
+        };
+        if (TopLevel.GetTopLevel(vm.MainWindow!) is Window owner)
+            picker.Show(owner);
+        else
+            picker.Show();
+    }
+}
