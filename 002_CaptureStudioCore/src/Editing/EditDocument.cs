@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using CaptureStudio.Core.Captioning;
 
 namespace CaptureStudio.Core.Editing;
 

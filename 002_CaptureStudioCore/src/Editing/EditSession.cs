@@ -293,7 +293,7 @@ public sealed class EditSession
                 item.X1 = 0.30; item.Y1 = 0.42; item.X2 = 0.70; item.Y2 = 0.52;
                 item.Text = "Your text"; item.Color = color == "#EF4444" ? "#FFFFFF" : color;
                 item.Fill = "#B0000000"; break;
-            case AnnotationKind.Callout:
+            case AnnotationKind.Bubble:
                 item.X1 = 0.38; item.Y1 = 0.30; item.X2 = 0.68; item.Y2 = 0.46;
                 item.TailX = 0.34; item.TailY = 0.60; item.Text = "Click here";
                 item.Fill = "#FFFFFF"; item.TextColor = "#111827"; item.FontSize = 0.042; break;
@@ -303,7 +303,7 @@ public sealed class EditSession
                 // DuplicateAnnotation instead uses the highest number plus one.
                 item.Number = Document.Annotations.Count(a => a.Kind == AnnotationKind.Step) + 1; break;
             case AnnotationKind.Blur:
-            case AnnotationKind.Spotlight:
+            case AnnotationKind.Dim:
                 item.X1 = 0.35; item.Y1 = 0.35; item.X2 = 0.65; item.Y2 = 0.60; break;
         }
         Apply(d => d.Annotations.Add(Copy(item)));

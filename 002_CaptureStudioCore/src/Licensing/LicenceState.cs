@@ -14,9 +14,9 @@ public sealed record LicenceState
 
     public string Message { get; init; } = string.Empty;
 
-    /// <summary>Whether a (paid) licence is enforcing a paid edition, through
-    /// activation or adoption alike.</summary>
-    public bool IsPaid => Status is LicenceStatus.Activated or LicenceStatus.Adopted;
+    /// <summary>Whether a licence is enforcing a paid edition: the statuses under which
+    /// <see cref="LicenceService.Evaluate"/> hands out the licence's own edition.</summary>
+    public bool IsPaid => Status is LicenceStatus.Active or LicenceStatus.GracePeriod;
 
     /// <summary>Whether the enforced licence is a Trial — the edition read
     /// straight off the enforced licence.</summary>

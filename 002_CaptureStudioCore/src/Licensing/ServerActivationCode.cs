@@ -27,7 +27,7 @@ public static class ServerActivationCode
     /// neither blank nor a <c>#</c> comment, in base64. Null when the text is
     /// not a key at all, which makes the activation a clean refusal rather than
     /// a crash.</summary>
-    public static byte[]? ParsePublicKey(string text)
+    public static byte[]? ParsePublicKey(string? text)
     {
         // Windows line endings are handled because Trim removes the trailing carriage return; null
         // or all-comment text yields null.

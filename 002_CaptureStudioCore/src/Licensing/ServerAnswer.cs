@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 namespace CaptureStudio.Core.Licensing;
 
 /// <summary>The server's answer to one question about one licence.</summary>
-public sealed record ServerAnswer(string Status, string Code, string Message)
+public sealed record ServerAnswer(string Status, string? Code, string Message)
 {
     /// <summary>Whether the server has withdrawn this licence: a withdrawal is
     /// the server saying no.</summary>

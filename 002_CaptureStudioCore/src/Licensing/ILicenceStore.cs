@@ -1,0 +1,20 @@
+namespace CaptureStudio.Core.Licensing;
+
+/// <summary>
+/// Where the one licence key of this copy is kept. Each platform keeps it in its own place
+/// (a protected store on Windows and macOS, a profile file elsewhere), so the service only
+/// asks for it through this.
+/// </summary>
+/// <remarks>A platform store may throw <see cref="System.Security.Cryptography.CryptographicException"/>
+/// when the protected store refuses; the Licence page reports that rather than losing the key
+/// silently.</remarks>
+public interface ILicenceStore
+{
+    /// <summary>The stored key as it was saved, or null when there is none.</summary>
+    string? Load();
+
+    void Save(string licenceKey);
+
+    /// <summary>Removes the key; nothing happens when there is none.</summary>
+    void Delete();
+}
