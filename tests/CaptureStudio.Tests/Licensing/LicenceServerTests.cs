@@ -28,7 +28,7 @@ public sealed class LicenceServerTests : IDisposable
         service.Activate(code);
         _server.Answer = _ => (HttpStatusCode.OK, new { status = "active", code, message = "" });
 
-        var answer = await Client().CheckAsync(service.ServerCode!, DeviceId, "Desk", "windows", activating: true);
+        var answer = await Client(service).CheckAsync(service.ServerCode!, DeviceId, "Desk", "windows", activating: true);
         service.ApplyServerAnswer(code, answer!);
 
         var (path, body) = Assert.Single(_server.Requests);
@@ -46,7 +46,7 @@ public sealed class LicenceServerTests : IDisposable
         service.Activate(code);
         _server.Answer = _ => (HttpStatusCode.Forbidden, new { status = "revoked", code = (string?)null, message = "This code was refunded." });
 
-        var answer = await Client().CheckAsync(code, DeviceId, "", "windows", activating: false);
+        var answer = await Client(service).CheckAsync(code, DeviceId, "", "windows", activating: false);
         service.ApplyServerAnswer(code, answer!);
 
         Assert.Equal(LicenceStatus.Free, service.State.Status);
@@ -66,7 +66,7 @@ public sealed class LicenceServerTests : IDisposable
         Assert.Null(await unreachable.CheckAsync(code, DeviceId, "", "windows", activating: false));
         Assert.False(await unreachable.ReleaseAsync(code, DeviceId));
         Assert.Equal("unavailable", (await unreachable.RequestTrialCodeAsync("someone@example.com", DeviceId)).Status);
-        Assert.Null(await Client().CheckAsync(code, DeviceId, "", "windows", activating: false));
+        Assert.Null(await Client(service).CheckAsync(code, DeviceId, "", "windows", activating: false));
         Assert.Equal(LicenceStatus.Active, service.State.Status);
         Assert.Equal(code, _keys.Store.Key);
     }
@@ -80,8 +80,8 @@ public sealed class LicenceServerTests : IDisposable
             ? (HttpStatusCode.OK, new { status = "code_sent", code = (string?)null, message = "Check your email." })
             : (HttpStatusCode.OK, new { status = "active", code = (string?)trial, message = "" });
 
-        var sent = await Client().RequestTrialCodeAsync("someone@example.com", DeviceId);
-        var confirmed = await Client().ConfirmTrialAsync("someone@example.com", "123456", DeviceId, "Desk", "windows");
+        var sent = await Client(service).RequestTrialCodeAsync("someone@example.com", DeviceId);
+        var confirmed = await Client(service).ConfirmTrialAsync("someone@example.com", "123456", DeviceId, "Desk", "windows");
         var state = service.Activate(confirmed.Code!);
 
         Assert.Equal("code_sent", sent.Status);
@@ -91,7 +91,8 @@ public sealed class LicenceServerTests : IDisposable
         Assert.True(service.IsEnabled("editor.advanced"));
     }
 
-    private LicenceServerClient Client() => new(new HttpClient(), _server.Address);
+    /// <summary>Built from the catalog's address, as LicenceSync builds it.</summary>
+    private static LicenceServerClient Client(LicenceService service) => new(new HttpClient(), service.Catalog.LicenceApiUrl);
 
     /// <summary>A licence server on a loopback port that answers as each test tells it to.</summary>
     private sealed class FakeLicenceServer : IDisposable
