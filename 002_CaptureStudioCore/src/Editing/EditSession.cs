@@ -442,13 +442,13 @@ public sealed class EditSession
     bool SplitIfInside(TimeSpan output)
     {
         var (index, local) = Locate(output);
-        // A time that falls exactly on a segment boundary needs no cut, and returning true lets
-        // the trim go ahead.
-        if (local == TimeSpan.Zero || local == Document.Segments[index].OutputDuration) return true;
         // Clearing the flag first makes the split its own undo step. The flag is then set only if
         // the split happened, so the trim that follows folds into that same step and the whole
         // trim undoes at once.
         _merge = false;
+        // A time that falls exactly on a segment boundary needs no cut, and returning true lets
+        // the trim go ahead as its own step.
+        if (local == TimeSpan.Zero || local == Document.Segments[index].OutputDuration) return true;
         var result = Split(output);
         _merge = result;
         return result;
