@@ -8,6 +8,7 @@ using Vortice.Direct3D11;
 using Vortice.DCommon;
 using Vortice.DXGI;
 using Vortice.Mathematics;
+using AlphaMode = Vortice.DCommon.AlphaMode;
 
 namespace CaptureStudio.Capture.Windows;
 
@@ -98,12 +99,12 @@ internal sealed class FrameOverlayRenderer : IDisposable
         _right.Color = ToColor(_pointer.RightClickColor);
     }
 
-    /// <summary>Resets the drawn cursor to the plain arrow at its
-    /// natural size.</summary>
+    /// <summary>Resets the cursor to the system one at its natural size,
+    /// so none is drawn and the OS cursor capture can take over.</summary>
     public void DisableCursor() => _pointer = _pointer with
     {
         CursorScale = 1,
-        CursorStyle = CursorStyle.Arrow
+        CursorStyle = CursorStyle.System
     };
 
     /// <summary>
@@ -210,7 +211,7 @@ internal sealed class FrameOverlayRenderer : IDisposable
                     description.Width, description.Height);
 
             if (webcam != null)
-                DrawWebcam(webcam, description.Width, description.Height);
+                DrawWebcam(webcam, (int)description.Width, (int)description.Height);
 
             if (_highlight && onCanvas)
             {
@@ -250,7 +251,7 @@ internal sealed class FrameOverlayRenderer : IDisposable
                 // sample taken earlier.
                 float drawX = (float)((cx - origin.X) * pointerScale);
                 float drawY = (float)((cy - origin.Y) * pointerScale);
-                if (_pointer.CursorStyle == CursorStyle.Arrow)
+                if (_pointer.CursorStyle == CursorStyle.System)
                     DrawCursor(image, drawX, drawY, (float)(_pointer.CursorScale * pointerScale));
                 else
                     DrawVectorCursor(drawX, drawY, (float)_pointer.CursorScale * scale);
@@ -289,7 +290,7 @@ internal sealed class FrameOverlayRenderer : IDisposable
         using var fillBrush = _context.CreateSolidColorBrush(ToColor(fill));
         using var borderBrush = _context.CreateSolidColorBrush(ToColor(border));
         float stroke = Math.Max(1.2f, 1.6f * scale);
-        if (_pointer.CursorStyle == CursorStyle.Dot)
+        if (_pointer.CursorStyle == CursorStyle.Circle)
         {
             float dotRadius = 9f * scale;
             var dot = new Ellipse(new Vector2(x, y), dotRadius, dotRadius);
@@ -324,7 +325,7 @@ internal sealed class FrameOverlayRenderer : IDisposable
             LineJoin = LineJoin.Round
         });
         _context.DrawGeometry(geometry, borderBrush,
-            _pointer.CursorStyle == CursorStyle.Outline ? stroke * 1.5f : stroke,
+            _pointer.CursorStyle == CursorStyle.Outlined ? stroke * 1.5f : stroke,
             strokeStyle);
     }
 

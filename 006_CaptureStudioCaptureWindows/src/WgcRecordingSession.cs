@@ -118,8 +118,8 @@ internal sealed class WgcRecordingSession : IRecordingSession, IAsyncDisposable
 
 		_frameDescription = new Texture2DDescription
 		{
-			Width = width,
-			Height = height,
+			Width = (uint)width,
+			Height = (uint)height,
 			MipLevels = 1,
 			ArraySize = 1,
 			Format = Format.B8G8R8A8_UNorm,
@@ -318,8 +318,8 @@ internal sealed class WgcRecordingSession : IRecordingSession, IAsyncDisposable
 						(float)(monitor.Bounds.Height * scale));
 					source.Texture = _device!.CreateTexture2D(new Texture2DDescription
 					{
-						Width = source.Item.Size.Width,
-						Height = source.Item.Size.Height,
+						Width = (uint)source.Item.Size.Width,
+						Height = (uint)source.Item.Size.Height,
 						MipLevels = 1,
 						ArraySize = 1,
 						Format = Format.B8G8R8A8_UNorm,
@@ -640,7 +640,7 @@ internal sealed class WgcRecordingSession : IRecordingSession, IAsyncDisposable
 			if (sourceRight > offsetX && sourceBottom > offsetY)
 				_context!.CopySubresourceRegion(
 					_latest!, 0, 0, 0, 0,
-					source, 0, new Box(offsetX, offsetY, 0, sourceRight, sourceBottom, 1));
+					source, 0, new Box(offsetX, offsetY, 0, (int)sourceRight, (int)sourceBottom, 1));
 		}
 		finally
 		{
@@ -663,7 +663,7 @@ internal sealed class WgcRecordingSession : IRecordingSession, IAsyncDisposable
 		{
 			_context!.CopySubresourceRegion(
 				capture.Texture, 0, 0, 0, 0,
-				source, 0, new Box(0, 0, 0, width, height, 1));
+				source, 0, new Box(0, 0, 0, (int)width, (int)height, 1));
 		}
 		finally
 		{
