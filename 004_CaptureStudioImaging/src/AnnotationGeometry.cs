@@ -54,7 +54,7 @@ public static class AnnotationGeometry
             case AnnotationKind.Line:
             case AnnotationKind.Arrow:
                 return DistanceToSegment(x, y, a.X1, a.Y1, a.X2, a.Y2) <= strokeHalf + tolerance;
-            case AnnotationKind.Freehand:
+            case AnnotationKind.Pen:
                 IReadOnlyList<PointD>? path = a.Points;
                 if (path == null || path.Count == 0)
                 {
@@ -125,7 +125,7 @@ public static class AnnotationGeometry
             case AnnotationKind.Arrow:
                 return new[] { (MarkHandle.Start, a.X1, a.Y1), (MarkHandle.End, a.X2, a.Y2) };
             case AnnotationKind.Text:
-            case AnnotationKind.Freehand:
+            case AnnotationKind.Pen:
             case AnnotationKind.Spotlight:
                 return Array.Empty<(MarkHandle, double, double)>();
             case AnnotationKind.Callout:

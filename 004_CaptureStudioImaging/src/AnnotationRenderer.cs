@@ -16,7 +16,9 @@ namespace CaptureStudio.Imaging;
 /// </summary>
 public static class AnnotationRenderer
 {
-    public static CapturedImage Render(CapturedImage source, AnnotationDocument document, bool applyCrop = true)
+    /// <param name="forExport">True for the saved or copied image, cropped and framed; false for the
+    /// editor's live view, which draws the crop dimming and the frame itself over the full image.</param>
+    public static CapturedImage Render(CapturedImage source, AnnotationDocument document, bool forExport = false)
     {
         // Annotation geometry is in this image's pixel coordinates, so a different size would
         // misplace every mark.
@@ -44,13 +46,13 @@ public static class AnnotationRenderer
 
         // The crop is interactive and never changes the document's annotation
         // geometry, so the same document can be exported cropped or uncropped.
-        if (applyCrop && document.Crop is { } crop)
+        if (forExport && document.Crop is { } crop)
         {
             image = Crop(image, crop);
         }
-        // The frame pads the cropped result, and like the crop it is left out when applyCrop is
+        // The frame pads the cropped result, and like the crop it is left out when forExport is
         // false.
-        if (applyCrop && document.Frame is { } frame)
+        if (forExport && document.Frame is { } frame)
         {
             image = ApplyFrame(image, frame);
         }
@@ -863,14 +865,14 @@ public static class AnnotationRenderer
     }
 
     /// <summary>Copies the captured pixels into an SKImage.</summary>
-    private static SKImage ToSkImage(CapturedImage image)
+    internal static SKImage ToSkImage(CapturedImage image)
     {
         var info = new SKImageInfo(image.Width, image.Height, SKColorType.Bgra8888, SKAlphaType.Opaque);
         using var data = SKData.CreateCopy(image.Pixels);
         return SKImage.FromPixels(info, data, image.Stride);
     }
 
-    private static CapturedImage ToCapturedImage(SKBitmap bitmap)
+    internal static CapturedImage ToCapturedImage(SKBitmap bitmap)
     {
         var info = new SKImageInfo(bitmap.Width, bitmap.Height, SKColorType.Bgra8888, SKAlphaType.Opaque);
         // The buffer is tightly packed at width × 4 bytes per row, in the same BGRA layout the
