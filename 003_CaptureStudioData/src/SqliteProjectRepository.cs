@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using CaptureStudio.Core.Projects;
+using Microsoft.Data.Sqlite;
 
 namespace CaptureStudio.Data;
 
@@ -22,7 +23,7 @@ public sealed class SqliteProjectRepository : IProjectRepository
     public async Task UpsertAsync(ProjectSummary s, CancellationToken ct = default)
     {
         await using var connection = await _db.OpenAsync(ct);
-        await using var tx = await connection.BeginTransactionAsync(ct);
+        await using var tx = (SqliteTransaction)await connection.BeginTransactionAsync(ct);
 
         // If another row already tracks this exact folder under a different id,
         // the rescan is recording a *new* session in a reused directory (typically
@@ -122,7 +123,7 @@ ON CONFLICT(id) DO UPDATE SET
                 Name = reader.GetString(reader.GetOrdinal("name")),
                 FolderPath = reader.GetString(reader.GetOrdinal("folder_path")),
                 Status = Enum.TryParse<ProjectStatus>(reader.GetString(reader.GetOrdinal("status")), out var st)
-                    ? st : ProjectStatus.Ok,
+                    ? st : ProjectStatus.Ready,
                 CreatedUtc = Db.FromText(reader.GetString(reader.GetOrdinal("created_utc"))),
                 ModifiedUtc = Db.FromText(reader.GetString(reader.GetOrdinal("modified_utc"))),
                 Duration = TimeSpan.FromMilliseconds(reader.GetInt64(reader.GetOrdinal("duration_ms"))),
