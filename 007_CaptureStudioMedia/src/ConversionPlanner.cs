@@ -169,7 +169,7 @@ public static class ConversionPlanner
                 "split[a][b];[a]palettegen=stats_mode=diff[p];[b][p]paletteuse=dither=bayer:" +
                 $"bayer_scale=5:diff_mode=rectangle";
             args.AddRange(new[] { "-an", "-filter_complex", filter, "-loop", "0" });
-            return new MediaPlan(args, extension, $"GIF · {width}×{height} · {fps:0} fps");
+            return new MediaPlan(args, extension, $"GIF · {width}×{height} · {fps:0} fps", null);
         }
 
         var filters = new List<string>();

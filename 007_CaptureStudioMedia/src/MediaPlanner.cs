@@ -1,6 +1,3 @@
-using CaptureStudio.Core.Domain;
-using CaptureStudio.Core.Models;
-
 namespace CaptureStudio.Media;
 
 /// <summary>The user's conversion choices.</summary>

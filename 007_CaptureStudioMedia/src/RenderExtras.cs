@@ -1,5 +1,3 @@
-using CaptureStudio.Core.Models.Restoration;
-
 namespace CaptureStudio.Media;
 
 /// <summary>The compositing inputs: image overlays and intro/outro cards.</summary>

@@ -57,7 +57,7 @@ public sealed class EditExportService(
         var output = OutputPaths.Unique(directory, Sanitise(request.Title), "edited", plan.Extension);
 
         var job = new MediaJob(request.Title, assets, plan, output,
-            EditRenderPlanner.TotalDuration(request.Edit, extras), PipelineStage: "Export");
+            EditRenderPlanner.TotalDuration(request.Edit, extras), Kind: "Export");
 
         // The queue raises JobFinished for every job, so this handler ignores the others and
         // unsubscribes on its own job. The temp folder is removed whatever the outcome, but only a
