@@ -44,10 +44,20 @@ public static class MacHelper
         try
         {
             using var process = Process.Start(StartInfo("devices"));
+            // Its stderr is drained unread, so a chatty helper cannot block on a full pipe.
+            process.BeginErrorReadLine();
             // Closing stdin up front tells the helper no request body follows, so it can answer
             // "devices" at once.
             process.StandardInput.Close();
-            var response = process.StandardOutput.ReadLine();
+            // A helper that never answers counts as unavailable instead of freezing the caller.
+            var reading = process.StandardOutput.ReadLineAsync();
+            if (!reading.Wait(10_000))
+            {
+                process.Kill();
+                return null;
+            }
+
+            var response = reading.Result;
             // The reply line is already in hand; the wait only reaps the process and gives up
             // after ten seconds without killing it.
             process.WaitForExit(10_000);
@@ -161,12 +171,15 @@ public static class MacHelper
             case CaptureTargetKind.Region:
             {
                 var monitor = target.Monitor ?? throw new ArgumentException("Region target requires a monitor.");
-                var region = target.Region ?? throw new ArgumentException("Region target requires a region.");
+                // Clipped to the display and trimmed to even sizes, then sent relative to the
+                // display's origin: the crop Windows records too.
+                var region = RegionMath.NormaliseForVideo(target.Region ?? throw new ArgumentException("Region target requires a region."), monitor.Bounds)
+                    ?? throw new ArgumentException("The selected region is too small to record (minimum 64×64 pixels).");
                 config["displayId"] = (uint)monitor.Handle;
                 config["rect"] = new JsonObject
                 {
-                    ["x"] = region.X,
-                    ["y"] = region.Y,
+                    ["x"] = region.X - monitor.Bounds.X,
+                    ["y"] = region.Y - monitor.Bounds.Y,
                     ["width"] = region.Width,
                     ["height"] = region.Height,
                 };
@@ -211,7 +224,7 @@ public static class MacHelper
         // Bitrate is suggested for backing pixels, not points: a 1440x900 area at scale 2 is
         // estimated as 2880x1800.
         config["bitrate"] = (long)RegionMath.SuggestBitrate(
-            (int)(area.Width * scale), (int)(area.Height * scale), options.FrameRate, options.Quality);
+            (int)(area.Width * scale), (int)(area.Height * scale), Math.Clamp(options.FrameRate, 1, 120), options.Quality);
 
         if (options.MicrophoneId is { } microphone)
         {
