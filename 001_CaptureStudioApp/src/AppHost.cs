@@ -1,8 +1,11 @@
 using CaptureStudio.App.Editor;
 using CaptureStudio.App.Platform;
+using CaptureStudio.App.Platform.Mac;
 using CaptureStudio.App.Platform.Windows;
+using CaptureStudio.App.Platform.X11;
 using CaptureStudio.App.Services;
 using CaptureStudio.App.ViewModels;
+using CaptureStudio.Capture.Mac;
 using CaptureStudio.Capture.Windows;
 using CaptureStudio.Core.Editing;
 using CaptureStudio.Core.Licensing;
@@ -87,9 +90,10 @@ public static class AppHost
                 AppPaths.ScreenshotThumbnailsDirectory,
                 sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<ScreenshotService>>()));
 
-        services.AddWindowsCapture();
-        // Unit 14: a single platform port behind one seam.
-        services.AddSingleton<IPlatformIntegration, WindowsPlatformIntegration>();
+        // Unit 14: a single platform port behind one seam, chosen by the system the app runs on.
+        if (OperatingSystem.IsWindows()) { services.AddWindowsCapture(); services.AddSingleton<IPlatformIntegration, WindowsPlatformIntegration>(); }
+        else if (OperatingSystem.IsMacOS()) { services.AddMacCapture(); services.AddSingleton<IPlatformIntegration, MacPlatformIntegration>(); }
+        else services.AddX11Desktop();
 
         services.AddSingleton<ThemeService>();
         services.AddSingleton<DialogService>();

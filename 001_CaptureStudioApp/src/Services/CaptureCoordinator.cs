@@ -229,7 +229,7 @@ public sealed class CaptureCoordinator
 		try
 		{
 			var pointerOptions = RecordingService.PointerOptions(recording);
-			bool showCursor = pointerOptions.CursorStyle != CursorRenderStyle.Off;
+			bool showCursor = pointerOptions.CustomCursor;
 
 			// The cursor effects overlay spans the monitors; it is not shown on macOS.
 			if (!_platform.IsMac && recording.ShowPointerOnScreen && (recording.HighlightPointer || recording.ShowClicks || showCursor))
@@ -412,7 +412,7 @@ public sealed class CaptureCoordinator
 				return;
 			}
 
-			var video = handle.Project.Media.FirstOrDefault(m => m.Kind == MediaKind.Video);
+			var video = handle.Project.Media.FirstOrDefault(m => m.Kind == MediaKind.ScreenVideo);
 			string? mediaPath = video is null ? null : handle.Resolve(video.RelativePath);
 			if (mediaPath is not null && clicks.Count > 0)
 			{

@@ -14,9 +14,9 @@ public sealed class DialogService
     /// <summary>
     /// Closing the dialogue any other way counts as not confirmed.
     /// </summary>
-    public async Task<bool> ConfirmAsync(string title, string message, string confirmText = "OK", bool danger = false)
+    public async Task<bool> ConfirmAsync(string title, string message, string confirmText = "OK", bool destructive = false)
     {
-        var dialog = new DialogWindow(title, message, confirmText, "Cancel", danger, null);
+        var dialog = new DialogWindow(title, message, confirmText, "Cancel", destructive, null);
         await ShowAsync(dialog);
         return dialog.Confirmed;
     }

@@ -44,6 +44,9 @@ public sealed class HotkeyManager
         var conflicts = new HashSet<int>();
         void Register(int id, Hotkey key, Action action)
         {
+            // A cleared shortcut (every one, until the user sets it) holds no key to register; the
+            // six would all ask for the same empty combination and read as conflicts.
+            if (!key.IsAssigned) return;
             // A failed registration, for example a key held by another app, is recorded and the
             // rest carry on.
             if (!hotkeys.Register(id, key, action)) conflicts.Add(id);

@@ -59,7 +59,7 @@ public sealed class LicenceSync
     /// <summary>Whether a licence server is configured — only then can anyone start the free trial.</summary>
     public bool CanStartTrial => _client is not null;
 
-    private string Platform => _platform.IsMac ? "mac" : "windows";
+    private string Platform => _platform.IsMac ? "mac" : OperatingSystem.IsWindows() ? "windows" : "linux";
 
     /// <summary>The name the server shows for this computer's seat.</summary>
     private static string DeviceName => Environment.MachineName;

@@ -14,16 +14,15 @@ public static class ProFeatureCheck
 {
     /// <summary>The video annotations that need Pro: step numbers, speech bubbles and spotlights.</summary>
     public static bool IsAdvanced(AnnotationKind kind)
-        => kind is AnnotationKind.Number or AnnotationKind.Bubble
-            or AnnotationKind.Spotlight;
+        => kind is AnnotationKind.Step or AnnotationKind.Bubble
+            or AnnotationKind.Dim;
 
     /// <summary>The image annotations that need Pro.</summary>
     public static bool IsAdvanced(CaptureStudio.Core.Annotations.AnnotationKind kind)
-        => kind is CaptureStudio.Core.Annotations.AnnotationKind.Number
-            or CaptureStudio.Core.Annotations.AnnotationKind.Bubble
+        => kind is CaptureStudio.Core.Annotations.AnnotationKind.Step
+            or CaptureStudio.Core.Annotations.AnnotationKind.Callout
             or CaptureStudio.Core.Annotations.AnnotationKind.Spotlight
-            or CaptureStudio.Core.Annotations.AnnotationKind.Magnifier
-            or CaptureStudio.Core.Annotations.AnnotationKind.Image;
+            or CaptureStudio.Core.Annotations.AnnotationKind.Magnify;
 
     /// <summary>
     /// Where <paramref name="doc"/> asks for something that needs Pro — readable for the "here is why" line.

@@ -89,7 +89,7 @@ public sealed partial class FfmpegSetupViewModel : ObservableObject
             + "check it against the published SHA-256 checksum, and keep it in this app's data folder. "
             + "Nothing about you or your files is sent. FFmpeg is free software by the FFmpeg developers under "
             + "the GNU LGPL; its licence is saved with it.",
-            "Download", danger: false);
+            "Download", destructive: false);
         if (!confirmed)
         {
             return;
@@ -186,7 +186,7 @@ public sealed partial class FfmpegSetupViewModel : ObservableObject
     {
         if (!await _dialogs.ConfirmAsync("Remove FFmpeg?",
                 "The copy of FFmpeg that CaptureStudio downloaded will be deleted. You can download it again at any time.",
-                "Remove", danger: true))
+                "Remove", destructive: true))
         {
             return;
         }

@@ -62,7 +62,7 @@ public sealed partial class HomeViewModel : ObservableObject
     private void NewRecording() => WeakReferenceMessenger.Default.Send(new NavigateMessage("record"));
 
     [RelayCommand]
-    private Task RecordFullScreen() => _capture.StartRecordingAsync(CaptureTargetKind.PrimaryDisplay);
+    private Task RecordFullScreen() => _capture.StartRecordingAsync(CaptureTargetKind.Monitor);
 
     [RelayCommand]
     private Task RecordArea() => _capture.StartRecordingAsync(CaptureTargetKind.Region);

@@ -207,7 +207,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     public ScreenshotViewModel Screenshot { get; }
 
     [RelayCommand]
-    private Task RecordScreen() => _capture.StartRecordingAsync(Core.Capture.CaptureTargetKind.Display);
+    private Task RecordScreen() => _capture.StartRecordingAsync(Core.Capture.CaptureTargetKind.Monitor);
 
     [RelayCommand]
     private Task RecordArea() => _capture.StartRecordingAsync(Core.Capture.CaptureTargetKind.Region);

@@ -93,7 +93,7 @@ public sealed partial class ScreenshotViewModel : ObservableObject, IScreenshotA
         // Reloads whenever a ScreenshotsChangedMessage arrives. The weak registration keeps the
         // messenger from holding this view model alive, and the static lambda keeps "this" out of
         // the closure.
-        WeakReferenceMessenger.Default.Register<ScreenshotsChangedMessage>(this, static (vm, _msg) => vm.LoadAsync());
+        WeakReferenceMessenger.Default.Register<ScreenshotViewModel, ScreenshotsChangedMessage>(this, static (vm, _msg) => vm.LoadAsync());
     }
 
     public bool ShowQuality => SelectedFormat.Value != ImageFormat.Png;
@@ -182,7 +182,7 @@ public sealed partial class ScreenshotViewModel : ObservableObject, IScreenshotA
         // Declining the dialog leaves both the file and the history untouched.
         if (!yes) return;
 
-        await _screenshots.DeleteAsync(item.Record, removeFile: true);
+        await _screenshots.DeleteAsync(item.Record, deleteFile: true);
         await LoadAsync();
     }
 

@@ -1,71 +1,10 @@
-using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.Primitives;
-using Avalonia.Controls.Templates;
-using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Interactivity;
-using Avalonia.Layout;
-using Avalonia.Media;
 using Avalonia.Platform.Storage;
-using CaptureStudio.App.Controls;
 using CaptureStudio.App.ViewModels;
 
 namespace CaptureStudio.App.Views;
-
-public partial class MainWindow : Window
-{
-    public MainWindow()
-    {
-        // Enregistrement des extensions quand la fenêtre est ouverte (même contexte que les VM).
-        Loaded += static (_, _) => CaptureStudio.Extensions.ExtensionHost.Instance?.DiscoverAndConnect();
-        InitializeComponent();
-    }
-
-    /// <summary>
-    /// Built in code and shared by every side-menu entry; each item is a radio button in group
-    /// "nav", so checking one unchecks the others while IsSelected stays bound.
-    /// </summary>
-    private static readonly FuncDataTemplate<NavItem> NavItemTemplate = new((_, _) =>
-    {
-        var icon = new PathIcon { Width = 17, Height = 17 };
-        icon[!PathIcon.DataProperty] = new Binding("Icon") { Converter = IconConverter.Instance };
-
-        var label = new TextBlock
-        {
-            FontSize = 13.5,
-            FontWeight = FontWeight.Medium,
-            VerticalAlignment = VerticalAlignment.Center
-        };
-        Grid.SetColumn(label, 1);
-        label[!TextBlock.TextProperty] = new Binding("Title");
-
-        var badgeText = new TextBlock();
-        badgeText[!TextBlock.TextProperty] = new Binding("Badge");
-
-        var badge = new Border { Child = badgeText };
-        Grid.SetColumn(badge, 2);
-        badge.Classes.Add("badge");
-        // The badge border is hidden through HasBadge rather than by an empty Badge text, so the
-        // count pill never shows empty.
-        badge[!Visual.IsVisibleProperty] = new Binding("HasBadge");
-
-        var grid = new Grid
-        {
-            ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"),
-            ColumnSpacing = 12
-        };
-        grid.Children.Add(icon);
-        grid.Children.Add(label);
-        grid.Children.Add(badge);
-
-        var button = new RadioButton { GroupName = "nav", Content = grid };
-        button.Classes.Add("nav");
-        button[!ToggleButton.IsCheckedProperty] = new Binding("IsSelected");
-        button[!InputElement.IsEnabledProperty] = new Binding("IsEnabled");
-        return button;
-    });
-}
 
 /// <summary>
 /// Zone "lâchez vos vidéos/images ici" réutilisable : attache les événements de drag & drop sur une
