@@ -5,7 +5,6 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Layout;
 using Avalonia.Media;
 using CaptureStudio.App.Services;
-using CaptureStudio.Core.Util;
 using CaptureStudio.App.Overlays;
 
 namespace CaptureStudio.App.Controls;

@@ -14,11 +14,11 @@ public sealed class CursorGallery : WrapPanel
 {
     private static readonly (CursorStyle Style, string Name)[] Styles =
     {
-        (CursorStyle.Source, "As on screen"),
-        (CursorStyle.Dark, "Black arrow"),
-        (CursorStyle.Light, "White arrow"),
+        (CursorStyle.System, "As on screen"),
+        (CursorStyle.BlackArrow, "Black arrow"),
+        (CursorStyle.WhiteArrow, "White arrow"),
         (CursorStyle.Outlined, "Outlined"),
-        (CursorStyle.Colored, "Colour arrow"),
+        (CursorStyle.ColourArrow, "Colour arrow"),
         (CursorStyle.Circle, "Circle"),
     };
 
@@ -71,7 +71,7 @@ public sealed class CursorGallery : WrapPanel
             Children.Add(frame);
         }
         // Setting Selected here paints the borders but does not raise SelectionChanged.
-        Selected = CursorStyle.Source;
+        Selected = CursorStyle.System;
     }
 
     public event Action<CursorStyle>? SelectionChanged;

@@ -66,9 +66,9 @@ public sealed class CursorPreview : Control
             foreach (var p in arrow.Skip(1)) ctx.LineTo(hotspot + new Point(p.X * s, p.Y * s));
             ctx.EndFigure(true);
         }
-        // The source style ignores the colour and draws a plain white arrow with a black edge and
+        // The system style ignores the colour and draws a plain white arrow with a black edge and
         // no shadow.
-        if (style == CursorStyle.Source)
+        if (style == CursorStyle.System)
         {
             context.DrawGeometry(Brushes.White, new Pen(Brushes.Black, 1.4 * s) { LineJoin = PenLineJoin.Round }, geometry);
             return;

@@ -6,6 +6,7 @@ using Avalonia.Media.Imaging;
 using CaptureStudio.Core.Annotations;
 using CaptureStudio.Core.Capture;
 using CaptureStudio.Imaging;
+using PixelRect = CaptureStudio.Core.Capture.PixelRect;
 
 namespace CaptureStudio.App.Editor;
 
@@ -252,8 +253,8 @@ internal sealed class AnnotationCanvas : Control
 
         if (handle != MarkHandle.None && Selected is { } selected)
         {
-            // A double-click on text or a step edits it rather than starting a drag.
-            bool text = e.ClickCount == 2 && selected.Kind is AnnotationKind.Text or AnnotationKind.Step;
+            // A double-click on text or a callout edits its words rather than starting a drag.
+            bool text = e.ClickCount == 2 && selected.Kind is AnnotationKind.Text or AnnotationKind.Callout;
             if (text)
             {
                 EditTextRequested?.Invoke(SelectedIndex);
@@ -447,8 +448,8 @@ internal sealed class AnnotationCanvas : Control
         Cursor = new Cursor(handle switch
         {
             MarkHandle.Body => StandardCursorType.SizeAll,
-            MarkHandle.NorthWest or MarkHandle.SouthEast => StandardCursorType.TopLeftCorner,
-            MarkHandle.NorthEast or MarkHandle.SouthWest => StandardCursorType.TopRightCorner,
+            MarkHandle.TopLeft or MarkHandle.BottomRight => StandardCursorType.TopLeftCorner,
+            MarkHandle.TopRight or MarkHandle.BottomLeft => StandardCursorType.TopRightCorner,
             MarkHandle.Start or MarkHandle.End or MarkHandle.Tail => StandardCursorType.Hand,
             _ when over => StandardCursorType.SizeAll,
             _ => Tool switch

@@ -192,8 +192,8 @@ internal sealed partial class AnnotationEditorWindow : Window
         _styles[EditorTool.Line] = new Annotation { Kind = AnnotationKind.Line, Color = 0xFFEF4444, Size = 4 * u, Shadow = true };
         _styles[EditorTool.Rectangle] = new Annotation { Kind = AnnotationKind.Rectangle, Color = 0xFFEF4444, Size = 3 * u, Shadow = true };
         _styles[EditorTool.Ellipse] = new Annotation { Kind = AnnotationKind.Ellipse, Color = 0xFFEF4444, Size = 3 * u, Shadow = true };
-        _styles[EditorTool.Highlight] = new Annotation { Kind = AnnotationKind.Highlighter, Color = 0xFFFDE047, Size = 4 * u };
-        _styles[EditorTool.Pen] = new Annotation { Kind = AnnotationKind.Freehand, Color = 0xFFEF4444, Size = 3.5 * u, Shadow = false };
+        _styles[EditorTool.Highlight] = new Annotation { Kind = AnnotationKind.Highlight, Color = 0xFFFDE047, Size = 4 * u };
+        _styles[EditorTool.Pen] = new Annotation { Kind = AnnotationKind.Pen, Color = 0xFFEF4444, Size = 3.5 * u, Shadow = false };
         _styles[EditorTool.Text] = new Annotation
         {
             Kind = AnnotationKind.Text, Color = 0xFFFFFFFF, Size = 26 * u, Bold = true,
@@ -215,10 +215,10 @@ internal sealed partial class AnnotationEditorWindow : Window
     {
         AnnotationKind.Arrow => EditorTool.Arrow,
         AnnotationKind.Line => EditorTool.Line,
-        AnnotationKind.Freehand => EditorTool.Pen,
+        AnnotationKind.Pen => EditorTool.Pen,
         AnnotationKind.Rectangle => EditorTool.Rectangle,
         AnnotationKind.Ellipse => EditorTool.Ellipse,
-        AnnotationKind.Highlighter => EditorTool.Highlight,
+        AnnotationKind.Highlight => EditorTool.Highlight,
         AnnotationKind.Text => EditorTool.Text,
         AnnotationKind.Callout => EditorTool.Callout,
         AnnotationKind.Step => EditorTool.Step,
@@ -797,7 +797,7 @@ internal sealed partial class AnnotationEditorWindow : Window
             var rendered = await Task.Run(RenderFinal);
             // The name is sanitised, falls back to "Untitled", and is limited to 80 characters.
             var name = FileSystemHelper.SanitizeFileName(Path.GetFileNameWithoutExtension(_sourcePath) + " (annotated)", "Untitled", 80);
-            var saved = await _screenshots.SaveAsync(rendered, "Annotated: " + Path.GetFileName(_sourcePath), fileName: name);
+            var saved = await _screenshots.SaveAsync(rendered, "Annotated: " + Path.GetFileName(_sourcePath), baseName: name);
             // Only a successful save clears the dirty flag, so the close prompt still appears
             // after a failure.
             _dirty = false;
@@ -847,8 +847,8 @@ internal sealed partial class AnnotationEditorWindow : Window
             // Format follows the chosen extension. Anything unrecognised is saved as PNG.
             var format = Path.GetExtension(path).ToLowerInvariant() switch
             {
-                ".jpg" or ".jpeg" => ImageFormat.Jpeg,
-                ".webp" => ImageFormat.WebP,
+                ".jpg" or ".jpeg" => ImageFormat.Jpg,
+                ".webp" => ImageFormat.Webp,
                 _ => ImageFormat.Png
             };
             var rendered = await Task.Run(RenderFinal);
@@ -983,7 +983,7 @@ internal sealed partial class AnnotationEditorWindow : Window
     {
         var dialog = new DialogWindow("Discard your annotations?",
             "You haven't saved a copy of this image. Close without saving?",
-            okText: "Discard", cancelText: "Keep editing", danger: true);
+            confirmText: "Discard", cancelText: "Keep editing", danger: true);
         await dialog.ShowDialog(this);
         if (dialog.Confirmed)
         {

@@ -106,7 +106,7 @@ public sealed class AnnotationLayer : Control
                 HandleRadius);
         }
 
-        if (active.Kind == AnnotationKind.Callout)
+        if (active.Kind == AnnotationKind.Bubble)
             context.DrawEllipse(new SolidColorBrush(Color.Parse("#22D3EE")), new Pen(Brushes.White, 1.5), TailPoint(active, rect), HandleRadius, HandleRadius);
     }
 
@@ -129,7 +129,7 @@ public sealed class AnnotationLayer : Control
         SelectedId = a.Id;
 
         // Double click on an annotation with text opens the text editor.
-        if (e.ClickCount == 2 && a.Kind is AnnotationKind.Text or AnnotationKind.Callout or AnnotationKind.Step)
+        if (e.ClickCount == 2 && a.Kind is AnnotationKind.Text or AnnotationKind.Bubble or AnnotationKind.Step)
         {
             TextEditRequested?.Invoke(a.Id);
             e.Handled = true;
@@ -193,7 +193,7 @@ public sealed class AnnotationLayer : Control
                 // A callout's tail moves by the same clamped delta so it stays attached to the
                 // body; it is never reported as the first move, since Moved carries that flag for
                 // this drag.
-                if (Items.FirstOrDefault(a => a.Id == _dragId) is { Kind: AnnotationKind.Callout })
+                if (Items.FirstOrDefault(a => a.Id == _dragId) is { Kind: AnnotationKind.Bubble })
                     TailMoved?.Invoke(_dragId, Clamp(_tailOrigin.X + dx), Clamp(_tailOrigin.Y + dy), false);
                 break;
         }
@@ -230,7 +230,7 @@ public sealed class AnnotationLayer : Control
         var selected = Items.OrderByDescending(a => a.Id == SelectedId).ThenByDescending(a => a.Start).ToList();
         // The callout tail is only grabbable on the selected callout, and it is tested before
         // endpoint handles so a tail lying on a corner can still be dragged.
-        if (selected.FirstOrDefault(a => a.Id == SelectedId && a.Kind == AnnotationKind.Callout) is { } callout
+        if (selected.FirstOrDefault(a => a.Id == SelectedId && a.Kind == AnnotationKind.Bubble) is { } callout
             && Distance(p, TailPoint(callout, r)) <= HandleRadius + 3)
         {
             return (callout, DragMode.Tail);
@@ -248,7 +248,7 @@ public sealed class AnnotationLayer : Control
             var (p1, p2) = Points(a, r);
             var didHit = a.Kind switch
             {
-                AnnotationKind.Arrow or AnnotationKind.CursorFollower =>
+                AnnotationKind.Arrow =>
                     DistanceToSegment(p, p1, p2) <= HitSlop + StrokeWidth(a, r) / 2,
                 AnnotationKind.Step => StepRect(a, r).Inflate(4).Contains(p),
                 _ => new Rect(p1, p2).Normalize().Inflate(4).Contains(p)

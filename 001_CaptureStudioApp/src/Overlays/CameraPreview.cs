@@ -7,6 +7,7 @@ using Avalonia.Platform;
 using Avalonia.Threading;
 using CaptureStudio.App.Platform;
 using CaptureStudio.Core.Capture;
+using PixelRect = Avalonia.PixelRect;
 
 namespace CaptureStudio.App.Overlays;
 

@@ -19,7 +19,7 @@ internal sealed class DialogWindow : Window
     /// A null inputValue shows no text field; a null cancelText shows no cancel button, leaving
     /// confirm as the only button.
     /// </summary>
-    public DialogWindow(string title, string message, string confirmText, string? cancelText, bool danger, string? inputValue)
+    public DialogWindow(string title, string message, string confirmText, string? cancelText, bool danger, string? inputValue = null)
     {
         Title = title;
         Width = 440;

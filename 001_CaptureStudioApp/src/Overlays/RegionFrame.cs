@@ -6,6 +6,7 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using CaptureStudio.App.Platform;
 using CaptureStudio.Core.Capture;
+using PixelRect = CaptureStudio.Core.Capture.PixelRect;
 
 namespace CaptureStudio.App.Overlays;
 

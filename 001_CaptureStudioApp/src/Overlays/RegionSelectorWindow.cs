@@ -114,6 +114,9 @@ internal sealed partial class RegionSelectorWindow : Window
     /// <summary>Raised when a selection starts on this monitor.</summary>
     public event Action? SelectionStarted;
 
+    /// <summary>True while this monitor holds a drawn or restored selection.</summary>
+    public bool HasSelection => _surface.Selection is not null;
+
     /// <summary>Clears the selection on this monitor.</summary>
     public void ClearSelection()
     {

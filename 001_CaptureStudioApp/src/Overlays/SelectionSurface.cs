@@ -241,14 +241,14 @@ internal sealed class SelectionSurface : Control
     /// <summary>Resize cursor per handle, hoisted out of the mouse-move path.</summary>
     private static readonly Dictionary<SelectionHandle, Cursor> HandleCursors = new()
     {
-        [SelectionHandle.NorthWest] = new(StandardCursorType.TopLeftCorner),
-        [SelectionHandle.North] = new(StandardCursorType.TopSide),
-        [SelectionHandle.NorthEast] = new(StandardCursorType.TopRightCorner),
-        [SelectionHandle.East] = new(StandardCursorType.RightSide),
-        [SelectionHandle.SouthEast] = new(StandardCursorType.BottomRightCorner),
-        [SelectionHandle.South] = new(StandardCursorType.BottomSide),
-        [SelectionHandle.SouthWest] = new(StandardCursorType.BottomLeftCorner),
-        [SelectionHandle.West] = new(StandardCursorType.LeftSide),
+        [SelectionHandle.TopLeft] = new(StandardCursorType.TopLeftCorner),
+        [SelectionHandle.Top] = new(StandardCursorType.TopSide),
+        [SelectionHandle.TopRight] = new(StandardCursorType.TopRightCorner),
+        [SelectionHandle.Right] = new(StandardCursorType.RightSide),
+        [SelectionHandle.BottomRight] = new(StandardCursorType.BottomRightCorner),
+        [SelectionHandle.Bottom] = new(StandardCursorType.BottomSide),
+        [SelectionHandle.BottomLeft] = new(StandardCursorType.BottomLeftCorner),
+        [SelectionHandle.Left] = new(StandardCursorType.LeftSide),
     };
 
     private static FormattedText Format(string text, double size) => new(

@@ -50,7 +50,8 @@ public sealed class AnnotationDocument
     public void RemoveAt(int index) =>
         Commit(_state with { Items = _state.Items.Where((_, i) => i != index).ToArray() });
 
-    public void Clear() => Commit(_state with { Items = [] });
+    /// <summary>Removes every mark, the crop and the frame, as one undo step.</summary>
+    public void Clear() => Commit(_state with { Items = [], Crop = null, Frame = null });
 
     /// <summary>Moves a mark to the top (drawn last) or the bottom; returns its new index.</summary>
     public int Reorder(int index, bool toFront)
