@@ -71,16 +71,16 @@ public sealed partial class EditorViewModel : ObservableObject
     [
         new(0, "Same as recording"), new(2160, "4K (2160p)"), new(1440, "1440p"), new(1080, "1080p"), new(720, "720p"), new(480, "480p")
     ];
-    public IReadOnlyList<CaptionPosition> CaptionPositions { get; } = [CaptionPosition.Bottom, CaptionPosition.Top, CaptionPosition.Center];
+    public IReadOnlyList<CaptionPosition> CaptionPositions { get; } = [CaptionPosition.Bottom, CaptionPosition.Top, CaptionPosition.Middle];
     public ObservableCollection<ZoomRow> Zooms { get; } = [];
     public ObservableCollection<CaptionRow> Captions { get; } = [];
     public ObservableCollection<Choice<string?>> Templates { get; } = [];
     public ObservableCollection<AnnotationRow> Annotations { get; } = [];
     public IReadOnlyList<Choice<AnnotationKind>> AnnotationKinds { get; } =
     [
-        new(AnnotationKind.Arrow, "Arrow"), new(AnnotationKind.Line, "Line"), new(AnnotationKind.Box, "Box"), new(AnnotationKind.Circle, "Circle"),
+        new(AnnotationKind.Arrow, "Arrow"), new(AnnotationKind.Line, "Line"), new(AnnotationKind.Rect, "Box"), new(AnnotationKind.Ellipse, "Circle"),
         new(AnnotationKind.Highlight, "Highlight"), new(AnnotationKind.Text, "Text"), new(AnnotationKind.Bubble, "Bubble"), new(AnnotationKind.Step, "Step"),
-        new(AnnotationKind.Blur, "Blur"), new(AnnotationKind.Spotlight, "Spotlight")
+        new(AnnotationKind.Blur, "Blur"), new(AnnotationKind.Dim, "Spotlight")
     ];
     public IReadOnlyList<Choice<string>> AnnotationColors { get; } =
     [
@@ -114,7 +114,7 @@ public sealed partial class EditorViewModel : ObservableObject
         _newAnnotationKind = AnnotationKinds[0];
         _newAnnotationColor = AnnotationColors[0];
 
-        WeakReferenceMessenger.Default.Register<OpenMediaMessage>(this, (vm, m) =>
+        WeakReferenceMessenger.Default.Register<EditorViewModel, OpenMediaMessage>(this, (vm, m) =>
         {
             if (m.PageKey == "editor")
             {
@@ -123,7 +123,7 @@ public sealed partial class EditorViewModel : ObservableObject
         });
         // The project this editor shows is going away — letting the save timer re-save it would bring back
         // the deleted project.json as an orphan.
-        WeakReferenceMessenger.Default.Register<ProjectDeletingMessage>(this, (vm, m) =>
+        WeakReferenceMessenger.Default.Register<EditorViewModel, ProjectDeletingMessage>(this, (vm, m) =>
         {
             if (vm.Shows(m.FolderPath))
             {
@@ -135,7 +135,7 @@ public sealed partial class EditorViewModel : ObservableObject
         });
         // The library changed on disk — if the open video's file is gone, drop the preview instead of
         // holding a dead source.
-        WeakReferenceMessenger.Default.Register<LibraryChangedMessage>(this, (vm, _) =>
+        WeakReferenceMessenger.Default.Register<EditorViewModel, LibraryChangedMessage>(this, (vm, _) =>
         {
             // This runs on every library change, so only a source file that is actually gone
             // closes the editor.
@@ -342,7 +342,7 @@ public sealed partial class EditorViewModel : ObservableObject
     [RelayCommand]
     private async Task OpenVideo()
     {
-        var paths = await _dialogs.PickMediaFilesAsync("Open a video to edit");
+        var paths = await _dialogs.PickMediaFilesAsync("Open a video to edit", multiple: false);
         if (paths.Count == 1)
         {
             await OpenAsync(paths[0], ProjectFolderFor(paths[0]));
@@ -637,9 +637,9 @@ public sealed partial class EditorViewModel : ObservableObject
     public bool HasSelectedAnnotation => SelectedAnnotation is not null;
     public bool SelectedHasText => SelectedAnnotation?.Kind is AnnotationKind.Text or AnnotationKind.Bubble or AnnotationKind.Step;
     public bool SelectedHasStroke => SelectedAnnotation?.Kind
-        is AnnotationKind.Arrow or AnnotationKind.Box or AnnotationKind.Circle or AnnotationKind.Line or AnnotationKind.Bubble;
-    public bool SelectedHasStrength => SelectedAnnotation?.Kind is AnnotationKind.Blur or AnnotationKind.Spotlight;
-    public bool SelectedHasFill => SelectedAnnotation?.Kind is AnnotationKind.Box or AnnotationKind.Circle or AnnotationKind.Text or AnnotationKind.Bubble;
+        is AnnotationKind.Arrow or AnnotationKind.Rect or AnnotationKind.Ellipse or AnnotationKind.Line or AnnotationKind.Bubble;
+    public bool SelectedHasStrength => SelectedAnnotation?.Kind is AnnotationKind.Blur or AnnotationKind.Dim;
+    public bool SelectedHasFill => SelectedAnnotation?.Kind is AnnotationKind.Rect or AnnotationKind.Ellipse or AnnotationKind.Text or AnnotationKind.Bubble;
     public bool SelectedIsBubble => SelectedAnnotation?.Kind == AnnotationKind.Bubble;
     public bool SelectedIsStep => SelectedAnnotation?.Kind == AnnotationKind.Step;
     public string SelectedTitle => AnnotationKinds.FirstOrDefault(k => k.Value == SelectedAnnotation?.Kind)?.Label
@@ -733,7 +733,7 @@ public sealed partial class EditorViewModel : ObservableObject
     /// <summary>Moves a shape by dragging it: corners plus, for lines/arrows, the tail.</summary>
     public void MoveAnnotation(Guid id, double x1, double y1, double x2, double y2, bool firstMove)
     {
-        Session?.UpdateAnnotation(id, x1: x1, y1: y1, x2: x2, y2: y2, coalesce: !firstMove); // drag = one undo step
+        Session?.UpdateAnnotation(id, x1: x1, y1: y1, x2: x2, y2: y2, merge: !firstMove); // drag = one undo step
     }
 
     // ----- Background music: one track mixed under the whole video on top of its own sound -----

@@ -38,7 +38,7 @@ public partial class EditorView : UserControl
         ToolTip.SetTip(goButton, Strings.Editor_MoveThePlayheadToThisShape);
         // Commands come from the ItemsControl's DataContext, the editor view model, since the
         // row's own DataContext is the shape.
-        goButton.Bind(Button.CommandProperty, EditorCommand("SeekToShapeCommand"));
+        goButton.Bind(Button.CommandProperty, EditorCommand("JumpToAnnotationCommand"));
         // An empty Binding passes the row's DataContext, the shape itself, as the command
         // parameter.
         goButton.Bind(Button.CommandParameterProperty, new Binding());
@@ -50,7 +50,7 @@ public partial class EditorView : UserControl
         ToolTip.SetTip(removeButton, Strings.Editor_RemoveShape);
         // The button shows only an icon, so the automation name gives screen readers a label.
         AutomationProperties.SetName(removeButton, Strings.Editor_RemoveShape);
-        removeButton.Bind(Button.CommandProperty, EditorCommand("RemoveShapeCommand"));
+        removeButton.Bind(Button.CommandProperty, EditorCommand("RemoveAnnotationCommand"));
         removeButton.Bind(Button.CommandParameterProperty, new Binding());
         removeButton.Content = new PathIcon
         {
@@ -65,7 +65,7 @@ public partial class EditorView : UserControl
             Margin = new Thickness(0, 0, 8, 0),
             VerticalAlignment = VerticalAlignment.Center,
         };
-        swatch.Bind(Shape.FillProperty, new Binding("ColorBrush"));
+        swatch.Bind(Shape.FillProperty, new Binding("Color"));
         row.Children.Add(swatch);
 
         var description = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
@@ -74,7 +74,7 @@ public partial class EditorView : UserControl
         var label = new Run();
         label.Bind(Run.TextProperty, new Binding("Label"));
         var timing = new Run();
-        timing.Bind(Run.TextProperty, new Binding("TimeRange"));
+        timing.Bind(Run.TextProperty, new Binding("Range"));
 
         var inlines = new InlineCollection();
         inlines.Add(label);

@@ -29,7 +29,7 @@ public partial class EditorView : UserControl
             ToolTip.SetTip(goButton, Strings.Editor_MoveThePlayheadToThisCaption);
             // The command lives on the list's view model, not on the caption item, so it is looked
             // up through the enclosing ItemsControl.
-            goButton.Bind(Button.CommandProperty, EditorBinding("SeekToCaptionCommand"));
+            goButton.Bind(Button.CommandProperty, EditorBinding("JumpToCaptionCommand"));
             // An empty binding passes the caption item itself, which tells the command which
             // caption to seek to.
             goButton.Bind(Button.CommandParameterProperty, new Binding());
@@ -49,7 +49,7 @@ public partial class EditorView : UserControl
             actions.Children.Add(removeButton);
 
             var timeText = new TextBlock();
-            timeText.Bind(TextBlock.TextProperty, new Binding("TimeLabel"));
+            timeText.Bind(TextBlock.TextProperty, new Binding("Range"));
             timeText.Classes.Add("muted");
             timeText.VerticalAlignment = VerticalAlignment.Center;
 
@@ -67,7 +67,7 @@ public partial class EditorView : UserControl
             var commit = new KeyBinding { Gesture = KeyGesture.Parse("Enter") };
             // The text box is passed as the anchor because a KeyBinding is not in the visual tree
             // and cannot find the ItemsControl ancestor by itself.
-            commit.Bind(KeyBinding.CommandProperty, EditorBinding("CommitCaptionCommand"), textBox);
+            commit.Bind(KeyBinding.CommandProperty, EditorBinding("ApplyCaptionTextCommand"), textBox);
             // Enter commits this caption item; the parameter resolves against the text box's data
             // context.
             commit.Bind(KeyBinding.CommandParameterProperty, new Binding(), textBox);
@@ -96,7 +96,7 @@ public partial class EditorView : UserControl
             removeButton.Content = CreateCloseIcon();
 
             var label = new TextBlock();
-            label.Bind(TextBlock.TextProperty, new Binding("Label"));
+            label.Bind(TextBlock.TextProperty, new Binding("Range"));
             label.VerticalAlignment = VerticalAlignment.Center;
             label.Classes.Add("secondary");
 

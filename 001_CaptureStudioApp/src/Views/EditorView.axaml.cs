@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
@@ -27,6 +28,11 @@ public partial class EditorView : UserControl
     public EditorView()
     {
         InitializeComponent();
+
+        // The list rows are built in code (EditorView.2 and .3); each list takes its builder as its item template.
+        ShapeList.ItemTemplate = new FuncDataTemplate<AnnotationRow>((_, _) => BuildShapeRow());
+        ZoomList.ItemTemplate = new FuncDataTemplate<ZoomRow>((_, _) => ItemTemplates.BuildZoomItem());
+        CaptionList.ItemTemplate = new FuncDataTemplate<CaptionRow>((_, _) => ItemTemplates.BuildCaptionItem());
 
         NewShapeColorHost.Content = _newShapeColor;
         ShapeColorHost.Content = _shapeColor;
