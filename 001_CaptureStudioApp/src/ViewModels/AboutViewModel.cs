@@ -73,8 +73,7 @@ public sealed partial class AboutViewModel : ObservableObject
         // through them later.
         _platform = platform;
         Licence = licence;
-        // Any platform that is not macOS is shown as Windows.
-        PlatformName = platform.IsMac ? "macOS" : "Windows";
+        PlatformName = platform.IsMac ? "macOS" : OperatingSystem.IsWindows() ? "Windows" : "Linux";
     }
 
     /// <summary>The licence view model.</summary>

@@ -34,7 +34,7 @@ public sealed partial class CompressorViewModel : MediaPageViewModel
     [
         new(CompressionStrength.Light, "Light — about 70 % of the original"),
         new(CompressionStrength.Medium, "Medium — about 45 %"),
-        new(CompressionStrength.High, "Strong — about 25 %"),
+        new(CompressionStrength.Strong, "Strong — about 25 %"),
     ];
 
     [ObservableProperty]

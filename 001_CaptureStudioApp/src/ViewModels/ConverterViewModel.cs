@@ -14,9 +14,9 @@ public sealed partial class ConverterViewModel : MediaPageViewModel
 {
     public IReadOnlyList<Choice<OutputFormat>> Formats { get; } =
     [
-        new(OutputFormat.Mp4H264, "MP4 (H.264) — plays everywhere"),
-        new(OutputFormat.Mp4H265, "MP4 (HEVC / H.265) — smaller, newer devices"),
-        new(OutputFormat.Webm, "WebM (VP9) — for the web"),
+        new(OutputFormat.Mp4, "MP4 (H.264) — plays everywhere"),
+        new(OutputFormat.Mp4Hevc, "MP4 (HEVC / H.265) — smaller, newer devices"),
+        new(OutputFormat.WebM, "WebM (VP9) — for the web"),
         new(OutputFormat.Mov, "MOV (H.264) — Apple editing apps"),
         new(OutputFormat.Mkv, "MKV (H.264)"),
         new(OutputFormat.Gif, "Animated GIF"),
@@ -117,6 +117,3 @@ public sealed partial class ConverterViewModel : MediaPageViewModel
 
     partial void OnRemoveAudioChanged(bool value) => RefreshEstimates();
 }
-
-/// <summary>A combo-box entry with a friendly label and a value.</summary>
-public sealed record Choice<T>(T Value, string Label);

@@ -265,11 +265,11 @@ public sealed partial class LicenceViewModel : ObservableObject
         StatusText = state.Message;
         Licensee = state.Licence?.Licensee;
         IsPaid = state.IsPaid;
-        // Any status other than Missing counts as holding a licence, including Invalid or Expired,
+        // Any status other than Free counts as holding a licence, including Invalid or Expired,
         // so the remove option stays available for a bad licence.
-        HasLicence = state.Status is not LicenceStatus.Missing;
-        IsWarning = state.Status is LicenceStatus.Invalid or LicenceStatus.FormatUnsupported
-            or LicenceStatus.Expired or LicenceStatus.IssuedAfterPurchase;
+        HasLicence = state.Status is not LicenceStatus.Free;
+        IsWarning = state.Status is LicenceStatus.Invalid
+            or LicenceStatus.Expired;
         IsTrial = state.IsTrial;
         // A trial can still be bought, so CanBuy is true both on Free and during a trial.
         CanBuy = !state.IsPaid || state.IsTrial;
@@ -278,7 +278,7 @@ public sealed partial class LicenceViewModel : ObservableObject
         var daysLeft = state.TrialDaysLeft(DateTimeOffset.UtcNow);
         PlanBadge = state.IsTrial
             ? $"{daysLeft} {(daysLeft == 1 ? "day" : "days")} left in your trial"
-            : CanStartTrial && state.Status == LicenceStatus.Missing
+            : CanStartTrial && state.Status == LicenceStatus.Free
                 ? "Free forever. Try every Pro feature free for 7 days."
                 : state.Message;
         // Rebuilt from scratch on each update so each row's enabled flag follows the current

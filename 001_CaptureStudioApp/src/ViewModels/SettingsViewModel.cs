@@ -103,10 +103,7 @@ public sealed partial class SettingsViewModel : ObservableObject
     public string Version { get; } =
         typeof(SettingsViewModel).Assembly.GetName().Version?.ToString(3) ?? "0.1.0";
 
-    /// <summary>
-    /// Any platform other than macOS is reported as Windows.
-    /// </summary>
-    public string PlatformName => _platform.IsMac ? "macOS" : "Windows";
+    public string PlatformName => _platform.IsMac ? "macOS" : OperatingSystem.IsWindows() ? "Windows" : "Linux";
     public string DataDirectory => AppPaths.DataDirectory;
 
     public IReadOnlyList<Choice<AppTheme>> Themes { get; }
