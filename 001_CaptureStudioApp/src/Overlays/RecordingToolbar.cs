@@ -118,18 +118,19 @@ internal sealed class RecordingToolbar
             // Placement waits for Opened because the window's size is known only after it has been
             // laid out with SizeToContent; without a screen it stays where the platform puts it.
             _window.Opened += (_, _) => _window.Position = Ui.Place(
-                screen, _window.Bounds.Size, HorizontalAlignment.Center, VerticalAlignment.Top, 12);
+                screen, _window.ClientSize, HorizontalAlignment.Center, VerticalAlignment.Top, 12);
         }
 
+        // Filled before Show, so the bar is measured, and placed, with its time and pause button.
+        Refresh();
         _window.Show();
         // Excluded only after Show, since the platform call works on a window that already exists
         // on screen.
         platform.ExcludeFromCapture(_window);
         // Ticks every 250 ms so the half-second pulse of the dot is sampled at least twice per
-        // phase; the immediate Refresh below fills the text before the first tick.
+        // phase; the Refresh above fills the text before the first tick.
         _timer = new DispatcherTimer(TimeSpan.FromMilliseconds(250), DispatcherPriority.Normal, (_, _) => Refresh());
         _timer.Start();
-        Refresh();
     }
 
     /// <summary>

@@ -119,7 +119,7 @@ internal static class Toast
         window.Opened += (_, _) =>
         {
             if (screen is not null)
-                window.Position = Ui.Place(screen, window.Bounds.Size, HorizontalAlignment.Right, VerticalAlignment.Bottom, 16);
+                window.Position = Ui.Place(screen, window.ClientSize, HorizontalAlignment.Right, VerticalAlignment.Bottom, 16);
         };
         _current = window;
         // Clears the slot only if this window is still current, so a closing older toast never

@@ -21,22 +21,33 @@ internal static class Ui
 
     /// <summary>
     /// A borderless, always-on-top, transparent window with no taskbar entry that does not take
-    /// focus when shown. A NaN width or height leaves that side to the content, for callers that
-    /// set SizeToContent.
+    /// focus when shown. A SizeToContent set afterwards takes over the sides it names, so the size
+    /// given here is then only a first guess; a NaN side is left to the content from the start.
     /// </summary>
-    public static Window FloatingWindow(double width, double height) => new()
+    public static Window FloatingWindow(double width, double height)
     {
-        Width = width,
-        Height = height,
-        SystemDecorations = SystemDecorations.None,
-        Topmost = true,
-        ShowInTaskbar = false,
-        ShowActivated = false,
-        CanResize = false,
-        Background = Brushes.Transparent,
-        TransparencyLevelHint = [WindowTransparencyLevel.Transparent],
-        WindowStartupLocation = WindowStartupLocation.Manual,
-    };
+        var window = new Window
+        {
+            Width = width,
+            Height = height,
+            SystemDecorations = SystemDecorations.None,
+            Topmost = true,
+            ShowInTaskbar = false,
+            ShowActivated = false,
+            CanResize = false,
+            Background = Brushes.Transparent,
+            TransparencyLevelHint = [WindowTransparencyLevel.Transparent],
+            WindowStartupLocation = WindowStartupLocation.Manual,
+        };
+        // An explicit Width or Height would otherwise keep pinning that side.
+        window.PropertyChanged += (_, e) =>
+        {
+            if (e.Property != Window.SizeToContentProperty) return;
+            if (window.SizeToContent.HasFlag(SizeToContent.Width)) window.ClearValue(Layoutable.WidthProperty);
+            if (window.SizeToContent.HasFlag(SizeToContent.Height)) window.ClearValue(Layoutable.HeightProperty);
+        };
+        return window;
+    }
 
     /// <summary>An icon from the theme's Icon.* geometries, following theme changes.</summary>
     public static Control Icon(string resourceKey, double size) =>
