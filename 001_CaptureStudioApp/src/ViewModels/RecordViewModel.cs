@@ -7,6 +7,7 @@ using CaptureStudio.App.Services;
 using CaptureStudio.Core.Capture;
 using CaptureStudio.Core.Services;
 using CaptureStudio.Core.Settings;
+using Avalonia;
 using Avalonia.Threading;
 using System.Collections.ObjectModel;
 
@@ -27,7 +28,7 @@ public sealed partial class RecordViewModel : ObservableObject
          new(WebcamCorner.BottomLeft, "Bottom left"), new(WebcamCorner.BottomRight, "Bottom right")];
 
     public IReadOnlyList<Choice<WebcamShape>> Shapes { get; } =
-        [new(WebcamShape.Circle, "Circle"), new(WebcamShape.RoundedRectangle, "Rounded rectangle")];
+        [new(WebcamShape.Circle, "Circle"), new(WebcamShape.Rounded, "Rounded rectangle")];
 
     public IReadOnlyList<Choice<double>> WebcamSizes { get; } =
         [new(0.15, "Small"), new(0.25, "Medium"), new(0.35, "Large"), new(0.5, "Extra large")];
@@ -270,10 +271,10 @@ public sealed partial class RecordViewModel : ObservableObject
     public ObservableCollection<MonitorInfo> Monitors { get; } = [];
     public ObservableCollection<WindowInfo> Windows { get; } = [];
     public IReadOnlyList<Choice<int>> FrameRates { get; } = [new(24, "24 fps — cinematic"), new(30, "30 fps — recommended"), new(50, "50 fps"), new(60, "60 fps — smooth motion")];
-    public IReadOnlyList<Choice<VideoQuality>> Qualities { get; } = [new(VideoQuality.Compact, "Compact"), new(VideoQuality.Standard, "Standard"), new(VideoQuality.High, "High"), new(VideoQuality.Maximum, "Maximum")];
+    public IReadOnlyList<Choice<VideoQuality>> Qualities { get; } = [new(VideoQuality.Low, "Compact"), new(VideoQuality.Standard, "Standard"), new(VideoQuality.High, "High"), new(VideoQuality.Lossless, "Maximum")];
     public IReadOnlyList<Choice<int>> Countdowns { get; } = [new(0, "None"), new(3, "3 seconds"), new(5, "5 seconds"), new(10, "10 seconds")];
     public IReadOnlyList<Choice<PointerStyle>> PointerStyles { get; } =
-        [new(PointerStyle.SoftHalo, "Soft halo"), new(PointerStyle.Ring, "Ring"),
+        [new(PointerStyle.Halo, "Soft halo"), new(PointerStyle.Ring, "Ring"),
          new(PointerStyle.Spotlight, "Spotlight (dims the rest)"), new(PointerStyle.Dot, "Dot")];
     public IReadOnlyList<Choice<double>> CursorSizes { get; } =
         [new(1.0, "Normal"), new(1.25, "125 %"), new(1.5, "150 %"), new(2.0, "200 %"), new(2.5, "250 %"), new(3.0, "300 %")];
@@ -318,13 +319,30 @@ public sealed partial class RecordViewModel : ObservableObject
     public bool HasNoWindows => Windows.Count == 0;
 
     /// <summary>
+    /// Set by RecordView: opens the monitor picker, or brings the open one to the front.
+    /// </summary>
+    public Action<RecordViewModel>? FocusPickerRequested { get; set; }
+
+    [RelayCommand] private void PickMonitor() => FocusPickerRequested?.Invoke(this);
+
+    /// <summary>The selected monitor's shape, for the map beside the display choice.</summary>
+    public TaskbarMapViewModel TaskbarMap { get; } = new();
+
+    public string MonitorCountText => Monitors.Count == 1 ? "1 display" : $"{Monitors.Count} displays";
+
+    /// <summary>The window the monitor picker belongs to.</summary>
+    public Visual? MainWindow => AppWindows.Main;
+
+    partial void OnSelectedMonitorChanged(MonitorInfo? value) => TaskbarMap.Show(value);
+
+    /// <summary>
     /// ChooseArea shares CanStart, so a new area can't be picked while recording.
     /// </summary>
     [RelayCommand(CanExecute = nameof(CanStart))]
     private async Task ChooseArea()
     {
         IsRegionSource = true;
-        IsMonitorSource = IsWindowSource = false;
+        IsMonitorSource = IsWindowSource = IsAllDisplaysSource = false;
         await _capture.ChooseRecordingAreaAsync();
         UpdateArea();
     }
@@ -356,6 +374,7 @@ public sealed partial class RecordViewModel : ObservableObject
         SelectedWindow = Windows.FirstOrDefault(w => w.Handle == window) ?? Windows.FirstOrDefault();
         OnPropertyChanged(nameof(HasNoWindows));
         OnPropertyChanged(nameof(CanRecordAllDisplays));
+        OnPropertyChanged(nameof(MonitorCountText));
         UpdateArea();
     }
 

@@ -2,11 +2,13 @@ using System;
 using System.Collections.Specialized;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Presenters;
 using Avalonia.Controls.Primitives;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using CommunityToolkit.Mvvm.Input;
+using CaptureStudio.App.Controls;
 using CaptureStudio.App.ViewModels;
 
 namespace CaptureStudio.App.Views;
@@ -18,21 +20,53 @@ public partial class RecordView : UserControl
     /// </summary>
     private static MonitorPickerWindow? s_openMonitorPicker;
 
+    private readonly ColorButton _pointerColor = new("Pointer colour");
+    private readonly ColorButton _cursorColor = new("Cursor colour");
+    private readonly ColorButton _leftClickColor = new("Left click colour");
+    private readonly ColorButton _rightClickColor = new("Right click colour");
+
     public RecordView()
     {
         InitializeComponent();
+        // The colour wells and the cursor gallery are not bindable: they are set from the view
+        // model when it arrives and write their picks back to it.
+        PointerColorHost.Content = _pointerColor;
+        CursorColorHost.Content = _cursorColor;
+        LeftClickColorHost.Content = _leftClickColor;
+        RightClickColorHost.Content = _rightClickColor;
+        _pointerColor.ValueChanged += v => { if (DataContext is RecordViewModel vm) vm.PointerColor = v; };
+        _cursorColor.ValueChanged += v => { if (DataContext is RecordViewModel vm) { vm.CursorColor = v; ApplyCursorPreviews(vm); } };
+        _leftClickColor.ValueChanged += v => { if (DataContext is RecordViewModel vm) vm.LeftClickColor = v; };
+        _rightClickColor.ValueChanged += v => { if (DataContext is RecordViewModel vm) vm.RightClickColor = v; };
+        CursorStyles.SelectionChanged += style => { if (DataContext is RecordViewModel vm) vm.CursorStyle = style; };
+        CursorSizeBox.SelectionChanged += (_, _) => { if (DataContext is RecordViewModel vm) ApplyCursorPreviews(vm); };
         DataContextChanged += (_, _) =>
         {
             if (DataContext is RecordViewModel vm)
+            {
                 vm.FocusPickerRequested = OpenMonitorPicker;
+                _pointerColor.Value = vm.PointerColor;
+                _cursorColor.Value = vm.CursorColor;
+                _leftClickColor.Value = vm.LeftClickColor;
+                _rightClickColor.Value = vm.RightClickColor;
+                CursorStyles.Selected = vm.CursorStyle;
+                ApplyCursorPreviews(vm);
+            }
         };
         AttachedToVisualTree += OnViewAttached;
-        DetachedFromVisualTree += (_, _) => UnhookFromMapVm();
+        // The level meters run only while the page is shown.
+        DetachedFromVisualTree += (_, _) => { (DataContext as RecordViewModel)?.SetPageVisible(false); UnhookFromMapVm(); };
         AttachedToVisualTree += (_, _) => Dispatcher.UIThread.Post(RefreshTaskbarMaps, DispatcherPriority.Loaded);
     }
 
     private void OnViewAttached(object? sender, VisualTreeAttachmentEventArgs e)
-        => Dispatcher.UIThread.Post(RefreshTaskbarMaps, DispatcherPriority.Loaded);
+    {
+        (DataContext as RecordViewModel)?.SetPageVisible(true);
+        Dispatcher.UIThread.Post(RefreshTaskbarMaps, DispatcherPriority.Loaded);
+    }
+
+    /// <summary>The gallery's previews follow the cursor colour and size chosen in the video.</summary>
+    private void ApplyCursorPreviews(RecordViewModel vm) => CursorStyles.Apply(vm.CursorColor, vm.SelectedCursorSize.Value);
 
     protected override void OnDataContextChanged(EventArgs e)
     {
