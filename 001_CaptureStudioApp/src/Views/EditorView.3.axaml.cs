@@ -66,11 +66,14 @@ public partial class EditorView : UserControl
 
             var commit = new KeyBinding { Gesture = KeyGesture.Parse("Enter") };
             // The text box is passed as the anchor because a KeyBinding is not in the visual tree
-            // and cannot find the ItemsControl ancestor by itself.
-            commit.Bind(KeyBinding.CommandProperty, EditorBinding("ApplyCaptionTextCommand"), textBox);
+            // and cannot find the ItemsControl ancestor by itself. Bind's anchor argument is ignored
+            // in Avalonia 11, so each binding is initiated with the anchor and then applied.
+            BindingOperations.Apply(commit, KeyBinding.CommandProperty,
+                EditorBinding("ApplyCaptionTextCommand").Initiate(commit, KeyBinding.CommandProperty, textBox)!);
             // Enter commits this caption item; the parameter resolves against the text box's data
             // context.
-            commit.Bind(KeyBinding.CommandParameterProperty, new Binding(), textBox);
+            BindingOperations.Apply(commit, KeyBinding.CommandParameterProperty,
+                new Binding().Initiate(commit, KeyBinding.CommandParameterProperty, textBox)!);
             textBox.KeyBindings.Add(commit);
 
             var panel = new StackPanel
