@@ -32,9 +32,7 @@ public sealed class HotkeyBox : TextBox
             >= Key.F1 and <= Key.F24 => 0x70 + (e.Key - Key.F1),
             _ => null,
         };
-        // A letter or digit alone would take that key from typing in every other program, so it
-        // needs a modifier; a function key may stand alone.
-        if (vk is null || (modifiers == HotkeyModifiers.None && vk < 0x70) || DataContext is not HotkeyEntry entry)
+        if (vk is null || DataContext is not HotkeyEntry entry)
         {
             base.OnKeyDown(e);
             return;

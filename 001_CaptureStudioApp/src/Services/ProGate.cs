@@ -52,7 +52,7 @@ public sealed class ProGate
         var name = _licence.Catalog.Features.FirstOrDefault(f => f.Id == feature)?.Name ?? what;
         // The trial is offered only when a licence server is configured and the active licence
         // isn't already a trial.
-        var offer = !string.IsNullOrWhiteSpace(_licence.Catalog.LicenceApiUrl)
+        var offer = _licence.Catalog.LicenceApiUrl is not null
                     && _licence.State.Licence?.Edition != "trial"
             ? " Start the free 7-day trial to use every Pro feature, or get Pro."
             : " Get Pro to keep using it.";

@@ -1,12 +1,11 @@
 namespace CaptureStudio.Core.Licensing;
 
 /// <summary>
-/// Where the one licence key of this copy is kept. Each platform keeps it in its own place
-/// (a protected store on Windows and macOS, a profile file elsewhere), so the service only
-/// asks for it through this.
+/// Where the one licence key of this copy is kept. Each platform decides the place, so the
+/// service only asks for it through this.
 /// </summary>
 /// <remarks>A platform store may throw <see cref="System.Security.Cryptography.CryptographicException"/>
-/// when the protected store refuses; the Licence page reports that rather than losing the key
+/// when its store refuses; the Licence page reports that rather than losing the key
 /// silently.</remarks>
 public interface ILicenceStore
 {
