@@ -1,0 +1,94 @@
+// Stands in for the Windows platform integration (WindowsPlatformIntegration, App/Platform/Windows)
+// on an X11 desktop: the pointer through XQueryPointer, global hotkeys through XGrabKey, the
+// clipboard through xclip, open and reveal through xdg-open, the licence in a file under the
+// data folder bound to /etc/machine-id, a silent clock-paced preview audio sink, and no OCR.
+using System.Diagnostics;
+using Avalonia;
+using Avalonia.Controls;
+using CaptureStudio.App.Services;
+using CaptureStudio.Core.Capture;
+using CaptureStudio.Core.Licensing;
+using CaptureStudio.Media;
+using static CaptureStudio.App.Platform.X11.X11Native;
+
+namespace CaptureStudio.App.Platform.X11;
+
+public sealed class X11PlatformIntegration : IPlatformIntegration
+{
+    public bool IsMac => false;
+
+    public IGlobalHotkeys? Hotkeys { get; } = new X11Hotkeys();
+
+    public ILicenceStore LicenceStore { get; } = new FileLicenceStore(Path.Combine(AppPaths.DataDirectory, "licence.key"));
+
+    /// <summary>The systemd/D-Bus machine id: fixed for the installation, unique per machine.</summary>
+    public string MachineSecret { get; } = File.ReadAllText("/etc/machine-id").Trim();
+
+    public string CapturePermissionHelp =>
+        "On X11 no permission is needed to capture the screen. Check that DISPLAY names a running X server " +
+        "(for example Xvfb :99) that this user may connect to (see xhost and XAUTHORITY).";
+
+    public bool CanRecognizeText => false;
+
+    public void OpenWithDefaultApp(string pathOrUrl) => ShellLauncher.Start("xdg-open", pathOrUrl);
+
+    /// <summary>X11 file managers take no "select this file", so the folder holding it is opened.</summary>
+    public void RevealInFileManager(string path) =>
+        ShellLauncher.Start("xdg-open", Directory.Exists(path) ? path : Path.GetDirectoryName(path)!);
+
+    /// <summary>
+    /// xclip takes the PNG and, once it has all of it, stays behind to serve it to other X clients
+    /// until something else is copied. Its output is redirected too, so what stays behind holds none
+    /// of this program's streams.
+    /// </summary>
+    public void CopyImage(CapturedImage image, IImageEncoder encoder)
+    {
+        var info = new ProcessStartInfo("xclip", ["-selection", "clipboard", "-t", "image/png", "-i"])
+        {
+            UseShellExecute = false,
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+        };
+        using var xclip = Process.Start(info)!;
+        encoder.Encode(image, ImageFormat.Png, 100, xclip.StandardInput.BaseStream);
+        xclip.StandardInput.Close();
+    }
+
+    public Task<string?> RecognizeTextAsync(CapturedImage image) => Task.FromResult<string?>(null);
+
+    /// <summary>Nothing to register with: the stand-in starts only by its start command.</summary>
+    public void SetStartWithSystem(bool enabled)
+    {
+    }
+
+    /// <summary>X11 has no way to keep a window out of another client's screen grab.</summary>
+    public void ExcludeFromCapture(Window window)
+    {
+    }
+
+    /// <summary>An empty XShape input region: the pointer falls through to what lies below.</summary>
+    public void MakeClickThrough(Window window)
+    {
+        var handle = window.TryGetPlatformHandle()!.Handle;
+        lock (Gate)
+        {
+            XShapeCombineRectangles(Shared, handle, ShapeInput, 0, 0, 0, 0, ShapeSet, 0);
+            XFlush(Shared);
+        }
+    }
+
+    public bool TryGetPointer(out PixelPoint position, out bool left, out bool right)
+    {
+        lock (Gate)
+        {
+            var found = XQueryPointer(Shared, XDefaultRootWindow(Shared), out _, out _, out var x, out var y, out _, out _, out var mask);
+            position = new PixelPoint(x, y);
+            left = (mask & Button1Mask) != 0;
+            right = (mask & Button3Mask) != 0;
+            return found;
+        }
+    }
+
+    public IPcmOutput? CreatePcmOutput() => new ClockPcmOutput();
+}
