@@ -114,6 +114,10 @@ public class App : Application
             else { window.Show(); if (startInTray) window.WindowState = WindowState.Minimized; splash.Close(); }
 
             SingleInstance.Listen(TrayService.ShowMainWindow, tray.Quit);
+            // The host takes SIGTERM and Ctrl+C as a request to stop; the app then quits as from the
+            // tray, since the host alone would swallow the signal and leave the program running.
+            services.GetRequiredService<IHostApplicationLifetime>().ApplicationStopping
+                .Register(() => Dispatcher.UIThread.Post(tray.Quit));
 
             services.GetRequiredService<ViewModels.SettingsViewModel>().ApplyHotkeys();
             // Not awaited, so the update check does not delay the interrupted-recording dialog.

@@ -62,8 +62,11 @@ public sealed class TrayService
         _logger = logger;
     }
 
-    /// <summary>True while the tray icon is there to restore the window from.</summary>
-    public bool KeepsRunning => _icon is not null && !Quitting;
+    /// <summary>
+    /// True while the tray icon is there to restore the window from. An icon the platform cannot
+    /// show (X11 with no D-Bus session, as under Xvfb) has no native menu.
+    /// </summary>
+    public bool KeepsRunning => _icon?.NativeMenuExporter is not null && !Quitting;
 
     /// <summary>
     /// Once set this never clears, and KeepsRunning then reads false even though the icon is still
