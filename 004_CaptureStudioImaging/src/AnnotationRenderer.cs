@@ -895,7 +895,7 @@ public static class AnnotationRenderer
         return new CapturedImage(bitmap.Width, bitmap.Height, pixels);
     }
 
-    private static CapturedImage Crop(CapturedImage image, PixelRect crop)
+    public static CapturedImage Crop(CapturedImage image, PixelRect crop)
     {
         // The crop is clipped to the image, and one that misses it entirely returns the image
         // unchanged.

@@ -3,6 +3,7 @@ using Avalonia;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform;
 using CaptureStudio.Core.Capture;
+using CaptureStudio.Imaging;
 
 namespace CaptureStudio.App.Services;
 
@@ -26,21 +27,11 @@ public static class ImageHelpers
     }
 
     /// <summary>
-    /// The part of <paramref name="image"/> in the rectangle, kept inside the image: a rectangle
+    /// The part of <paramref name="image"/> in the rectangle, clipped to the image: a rectangle
     /// scaled from another pixel grid can overrun it by a rounding pixel.
     /// </summary>
-    public static CapturedImage Crop(CapturedImage image, int x, int y, int width, int height)
-    {
-        x = Math.Clamp(x, 0, image.Width - 1);
-        y = Math.Clamp(y, 0, image.Height - 1);
-        width = Math.Clamp(width, 1, image.Width - x);
-        height = Math.Clamp(height, 1, image.Height - y);
-
-        var pixels = new byte[width * height * 4];
-        for (int row = 0; row < height; row++)
-            Buffer.BlockCopy(image.Pixels, (y + row) * image.Stride + x * 4, pixels, row * width * 4, width * 4);
-        return new CapturedImage(width, height, pixels);
-    }
+    public static CapturedImage Crop(CapturedImage image, int x, int y, int width, int height) =>
+        AnnotationRenderer.Crop(image, new CaptureStudio.Core.Capture.PixelRect(x, y, width, height));
 
     /// <summary>The picture scaled to <paramref name="width"/>, or null when there is none to show.</summary>
     public static async Task<Bitmap?> LoadThumbnailAsync(string? path, int width)
