@@ -1130,11 +1130,11 @@ public sealed partial class EditorViewModel : ObservableObject
         }
 
         var document = Session.Document;
-        var segments = new List<(double Start, double Length, double Speed)>();
+        var segments = new List<(double Start, double End, double Speed)>();
         var at = 0.0;
         foreach (var segment in document.Segments)
         {
-            segments.Add((at, segment.OutputDuration.TotalSeconds, segment.Speed));
+            segments.Add((at, at + segment.OutputDuration.TotalSeconds, segment.Speed));
             at += segment.OutputDuration.TotalSeconds;
         }
 

@@ -23,20 +23,10 @@ public sealed class EditorListsTests
     public async Task RowsShowTheirItemAndReachTheEditor()
     {
         var folder = Directory.CreateTempSubdirectory("capturestudio-editor-").FullName;
-        var toolkit = new MediaToolkit(() => null!, Path.Combine(folder, "tools"), NullLoggerFactory.Instance);
-        Assert.True(await toolkit.EnsureReadyAsync());
-        var clip = Path.Combine(folder, "clip.mp4");
-        using (var ffmpeg = Process.Start(toolkit.Ffmpeg!.FfmpegPath,
-                   new[] { "-v", "error", "-f", "lavfi", "-i", "testsrc2=s=320x240:r=25:d=5", "-pix_fmt", "yuv420p", clip }))
-            await ffmpeg.WaitForExitAsync();
-        // Only what opening, editing and showing a video reach is real; the rest is never called here.
-        var vm = new EditorViewModel(toolkit, new FfmpegSetupViewModel(toolkit, null!, new DialogService(), null!),
-            new MediaQueueViewModel(toolkit, null!, null!), null!, new DialogService(), null!,
-            new TemplateStore(Path.Combine(folder, "templates")), null!, null!, NullLogger<EditorViewModel>.Instance);
+        var vm = await OpenAsync(folder, 5);
         var view = new EditorView { DataContext = vm };
         var window = new Window { Content = view };
         window.Show();
-        await vm.OpenAsync(clip, null);
         vm.Playhead = 1;
         vm.NewCaptionText = "Hello";
         vm.AddCaptionCommand.Execute(null);
@@ -75,5 +65,40 @@ public sealed class EditorListsTests
 
         window.Close();
         Directory.Delete(folder, recursive: true);
+    }
+
+    /// <summary>After a split and a delete, the timeline draws each clip from its start to its end in the output.</summary>
+    [AvaloniaFact]
+    public async Task TimelineClipsEndWhereTheyEndAfterASplitAndADelete()
+    {
+        var folder = Directory.CreateTempSubdirectory("capturestudio-editor-").FullName;
+        var vm = await OpenAsync(folder, 8);
+        foreach (var at in new[] { 2.0, 4.0 })
+        {
+            vm.Playhead = at;
+            vm.SplitCommand.Execute(null);
+        }
+        vm.SelectedSegment = 1;
+        vm.DeleteSegmentCommand.Execute(null);
+
+        Assert.Equal([(0, 2), (2, 6)], vm.Timeline.Segments.Select(s => (Math.Round(s.Start, 1), Math.Round(s.End, 1))));
+        Directory.Delete(folder, recursive: true);
+    }
+
+    /// <summary>An editor, as the program makes it, with a test video of the given seconds open.</summary>
+    private static async Task<EditorViewModel> OpenAsync(string folder, int seconds)
+    {
+        var toolkit = new MediaToolkit(() => null!, Path.Combine(folder, "tools"), NullLoggerFactory.Instance);
+        Assert.True(await toolkit.EnsureReadyAsync());
+        var clip = Path.Combine(folder, "clip.mp4");
+        using (var ffmpeg = Process.Start(toolkit.Ffmpeg!.FfmpegPath,
+                   new[] { "-v", "error", "-f", "lavfi", "-i", $"testsrc2=s=320x240:r=25:d={seconds}", "-pix_fmt", "yuv420p", clip }))
+            await ffmpeg.WaitForExitAsync();
+        // Only what opening, editing and showing a video reach is real; the rest is never called here.
+        var vm = new EditorViewModel(toolkit, new FfmpegSetupViewModel(toolkit, null!, new DialogService(), null!),
+            new MediaQueueViewModel(toolkit, null!, null!), null!, new DialogService(), null!,
+            new TemplateStore(Path.Combine(folder, "templates")), null!, null!, NullLogger<EditorViewModel>.Instance);
+        await vm.OpenAsync(clip, null);
+        return vm;
     }
 }
