@@ -80,8 +80,9 @@ public static class MacHelper
             var systemAudio = (bool?)reply["systemAudio"] ?? false;
             return (microphones, cameras, systemAudio);
         }
+        // A read that fails while it is waited on comes as an AggregateException.
         catch (Exception exception) when (exception is System.ComponentModel.Win32Exception
-            or InvalidOperationException or JsonException or IOException)
+            or InvalidOperationException or JsonException or IOException or AggregateException)
         {
             return null;
         }

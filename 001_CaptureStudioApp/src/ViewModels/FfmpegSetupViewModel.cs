@@ -60,6 +60,11 @@ public sealed partial class FfmpegSetupViewModel : ObservableObject
             // The token is never cancelled, so a check always runs to the end; refresh forces a
             // new search instead of a cached result.
             await _toolkit.EnsureReadyAsync(refresh, CancellationToken.None);
+            // Found, FFmpeg leaves no earlier failure on screen.
+            if (_toolkit.IsReady)
+            {
+                Error = null;
+            }
         }
         catch (Exception ex)
         {
@@ -194,6 +199,11 @@ public sealed partial class FfmpegSetupViewModel : ObservableObject
         try
         {
             await _toolkit.UninstallAsync();
+            // Uninstalling searches again; a copy found elsewhere leaves no earlier failure on screen.
+            if (_toolkit.IsReady)
+            {
+                Error = null;
+            }
         }
         catch (Exception ex)
         {

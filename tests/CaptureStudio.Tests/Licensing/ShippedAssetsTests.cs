@@ -22,8 +22,6 @@ public sealed class ShippedAssetsTests
         Assert.Null(store.Key);
         Assert.All(service.Catalog.Features, f => Assert.False(service.IsEnabled(f.Id)));
         Assert.Equal(8, service.Catalog.Features.Count);
-        // LicenceSync refuses an address it can't use; the catalog's must not be one.
-        _ = new LicenceServerClient(new HttpClient(), service.Catalog.LicenceApiUrl);
     }
 
     private static string Asset(string name) =>

@@ -123,5 +123,22 @@ public sealed class PageTests(HostFixture host)
         Assert.InRange(info.Duration.TotalSeconds, 1.8, 2.2);
     }
 
+    [AvaloniaFact]
+    public async Task FfmpegFoundAgainAfterABadPickLeavesNoError()
+    {
+        await host.StartAsync();
+        var vm = host.Get<FfmpegSetupViewModel>();
+        // What choosing a file that is not FFmpeg leaves behind: its path saved, and the card's message.
+        host.Get<ISettingsStore>().Current.Media.FfmpegPath = "/bin/ls";
+        await vm.CheckAsync(refresh: true);
+        Assert.False(vm.IsReady);
+        vm.Error = "That file did not run as FFmpeg.";
+
+        await vm.UseAutomaticCommand.ExecuteAsync(null);
+
+        Assert.True(vm.IsReady);
+        Assert.Null(vm.Error);
+    }
+
     private static AppSettings Saved() => new JsonSettingsStore(AppPaths.SettingsFile, NullLogger<JsonSettingsStore>.Instance).Current;
 }
