@@ -1,7 +1,9 @@
 #!/usr/bin/env bash
 # Starts CaptureStudio on Linux/X11 (the current DISPLAY) with its stand-ins: the licence server
-# (stubs/licence-server, on the catalog's port 47110, stopped when the program exits) and the
-# FFmpeg wrappers (stubs/ffmpeg, first on PATH). Arguments go to the program (e.g. --tray).
+# (stubs/licence-server, on the catalog's port 47110), the update feed (stubs/update-feed, https
+# on the catalog's port 47111, its certificate trusted by the program alone), both stopped when the
+# program exits, and the FFmpeg wrappers (stubs/ffmpeg, first on PATH). Arguments go to the
+# program (e.g. --tray).
 set -euo pipefail
 root="$(cd "$(dirname "$0")/.." && pwd)"
 
@@ -12,7 +14,13 @@ fi
 
 python3 "$root/stubs/licence-server/server.py" 47110 &
 server=$!
-trap 'kill "$server" 2>/dev/null' EXIT
+cert="$(mktemp --suffix=.pem)"
+python3 "$root/stubs/update-feed/server.py" 47111 "$cert" &
+feed=$!
+trap 'kill "$server" "$feed" 2>/dev/null; rm -f "$cert"' EXIT
 
 export PATH="$root/stubs/ffmpeg:$PATH"
-dotnet run --project "$root/001_CaptureStudioApp" -- "$@"
+# Built first, so SSL_CERT_FILE (where .NET on Linux reads trusted roots) reaches the program alone,
+# not NuGet's restore; the program reads it at its first https request, long after the feed wrote it.
+dotnet build "$root/001_CaptureStudioApp" -v q
+SSL_CERT_FILE="$cert" dotnet run --no-build --project "$root/001_CaptureStudioApp" -- "$@"

@@ -192,7 +192,8 @@ public sealed class MediaSettings
 
 public sealed class UpdateSettings
 {
-    public bool CheckAutomatically { get; set; } = true;
+    /// <summary>Off unless the user turns it on, as the Updates card and the About page say.</summary>
+    public bool CheckAutomatically { get; set; }
     public DateTimeOffset? LastCheckUtc { get; set; }
     public string? SkippedVersion { get; set; }
 }

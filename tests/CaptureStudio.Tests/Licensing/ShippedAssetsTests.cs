@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using CaptureStudio.Core.Licensing;
 using Xunit;
 
@@ -21,9 +22,29 @@ public sealed class ShippedAssetsTests
         Assert.Equal(LicenceStatus.Free, service.State.Status);
         Assert.Null(store.Key);
         Assert.All(service.Catalog.Features, f => Assert.False(service.IsEnabled(f.Id)));
-        Assert.Equal(8, service.Catalog.Features.Count);
+        Assert.Equal(9, service.Catalog.Features.Count);
+        // Every feature the code asks for is one the catalog names and each edition decides.
+        var asked = FeaturesTheCodeAsksFor();
+        Assert.Contains("export.4k", asked);
+        Assert.All(asked, id =>
+        {
+            Assert.Contains(id, service.Catalog.Features.Select(f => f.Id));
+            Assert.All(service.Catalog.Editions, e => Assert.True(e.Features.ContainsKey(id), $"{e.Id} lacks {id}"));
+        });
         // LicenceSync refuses an address it can't use; the catalog's must not be one.
         _ = new LicenceServerClient(new HttpClient(), service.Catalog.LicenceApiUrl);
+    }
+
+    /// <summary>The ids the product's source passes to LicenceService.IsEnabled, ProGate.Has and
+    /// ProGate.RequireAsync, where every feature check is written.</summary>
+    private static HashSet<string> FeaturesTheCodeAsksFor()
+    {
+        var root = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(root.FullName, "CaptureStudio.sln"))) root = root.Parent!;
+        return root.EnumerateDirectories("00*").Append(new DirectoryInfo(Path.Combine(root.FullName, "stubs")))
+            .SelectMany(d => d.EnumerateFiles("*.cs", SearchOption.AllDirectories))
+            .SelectMany(f => Regex.Matches(File.ReadAllText(f.FullName), @"\b(?:IsEnabled|Has|RequireAsync)\(\s*""([^""]+)""").Select(m => m.Groups[1].Value))
+            .ToHashSet();
     }
 
     private static string Asset(string name) =>
