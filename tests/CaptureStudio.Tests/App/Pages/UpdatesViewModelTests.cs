@@ -44,6 +44,9 @@ public sealed class UpdatesViewModelTests : IDisposable
 
         Assert.False(vm.HasUpdate);
         Assert.Equal("99.0.0", settings.Current.Updates.SkippedVersion);
+        // The next check no longer offers it.
+        await vm.CheckNowCommand.ExecuteAsync(null);
+        Assert.False(vm.HasUpdate);
     }
 
     private sealed class Handler(Func<HttpRequestMessage, HttpResponseMessage> respond) : HttpMessageHandler
