@@ -1,7 +1,9 @@
 // Stands in for the Windows platform integration (WindowsPlatformIntegration, App/Platform/Windows)
 // on an X11 desktop: the pointer through XQueryPointer, global hotkeys through XGrabKey, the
 // clipboard through xclip, open and reveal through xdg-open, the licence in a file under the
-// data folder bound to /etc/machine-id, a silent clock-paced preview audio sink, and no OCR.
+// data folder bound to /etc/machine-id, a silent clock-paced preview audio sink, text recognition
+// through Debian's tesseract-ocr, and start with the system as an XDG autostart entry.
+using System.ComponentModel;
 using System.Diagnostics;
 using Avalonia;
 using Avalonia.Controls;
@@ -13,7 +15,7 @@ using static CaptureStudio.App.Platform.X11.X11Native;
 
 namespace CaptureStudio.App.Platform.X11;
 
-public sealed class X11PlatformIntegration : IPlatformIntegration
+public sealed class X11PlatformIntegration(IImageEncoder encoder) : IPlatformIntegration
 {
     public bool IsMac => false;
 
@@ -28,7 +30,8 @@ public sealed class X11PlatformIntegration : IPlatformIntegration
         "On X11 no permission is needed to capture the screen. Check that DISPLAY names a running X server " +
         "(for example Xvfb :99) that this user may connect to (see xhost and XAUTHORITY).";
 
-    public bool CanRecognizeText => false;
+    /// <summary>Only when tesseract has a language to read with.</summary>
+    public bool CanRecognizeText => TesseractLanguages() != "";
 
     public void OpenWithDefaultApp(string pathOrUrl) => ShellLauncher.Start("xdg-open", pathOrUrl);
 
@@ -55,11 +58,48 @@ public sealed class X11PlatformIntegration : IPlatformIntegration
         xclip.StandardInput.Close();
     }
 
-    public Task<string?> RecognizeTextAsync(CapturedImage image) => Task.FromResult<string?>(null);
+    /// <summary>The image goes to tesseract as a PNG on its input; what it prints is the text.</summary>
+    public async Task<string?> RecognizeTextAsync(CapturedImage image)
+    {
+        var info = new ProcessStartInfo("tesseract", ["stdin", "stdout", "-l", TesseractLanguages()])
+        {
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+        };
+        using var tesseract = Process.Start(info)!;
+        // Both read alongside the input, so neither pipe can fill up and stall it.
+        var output = tesseract.StandardOutput.ReadToEndAsync();
+        var error = tesseract.StandardError.ReadToEndAsync();
+        using (var input = tesseract.StandardInput.BaseStream) encoder.Encode(image, ImageFormat.Png, 100, input);
+        await tesseract.WaitForExitAsync();
+        if (tesseract.ExitCode != 0) throw new InvalidOperationException((await error).Trim());
+        // Blank lines part its paragraphs and a form feed ends the page: one line of text per line
+        // read, so the caller's line count is right.
+        var lines = (await output).Split('\n', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries);
+        return lines.Length == 0 ? null : string.Join("\n", lines);
+    }
 
-    /// <summary>Nothing to register with: the stand-in starts only by its start command.</summary>
+    /// <summary>
+    /// An XDG autostart entry ($XDG_CONFIG_HOME/autostart, else ~/.config/autostart) with --tray, so
+    /// a login start waits in the tray instead of opening the window.
+    /// </summary>
     public void SetStartWithSystem(bool enabled)
     {
+        var entry = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify),
+            "autostart", "CaptureStudio.desktop");
+        if (!enabled)
+        {
+            File.Delete(entry);
+            return;
+        }
+        Directory.CreateDirectory(Path.GetDirectoryName(entry)!);
+        File.WriteAllText(entry, $"""
+            [Desktop Entry]
+            Type=Application
+            Name=CaptureStudio
+            Exec="{Environment.ProcessPath}" --tray
+            """);
     }
 
     /// <summary>X11 has no way to keep a window out of another client's screen grab.</summary>
@@ -91,4 +131,24 @@ public sealed class X11PlatformIntegration : IPlatformIntegration
     }
 
     public IPcmOutput? CreatePcmOutput() => new ClockPcmOutput();
+
+    /// <summary>
+    /// Every language installed for tesseract (tesseract-ocr-eng and the like), joined as -l takes
+    /// them, as Windows reads in each of the user's languages; osd only detects the script. Empty
+    /// when tesseract itself is missing.
+    /// </summary>
+    private static string TesseractLanguages()
+    {
+        try
+        {
+            using var tesseract = Process.Start(new ProcessStartInfo("tesseract", ["--list-langs"]) { RedirectStandardOutput = true })!;
+            // A line naming the folder, then one language a line.
+            var languages = tesseract.StandardOutput.ReadToEnd().Split('\n', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries).Skip(1);
+            return string.Join('+', languages.Where(language => language != "osd"));
+        }
+        catch (Win32Exception)
+        {
+            return "";
+        }
+    }
 }

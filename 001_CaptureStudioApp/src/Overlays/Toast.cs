@@ -113,7 +113,9 @@ internal static class Toast
             Child = stack,
         };
 
-        var screen = window.Screens.Primary;
+        // An X server with no screen marked primary (Xvfb) has no Primary, and the card unplaced
+        // would be wherever the window manager puts it.
+        var screen = window.Screens.Primary ?? window.Screens.All.FirstOrDefault();
         // Positioned once opened, because the card's height is only known after SizeToContent has
         // measured it.
         window.Opened += (_, _) =>
