@@ -23,13 +23,7 @@ public sealed class X11DisplayService : IDisplayService
     {
         nint active;
         lock (Gate)
-        {
-            var display = Shared;
-            var root = XDefaultRootWindow(display);
-            var ewmh = GetLongs(display, root, "_NET_ACTIVE_WINDOW");
-            if (ewmh.Length > 0) active = ewmh[0];
-            else XGetInputFocus(display, out active, out _);
-        }
+            active = ActiveWindow(Shared);
         var windows = EnumerateWindows();
         return windows.FirstOrDefault(w => w.Handle == active) ?? windows.FirstOrDefault();
     }

@@ -17,6 +17,8 @@ internal static class X11Native
     public const uint AnyModifier = 1 << 15, Button1Mask = 1 << 8, Button3Mask = 1 << 10;
     public const int ShapeInput = 2, ShapeSet = 0;
     public const short PollIn = 1;
+    public const int ClientMessage = 33, RevertToParent = 2;
+    public const nint SubstructureNotifyMask = 1 << 19, SubstructureRedirectMask = 1 << 20;
 
     private static nint _shared;
 
@@ -58,6 +60,15 @@ internal static class X11Native
         {
             XFree(data);
         }
+    }
+
+    /// <summary>The active window: _NET_ACTIVE_WINDOW from the window manager, else the input focus.</summary>
+    public static nint ActiveWindow(nint display)
+    {
+        var ewmh = GetLongs(display, XDefaultRootWindow(display), "_NET_ACTIVE_WINDOW");
+        if (ewmh.Length > 0) return ewmh[0];
+        XGetInputFocus(display, out var focus, out _);
+        return focus;
     }
 
     /// <summary>The window's title: _NET_WM_NAME (UTF-8), else WM_NAME; empty when it has none.</summary>
@@ -109,6 +120,18 @@ internal static class X11Native
         public nint screen;
     }
 
+    /// <summary>XClientMessageEvent with 32-bit data, at the size of the XEvent union XSendEvent reads.</summary>
+    [StructLayout(LayoutKind.Sequential, Size = 192)]
+    public struct XClientMessageEvent
+    {
+        public int type;
+        public nint serial;
+        public int send_event;
+        public nint display, window, message_type;
+        public int format;
+        public nint data0, data1, data2, data3, data4;
+    }
+
     [StructLayout(LayoutKind.Sequential)]
     public struct PollFd
     {
@@ -145,6 +168,10 @@ internal static class X11Native
     public static extern int XQueryTree(nint display, nint window, out nint root, out nint parent, out nint children, out uint count);
 
     [DllImport(LibX11)] public static extern int XGetInputFocus(nint display, out nint focus, out int revertTo);
+    [DllImport(LibX11)] public static extern int XSetInputFocus(nint display, nint focus, int revertTo, nint time);
+
+    [DllImport(LibX11)]
+    public static extern int XSendEvent(nint display, nint window, bool propagate, nint eventMask, ref XClientMessageEvent message);
 
     [DllImport(LibX11)]
     public static extern bool XQueryPointer(nint display, nint window, out nint root, out nint child,

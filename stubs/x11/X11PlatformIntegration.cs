@@ -1,7 +1,8 @@
 // Stands in for the Windows platform integration (WindowsPlatformIntegration, App/Platform/Windows)
 // on an X11 desktop: the pointer through XQueryPointer, global hotkeys through XGrabKey, the
 // clipboard through xclip, open and reveal through xdg-open, the licence in a file under the
-// data folder bound to /etc/machine-id, a silent clock-paced preview audio sink, and no OCR.
+// data folder bound to /etc/machine-id, a silent clock-paced preview audio sink, no OCR, and the
+// active window through the window manager (_NET_ACTIVE_WINDOW) or the input focus.
 using System.Diagnostics;
 using Avalonia;
 using Avalonia.Controls;
@@ -75,6 +76,37 @@ public sealed class X11PlatformIntegration : IPlatformIntegration
         {
             XShapeCombineRectangles(Shared, handle, ShapeInput, 0, 0, 0, 0, ShapeSet, 0);
             XFlush(Shared);
+        }
+    }
+
+    /// <summary>
+    /// Set, the window manager is asked to activate the window as a pager asks (source 2), which it
+    /// grants whatever the focus-stealing rules; with no window manager the window takes the focus.
+    /// </summary>
+    public nint ActiveWindow
+    {
+        get
+        {
+            lock (Gate) return X11Native.ActiveWindow(Shared);
+        }
+        set
+        {
+            lock (Gate)
+            {
+                var display = Shared;
+                var root = XDefaultRootWindow(display);
+                if (GetLongs(display, root, "_NET_ACTIVE_WINDOW").Length > 0)
+                {
+                    var message = new XClientMessageEvent
+                    {
+                        type = ClientMessage, window = value, format = 32, data0 = 2,
+                        message_type = XInternAtom(display, "_NET_ACTIVE_WINDOW", false),
+                    };
+                    XSendEvent(display, root, false, SubstructureRedirectMask | SubstructureNotifyMask, ref message);
+                }
+                else XSetInputFocus(display, value, RevertToParent, 0);
+                XFlush(display);
+            }
         }
     }
 

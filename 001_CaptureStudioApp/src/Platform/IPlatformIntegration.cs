@@ -48,6 +48,9 @@ public interface IPlatformIntegration
     /// <summary>Lets clicks pass through a shown overlay window.</summary>
     void MakeClickThrough(Window window);
 
+    /// <summary>The window that has the focus, in this program or another; set, that window is activated again.</summary>
+    nint ActiveWindow { get; set; }
+
     /// <summary>The pointer in virtual-desktop pixels and the state of its two main buttons.</summary>
     bool TryGetPointer(out PixelPoint position, out bool left, out bool right);
 

@@ -12,7 +12,8 @@ namespace CaptureStudio.App.Services;
 
 /// <summary>
 /// The seconds counted down on screen before a recording or a delayed screenshot, so the user
-/// can get the screen ready. It is kept out of the capture itself.
+/// can get the screen ready. It is off the screen, and the window that was active before it active
+/// again, by the time it returns, so the capture that follows holds neither the bubble nor its window.
 /// </summary>
 public static class Countdown
 {
@@ -67,6 +68,7 @@ public static class Countdown
             else number.Text = left.ToString();
         });
 
+        var active = platform.ActiveWindow;
         window.Show();
         platform.ExcludeFromCapture(window);
         // Activated so Esc reaches it; a click works either way.
@@ -75,7 +77,13 @@ public static class Countdown
 
         bool finished = await done.Task;
         timer.Stop();
+        // Activating it took the focus from the user's window, which gets it back unless the user
+        // has gone to another window meanwhile; and where it cannot be kept out of the capture
+        // (X11) it must be gone before that starts.
+        bool focused = window.IsActive;
         window.Close();
+        if (focused) platform.ActiveWindow = active;
+        await Task.Delay(400); // Let the compositor remove it before capturing.
         return finished;
     }
 }

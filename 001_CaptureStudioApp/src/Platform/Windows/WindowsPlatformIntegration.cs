@@ -103,6 +103,13 @@ public sealed class WindowsPlatformIntegration : IPlatformIntegration
         SetLayeredWindowAttributes(hwnd, 0, 255, LWA_ALPHA);
     }
 
+    /// <summary>The foreground window; Windows lets it be brought back while this program holds the foreground.</summary>
+    public nint ActiveWindow
+    {
+        get => GetForegroundWindow();
+        set => SetForegroundWindow(value);
+    }
+
     /// <summary>Physical pixels, as the app is per-monitor DPI aware; false on the secure desktop.</summary>
     public bool TryGetPointer(out PixelPoint position, out bool left, out bool right)
     {

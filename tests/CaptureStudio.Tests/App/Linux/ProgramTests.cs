@@ -6,11 +6,12 @@ using CaptureStudio.App.ViewModels;
 using CaptureStudio.App.Views;
 using CaptureStudio.Core.Settings;
 using CaptureStudio.Tests.App.Host;
+using SkiaSharp;
 using Xunit;
 
 namespace CaptureStudio.Tests.App.Linux;
 
-/// <summary>The program ending as a user on Linux ends it, on the host's X display.</summary>
+/// <summary>The program as a user on Linux runs and ends it, on the host's X display.</summary>
 [Collection("Host")]
 public sealed class ProgramTests(HostFixture host)
 {
@@ -58,6 +59,48 @@ public sealed class ProgramTests(HostFixture host)
         finally
         {
             if (!program.HasExited) program.Kill();
+            Directory.Delete(home, recursive: true);
+        }
+    }
+
+    /// <summary>
+    /// A full-screen screenshot by its shortcut after a delay, in the built program: the countdown
+    /// bubble in the middle of the screen is gone before the capture. The window keeps to the top
+    /// right in compact mode, as no window manager minimises it here.
+    /// </summary>
+    [Fact]
+    public async Task DelayedScreenshotLeavesOutTheCountdown()
+    {
+        var home = Directory.CreateTempSubdirectory("capturestudio-countdown-").FullName;
+        var data = Directory.CreateDirectory(Path.Combine(home, ".local/share/CaptureStudio")).FullName;
+        File.WriteAllText(Path.Combine(data, "settings.json"), """
+            { "compactMode": true, "screenshot": { "delaySeconds": 3 },
+              "hotkeys": { "screenshotFullScreen": { "modifiers": "control, shift", "virtualKey": 120 } } }
+            """);
+        var info = new ProcessStartInfo("dotnet", [Path.Combine(AppContext.BaseDirectory, "CaptureStudio.dll")])
+        {
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+            Environment = { ["HOME"] = home, ["XDG_DATA_HOME"] = Path.Combine(home, ".local/share"), ["XDG_CONFIG_HOME"] = Path.Combine(home, ".config") },
+        };
+        using var program = Process.Start(info)!;
+        try
+        {
+            // Pressed until the program holds the shortcut; the history thumbnail is written after the screenshot.
+            var thumbnails = Path.Combine(data, "thumbnails");
+            await HostFixture.Until(() =>
+            {
+                Process.Start("xdotool", ["key", "ctrl+shift+F9"]).WaitForExit();
+                return Directory.Exists(thumbnails) && Directory.GetFiles(thumbnails).Length > 0;
+            });
+            using var shot = SKBitmap.Decode(Directory.GetFiles(Path.Combine(home, "Pictures/CaptureStudio")).Min());
+            for (int x = shot.Width / 2 - 90; x < shot.Width / 2 + 90; x++)
+                for (int y = shot.Height / 2 - 90; y < shot.Height / 2 + 90; y++)
+                    Assert.Equal(shot.GetPixel(0, 0), shot.GetPixel(x, y));
+        }
+        finally
+        {
+            program.Kill();
             Directory.Delete(home, recursive: true);
         }
     }

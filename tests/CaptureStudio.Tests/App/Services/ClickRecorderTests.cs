@@ -74,6 +74,7 @@ public sealed class ClickRecorderTests
         public void SetStartWithSystem(bool enabled) => throw new NotSupportedException();
         public void ExcludeFromCapture(Window window) => throw new NotSupportedException();
         public void MakeClickThrough(Window window) => throw new NotSupportedException();
+        public nint ActiveWindow { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
         public IPcmOutput? CreatePcmOutput() => null;
     }
 }
