@@ -147,9 +147,8 @@ public sealed partial class UpdatesViewModel : ObservableObject
                 ? $"{result.Message} {notes}"
                 : result.Message;
 
-            // A skipped version is offered neither in a toast nor by a manual check.
-            if (notify && _available is { } release
-                && release.Version != _settings.Current.Updates.SkippedVersion)
+            // _available is already null for the skipped version, so it gets no toast either.
+            if (notify && _available is { } release)
             {
                 _toasts.Show(
                     "Update available",
