@@ -91,7 +91,11 @@ public sealed class X11PlatformIntegration(IImageEncoder encoder) : IPlatformInt
             "autostart", "CaptureStudio.desktop");
         if (!enabled)
         {
-            File.Delete(entry);
+            // A missing entry or folder is nothing to remove, as a missing Run value is on Windows.
+            if (File.Exists(entry))
+            {
+                File.Delete(entry);
+            }
             return;
         }
         Directory.CreateDirectory(Path.GetDirectoryName(entry)!);

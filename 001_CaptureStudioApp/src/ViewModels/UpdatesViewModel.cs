@@ -136,19 +136,19 @@ public sealed partial class UpdatesViewModel : ObservableObject
             _settings.Current.Updates.LastCheckUtc = DateTimeOffset.UtcNow;
             await _settings.SaveAsync();
 
-            // A result that isn't newer, or the skipped version, clears any earlier release, so
-            // OpenRelease and SkipVersion then do nothing.
-            bool skipped = result.IsNewer && result.Release?.Version == _settings.Current.Updates.SkippedVersion;
-            _available = result.IsNewer && !skipped ? result.Release : null;
+            // A result that isn't newer clears any earlier release, so OpenRelease and SkipVersion
+            // then do nothing.
+            _available = result.IsNewer ? result.Release : null;
             HasUpdate = _available is not null;
             // Notes are appended only for a newer release with non-empty notes.
-            Status = skipped ? $"Version {result.Release!.Version} skipped. You'll be told about later versions."
-                : result.Release?.Notes is { Length: > 0 } notes && result.IsNewer
+            Status = result.Release?.Notes is { Length: > 0 } notes && result.IsNewer
                 ? $"{result.Message} {notes}"
                 : result.Message;
 
-            // _available is already null for the skipped version, so it gets no toast either.
-            if (notify && _available is { } release)
+            // A skipped version suppresses only the toast. A manual check still shows it in Status
+            // and sets HasUpdate.
+            if (notify && _available is { } release
+                && release.Version != _settings.Current.Updates.SkippedVersion)
             {
                 _toasts.Show(
                     "Update available",

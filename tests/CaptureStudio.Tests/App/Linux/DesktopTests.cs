@@ -4,6 +4,7 @@ using Avalonia.Interactivity;
 using Avalonia.VisualTree;
 using CaptureStudio.App.Editor;
 using CaptureStudio.App.ViewModels;
+using CaptureStudio.Core.Settings;
 using CaptureStudio.Tests.App.Host;
 using SkiaSharp;
 using Xunit;
@@ -25,6 +26,12 @@ public sealed class DesktopTests(HostFixture host)
         Assert.Contains($"Exec=\"{Environment.ProcessPath}\" --tray", File.ReadAllLines(entry));
         vm.StartWithSystem = false;
         Assert.False(File.Exists(entry));
+
+        // With the folder gone meanwhile, turning it off is still stored as off.
+        vm.StartWithSystem = true;
+        Directory.Delete(Path.GetDirectoryName(entry)!, true);
+        vm.StartWithSystem = false;
+        Assert.False(host.Get<ISettingsStore>().Current.StartWithSystem);
     }
 
     [AvaloniaFact]

@@ -21,7 +21,7 @@ public sealed class UpdatesViewModelTests : IDisposable
     public void Dispose() => Directory.Delete(_dir, true);
 
     [Fact]
-    public async Task CheckOffersTheNewerReleaseAndSkipHidesIt()
+    public async Task CheckOffersTheNewerReleaseAndSkipHidesItUntilTheNextCheck()
     {
         var keys = new TestLicensing();
         var release = keys.Sign(new { version = "99.0.0", pageUrl = "https://product.example/releases/99.0.0/", notes = "Fixes." });
@@ -44,9 +44,10 @@ public sealed class UpdatesViewModelTests : IDisposable
 
         Assert.False(vm.HasUpdate);
         Assert.Equal("99.0.0", settings.Current.Updates.SkippedVersion);
-        // The next check no longer offers it.
+        // A skipped version suppresses only the toast: the next manual check offers it again.
         await vm.CheckNowCommand.ExecuteAsync(null);
-        Assert.False(vm.HasUpdate);
+        Assert.True(vm.HasUpdate);
+        Assert.Equal("CaptureStudio 99.0.0 is available. Fixes.", vm.Status);
     }
 
     private sealed class Handler(Func<HttpRequestMessage, HttpResponseMessage> respond) : HttpMessageHandler
