@@ -83,6 +83,13 @@ public static class AnnotationGeometry
                 {
                     // Outline: only the stroke is clickable, not the empty middle.
                     RectD outer = a.Bounds;
+                    if (a.Kind == AnnotationKind.Ellipse)
+                    {
+                        // An ellipse's stroke is its curve: the band lies between the ellipse grown
+                        // and shrunk by the same amount, and the box's empty corners are no hit.
+                        return InsideEllipse(outer, strokeHalf + tolerance, x, y)
+                            && !InsideEllipse(outer, -(strokeHalf + tolerance), x, y);
+                    }
                     RectD o = Inflate(outer, strokeHalf + tolerance);
                     // When the band is wider than the shape, Inflate clamps this to zero size, and
                     // the size check below makes the whole outline clickable instead of leaving no
@@ -195,6 +202,21 @@ public static class AnnotationGeometry
     /// collapsing to a negative size.</summary>
     public static RectD Inflate(RectD r, double by) => new(r.X - by, r.Y - by,
         Math.Max(0, r.Width + 2 * by), Math.Max(0, r.Height + 2 * by));
+
+    /// <summary>
+    /// Whether a point lies in the ellipse inscribed in <paramref name="r"/> with both radii grown by
+    /// <paramref name="by"/>; a radius shrunk to nothing holds no point.
+    /// </summary>
+    private static bool InsideEllipse(RectD r, double by, double x, double y)
+    {
+        double rx = r.Width / 2 + by, ry = r.Height / 2 + by;
+        if (rx <= 0 || ry <= 0)
+        {
+            return false;
+        }
+        double dx = (x - (r.X + r.Width / 2)) / rx, dy = (y - (r.Y + r.Height / 2)) / ry;
+        return dx * dx + dy * dy <= 1;
+    }
 
     /// <summary>Distance from a point to a line segment.</summary>
     public static double DistanceToSegment(double px, double py, double ax, double ay, double bx, double by)

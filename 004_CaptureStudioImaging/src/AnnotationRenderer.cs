@@ -672,8 +672,10 @@ public static class AnnotationRenderer
     {
         canvas.Flush();
         using var region = new SKBitmap();
-        // The copy detaches from the bitmap's memory before the filter reads it.
-        return bitmap.ExtractSubset(region, area) ? SKImage.FromBitmap(region.Copy()) : null;
+        // The copy detaches from the bitmap's memory before the filter reads it. FromBitmap takes
+        // its own copy of a mutable bitmap's pixels, so this one is released on return.
+        using var copy = bitmap.ExtractSubset(region, area) ? region.Copy() : null;
+        return copy is null ? null : SKImage.FromBitmap(copy);
     }
 
     private static void Blur(SKCanvas canvas, SKBitmap bitmap, SKRect rect, float radius)
@@ -842,7 +844,8 @@ public static class AnnotationRenderer
                 rounded.AddRoundRect(target, corner, corner);
                 background.ClipPath(rounded, SKClipOperation.Intersect, true);
             }
-            background.DrawImage(picture, target, new SKPaint { FilterQuality = SKFilterQuality.High });
+            using var smooth = new SKPaint { FilterQuality = SKFilterQuality.High };
+            background.DrawImage(picture, target, smooth);
             background.Restore();
         }
 

@@ -55,42 +55,52 @@ internal sealed class WebcamSource : IAsyncDisposable, CaptureStudio.Core.Captur
                 "Windows Settings › Privacy & security › Camera.", ex);
         }
 
-        // Prefers a colour stream of the VideoRecord type when the camera exposes several; any
-        // colour stream is accepted otherwise.
-        var source = capture.FrameSources.Values
-            .Where(s => s.Info.SourceKind == MediaFrameSourceKind.Color)
-            .OrderByDescending(s => s.Info.MediaStreamType == MediaStreamType.VideoRecord)
-            .FirstOrDefault()
-            ?? throw new InvalidOperationException("The camera has no colour video stream.");
-
-        // Picks the widest format between 320 and 1280 pixels wide, then the highest frame rate; a
-        // zero denominator ranks as 0 fps. With no match, the camera keeps its current format.
-        var format = source.SupportedFormats
-            .Where(f => f.VideoFormat.Width <= 1280 && f.VideoFormat.Width >= 320)
-            .OrderByDescending(f => f.VideoFormat.Width)
-            .ThenByDescending(f => f.FrameRate.Denominator == 0
-                ? 0 : (double)f.FrameRate.Numerator / f.FrameRate.Denominator)
-            .FirstOrDefault();
-        if (format is not null)
-            await source.SetFormatAsync(format).AsTask(ct);
-
-        var reader = await capture
-            .CreateFrameReaderAsync(source, MediaEncodingSubtypes.Bgra8)
-            .AsTask(ct);
-        // Realtime mode drops stale frames instead of queueing them, so Latest stays current.
-        reader.AcquisitionMode = MediaFrameReaderAcquisitionMode.Realtime;
-
-        // Built before starting so a failed start can go through DisposeAsync, which unhooks the
-        // handler and releases the reader and capture.
-        var webcam = new WebcamSource(capture, reader);
-        var status = await reader.StartAsync().AsTask(ct);
-        if (status != MediaFrameReaderStartStatus.Success)
+        // Whatever fails from here on, the initialised capture is released, so the camera is not
+        // left held in exclusive mode for the next attempt.
+        try
         {
-            await webcam.DisposeAsync();
-            throw new InvalidOperationException(
-                $"The camera could not start ({status}). It may be in use by another app.");
+            // Prefers a colour stream of the VideoRecord type when the camera exposes several; any
+            // colour stream is accepted otherwise.
+            var source = capture.FrameSources.Values
+                .Where(s => s.Info.SourceKind == MediaFrameSourceKind.Color)
+                .OrderByDescending(s => s.Info.MediaStreamType == MediaStreamType.VideoRecord)
+                .FirstOrDefault()
+                ?? throw new InvalidOperationException("The camera has no colour video stream.");
+
+            // Picks the widest format between 320 and 1280 pixels wide, then the highest frame rate; a
+            // zero denominator ranks as 0 fps. With no match, the camera keeps its current format.
+            var format = source.SupportedFormats
+                .Where(f => f.VideoFormat.Width <= 1280 && f.VideoFormat.Width >= 320)
+                .OrderByDescending(f => f.VideoFormat.Width)
+                .ThenByDescending(f => f.FrameRate.Denominator == 0
+                    ? 0 : (double)f.FrameRate.Numerator / f.FrameRate.Denominator)
+                .FirstOrDefault();
+            if (format is not null)
+                await source.SetFormatAsync(format).AsTask(ct);
+
+            var reader = await capture
+                .CreateFrameReaderAsync(source, MediaEncodingSubtypes.Bgra8)
+                .AsTask(ct);
+            // Realtime mode drops stale frames instead of queueing them, so Latest stays current.
+            reader.AcquisitionMode = MediaFrameReaderAcquisitionMode.Realtime;
+
+            // Built before starting so a failed start can go through DisposeAsync, which unhooks the
+            // handler and releases the reader and capture.
+            var webcam = new WebcamSource(capture, reader);
+            var status = await reader.StartAsync().AsTask(ct);
+            if (status != MediaFrameReaderStartStatus.Success)
+            {
+                await webcam.DisposeAsync();
+                throw new InvalidOperationException(
+                    $"The camera could not start ({status}). It may be in use by another app.");
+            }
+            return webcam;
         }
-        return webcam;
+        catch
+        {
+            capture.Dispose();
+            throw;
+        }
     }
 
     public async ValueTask DisposeAsync()

@@ -482,6 +482,16 @@ internal sealed class WgcRecordingSession : IRecordingSession, IAsyncDisposable
 			_audioQueue.CompleteAdding();
 		if (_writerTask is not null)
 			await Task.WhenAny(_writerTask, Task.Delay(TimeSpan.FromSeconds(5)));
+		if (_writerTask is { IsCompleted: false })
+		{
+			// Still encoding past the wait: the encoder, device and queues stay with the writer
+			// rather than being released under it; only the capture devices are let go.
+			_logger.LogWarning("The encoder was still writing when the session was disposed");
+			_audio?.Dispose();
+			if (_webcam is not null)
+				await _webcam.DisposeAsync();
+			return;
+		}
 
 		while (_video.TryTake(out var pending))
 			pending.Texture.Dispose();
@@ -561,7 +571,9 @@ internal sealed class WgcRecordingSession : IRecordingSession, IAsyncDisposable
 					_audioFrames += frames;
 				}
 			}
-			catch (Exception ex) when (!_stopping)
+			// A timer pump lets nothing out, even while stopping: an exception escaping a timer
+			// callback would end the process.
+			catch (Exception ex) when (!_stopping || !final)
 			{
 				// Adding after this session completes means a shutdown race, not a device fault.
 				if (ex is InvalidOperationException { Source: "System.Collections.Concurrent" })

@@ -58,6 +58,9 @@ public static class ConversionPlanner
         };
     }
 
+    /// <summary>Why a WebM with sound cannot be made: WebM holds Opus audio, never AAC.</summary>
+    public const string NoOpusForWebM = "This FFmpeg build has no Opus encoder, which WebM needs for sound.";
+
     /// <summary>Even dimensions (the encoders reject odd sizes) capped at maxHeight.</summary>
     public static (int Width, int Height) TargetSize(MediaInfo source, int maxHeight)
     {
@@ -232,7 +235,12 @@ public static class ConversionPlanner
             // The trailing ? makes the mapping optional, so FFmpeg does not fail if the audio
             // stream is missing.
             args.AddRange(new[] { "-map", "0:a:0?" });
-            // WebM uses Opus when it is available and otherwise falls back to AAC.
+            // WebM takes Opus and the other containers AAC; WebM cannot hold AAC, so without an
+            // Opus encoder a WebM with sound is refused rather than left for the muxer to fail.
+            if (settings.Format == OutputFormat.WebM && encoders.Opus == null)
+            {
+                throw new NotSupportedException(NoOpusForWebM);
+            }
             if (settings.Format == OutputFormat.WebM && encoders.Opus != null)
             {
                 args.AddRange(new[] { "-c:a", encoders.Opus, "-b:a", Kbps(audioBits) });

@@ -280,6 +280,9 @@ public static class EditRenderPlanner
             long audioBits = 0;
             if (withAudio)
             {
+                // WebM cannot hold the AAC fallback below.
+                if (settings.Format == ExportFormat.WebM && encoders.Opus == null)
+                    throw new NotSupportedException(ConversionPlanner.NoOpusForWebM);
                 audioBits = settings.Quality == QualityLevel.Small ? 96000 : 160000;
                 output.AddRange(new[] { "-map", "[" + finalAudio + "]" });
                 output.AddRange(settings.Format == ExportFormat.WebM && encoders.Opus != null

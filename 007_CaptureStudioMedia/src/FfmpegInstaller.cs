@@ -98,7 +98,7 @@ public sealed partial class FfmpegInstaller
             ZipFile.ExtractToDirectory(archivePath, stagingPath);
             // The archive normally holds one top-level folder; with none or several, the staging
             // folder itself is treated as the root.
-            var extractedRoot = Directory.GetDirectories(stagingPath).SingleOrDefault() ?? stagingPath;
+            var extractedRoot = Directory.GetDirectories(stagingPath) is [var only] ? only : stagingPath;
             if (!File.Exists(Path.Combine(extractedRoot, "bin", FfmpegLocator.ExecutableName)))
             {
                 throw new InvalidDataException("The archive does not contain bin/ffmpeg.exe.");

@@ -70,8 +70,8 @@ internal sealed class AnnotationCanvas : Control
         _document.Changed += (_, _) =>
         {
             // Items can shrink under the selection (undo, delete), so an index past the end is
-            // dropped rather than left pointing at nothing.
-            if (SelectedIndex >= _document.Items.Count) SelectedIndex = -1;
+            // dropped rather than left pointing at nothing, and listeners hear of it.
+            if (SelectedIndex >= _document.Items.Count) Select(-1);
             InvalidateMeasure();
             InvalidateVisual();
         };

@@ -213,6 +213,16 @@ public sealed class AnnotationLayer : Control
         }
     }
 
+    /// <summary>
+    /// A capture lost mid-drag (a window switch, a focus change) brings no release, so the drag ends
+    /// here rather than following the pointer with no button held.
+    /// </summary>
+    protected override void OnPointerCaptureLost(PointerCaptureLostEventArgs e)
+    {
+        base.OnPointerCaptureLost(e);
+        _mode = DragMode.None;
+    }
+
     private static double Clamp(double v) => System.Math.Clamp(v, 0d, 1d);
 
     private void UpdateCursor(Point p)

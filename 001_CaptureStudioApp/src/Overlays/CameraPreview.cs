@@ -46,6 +46,8 @@ internal sealed partial class CameraPreview
         _timer.Stop();
         _window?.Close();
         _window = null;
+        _bitmap?.Dispose();
+        _bitmap = null;
     }
 
     private void Tick()
@@ -62,9 +64,12 @@ internal sealed partial class CameraPreview
         // changes.
         if (_bitmap is null || _bitmap.PixelSize.Width != frame.Width || _bitmap.PixelSize.Height != frame.Height)
         {
+            // The bitmap it replaces is released once the image no longer shows it.
+            var previous = _bitmap;
             _bitmap = new WriteableBitmap(new PixelSize(frame.Width, frame.Height), new Vector(96, 96),
                 PixelFormat.Bgra8888, AlphaFormat.Opaque);
             _image.Source = _bitmap;
+            previous?.Dispose();
             Open(frame.Width, frame.Height);
         }
 

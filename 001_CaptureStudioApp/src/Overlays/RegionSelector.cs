@@ -75,6 +75,13 @@ public static class RegionSelector
             windows.Add(w);
         }
 
+        // With no surface there is nothing to select on, and nothing would ever finish the
+        // selection: that counts as cancelled.
+        if (windows.Count == 0)
+        {
+            return null;
+        }
+
         // Starting a selection on one display clears it on all the others, so the result is only ever one monitor's.
         foreach (RegionSelectorWindow w in windows)
         {

@@ -201,8 +201,10 @@ public sealed class CaptureCoordinator
 		catch (Exception ex)
 		{
 			_logger.LogError(ex, "Could not start recording");
-			// RestoreMain does nothing while a recording is running, so a failure after StartAsync
-			// leaves the main window minimised.
+			// A failure after StartAsync (the toolbar, the settings save) stops the recording it
+			// started, which also brings the main window back; RestoreMain does so after an earlier
+			// failure.
+			await StopRecordingAsync(Explain(ex));
 			RestoreMain();
 			await _dialogs.ShowMessageAsync("Recording could not start", Explain(ex));
 		}

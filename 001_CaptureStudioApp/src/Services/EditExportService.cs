@@ -42,38 +42,47 @@ public sealed class EditExportService(
         var temp = Path.Combine(Path.GetTempPath(), "CaptureStudio", "export-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(temp);
 
-        var extras = BuildExtras(request.Edit, templates.Find(request.Edit.TemplateId), width, height, temp);
-        var (assets, plan) = EditRenderPlanner.Plan(request.SourcePath, request.Source, request.Edit,
-            request.Settings, toolkit.Encoders, extras);
-
-        // With a project, exports go into its "exports" subfolder; without one, they go next to
-        // the source file.
-        var directory = request.ProjectFolder is not null
-            ? Path.Combine(request.ProjectFolder, "exports")
-            : Path.GetDirectoryName(request.SourcePath)!;
-        Directory.CreateDirectory(directory);
-        // The title is sanitised first, so a title made only of invalid characters still yields a
-        // usable name ("Video").
-        var output = OutputPaths.Unique(directory, Sanitise(request.Title), "edited", plan.Extension);
-
-        var job = new MediaJob(request.Title, assets, plan, output,
-            EditRenderPlanner.TotalDuration(request.Edit, extras), Kind: "Export");
-
-        // The queue raises JobFinished for every job, so this handler ignores the others and
-        // unsubscribes on its own job. The temp folder is removed whatever the outcome, but only a
-        // completed export is recorded.
-        void Finished(MediaJob finished)
+        try
         {
-            if (!ReferenceEquals(finished, job)) return;
-            toolkit.Queue.JobFinished -= Finished;
-            TryDeleteFolder(temp);
-            if (finished.State == MediaJobState.Completed && request.ProjectFolder is { } folder)
-                _ = RecordExportAsync(folder, finished.OutputPath, plan.Description);
+            var extras = BuildExtras(request.Edit, templates.Find(request.Edit.TemplateId), width, height, temp);
+            var (assets, plan) = EditRenderPlanner.Plan(request.SourcePath, request.Source, request.Edit,
+                request.Settings, toolkit.Encoders, extras);
+
+            // With a project, exports go into its "exports" subfolder; without one, they go next to
+            // the source file.
+            var directory = request.ProjectFolder is not null
+                ? Path.Combine(request.ProjectFolder, "exports")
+                : Path.GetDirectoryName(request.SourcePath)!;
+            Directory.CreateDirectory(directory);
+            // The title is sanitised first, so a title made only of invalid characters still yields a
+            // usable name ("Video").
+            var output = OutputPaths.Unique(directory, Sanitise(request.Title), "edited", plan.Extension);
+
+            var job = new MediaJob(request.Title, assets, plan, output,
+                EditRenderPlanner.TotalDuration(request.Edit, extras), Kind: "Export");
+
+            // The queue raises JobFinished for every job, so this handler ignores the others and
+            // unsubscribes on its own job. The temp folder is removed whatever the outcome, but only a
+            // completed export is recorded.
+            void Finished(MediaJob finished)
+            {
+                if (!ReferenceEquals(finished, job)) return;
+                toolkit.Queue.JobFinished -= Finished;
+                TryDeleteFolder(temp);
+                if (finished.State == MediaJobState.Completed && request.ProjectFolder is { } folder)
+                    _ = RecordExportAsync(folder, finished.OutputPath, plan.Description);
+            }
+            // Subscribe before enqueueing, so a job that finishes at once still has its finish seen.
+            toolkit.Queue.JobFinished += Finished;
+            toolkit.Queue.Enqueue(job);
+            return job;
         }
-        // Subscribe before enqueueing, so a job that finishes at once still has its finish seen.
-        toolkit.Queue.JobFinished += Finished;
-        toolkit.Queue.Enqueue(job);
-        return job;
+        catch
+        {
+            // Nothing was queued, so no finish will remove the folder.
+            TryDeleteFolder(temp);
+            throw;
+        }
     }
 
     /// <summary>Draws the text and shapes as transparent images, one PNG per item, in the output frame.</summary>

@@ -568,7 +568,8 @@ public sealed partial class EditorViewModel : ObservableObject
             return;
         }
 
-        var added = Session.AddAnnotation(NewAnnotationKind?.Value ?? AnnotationKind.Arrow, Now,
+        // The kind checked above is the one added, even if another was picked while the prompt was open.
+        var added = Session.AddAnnotation(kind, Now,
             TimeSpan.FromSeconds(NewAnnotationSeconds), NewShapeColor);
         if (added is null)
         {
@@ -1276,15 +1277,17 @@ public sealed partial class EditorViewModel : ObservableObject
 
                 await Dispatcher.UIThread.InvokeAsync(() =>
                 {
+                    // The file may have changed while the grab ran. A frame for another path is
+                    // dropped: cached, its time key would stand for the new file's frame.
+                    if (path != SourcePath)
+                    {
+                        return;
+                    }
+
                     using var stream = new MemoryStream(png);
                     var bitmap = new Bitmap(stream);
                     Cache(key, bitmap);
-                    // The file may have changed while the grab ran. A frame for another path is
-                    // cached but not shown.
-                    if (path == SourcePath)
-                    {
-                        PreviewFrame = bitmap;
-                    }
+                    PreviewFrame = bitmap;
                 });
             }
             catch (OperationCanceledException)
@@ -1296,9 +1299,16 @@ public sealed partial class EditorViewModel : ObservableObject
             }
             finally
             {
-                // This runs on the worker thread after every outcome, including cancellation, so
-                // playback's busy check cannot stay stuck.
-                _frameBusy = false;
+                // This runs after every outcome, including cancellation, so playback's busy check
+                // cannot stay stuck. Only the latest decode clears it, on the UI thread that sets it,
+                // so a superseded one cannot free the slot while a newer decode still runs.
+                Dispatcher.UIThread.Post(() =>
+                {
+                    if (_frameRequest == cts)
+                    {
+                        _frameBusy = false;
+                    }
+                });
             }
         });
     }

@@ -71,8 +71,17 @@ public sealed partial class ProjectsViewModel : ObservableObject, IProjectAction
     [RelayCommand]
     private async Task Rescan()
     {
-        // A scan that throws is not caught here, unlike Import, Rename and Delete.
-        var result = await _projects.ScanLibraryAsync();
+        LibraryScanResult result;
+        try
+        {
+            result = await _projects.ScanLibraryAsync();
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Scanning the library failed");
+            _toasts.Error("Library could not be scanned", ex.Message);
+            return;
+        }
         await LoadAsync();
         var summary = $"{result.Indexed} project(s) indexed"
                       + (result.Removed > 0 ? $", {result.Removed} missing folder(s) removed" : string.Empty)

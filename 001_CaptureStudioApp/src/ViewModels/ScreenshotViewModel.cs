@@ -102,12 +102,16 @@ public sealed partial class ScreenshotViewModel : ObservableObject, IScreenshotA
     {
         // At most 200 rows are loaded. The list is rebuilt from scratch on each load.
         var rows = await _screenshots.GetHistoryAsync(200);
+        var previous = History.ToList();
         History.Clear();
         foreach (var r in rows) History.Add(new ScreenshotItemViewModel(r, this));
         // IsEmpty is recomputed after every reload, so the empty-state view follows deletes and
         // new captures.
         IsEmpty = History.Count == 0;
         Reloaded?.Invoke(this, EventArgs.Empty);
+        // The old cards' thumbnails are released once the lists showing them (here and on Home)
+        // hold the new ones.
+        foreach (var item in previous) item.Thumbnail?.Dispose();
     }
 
     [RelayCommand]

@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using Avalonia.Threading;
 using CaptureStudio.App.Platform;
 using CaptureStudio.App.Services;
 using CaptureStudio.Core.Settings;
@@ -212,8 +213,8 @@ public sealed partial class SettingsViewModel : ObservableObject
         // setting would claim something that did not happen.
         try
         {
-            // If registration throws, the stored value stays as it was while the checkbox keeps
-            // the new state, so the two can disagree until the page is reloaded.
+            // If registration throws, the stored value stays as it was and the checkbox goes back
+            // to it below.
             _platform.SetStartWithSystem(value);
             _settings.Current.StartWithSystem = value;
             _ = _settings.SaveAsync();
@@ -224,6 +225,13 @@ public sealed partial class SettingsViewModel : ObservableObject
             // Only the listed exception types are caught; any other failure propagates out of the
             // property setter.
             _ = _dialogs.ShowMessageAsync("Could not change the start-up setting", ex.Message);
+            // The checkbox goes back to the stored value once its own write has finished, as a change
+            // during that write does not reach it; set through the field, nothing is registered again.
+            Dispatcher.UIThread.Post(() =>
+            {
+                _startWithSystem = _settings.Current.StartWithSystem;
+                OnPropertyChanged(nameof(StartWithSystem));
+            });
         }
     }
 

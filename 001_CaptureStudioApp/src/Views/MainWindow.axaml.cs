@@ -193,8 +193,10 @@ public partial class MainWindow : Window {
       Position = _compactPosition ?? TopRightOfScreen();
     } else {
       // The compact placement is saved on the way out, so the next switch into compact mode
-      // reopens it where the user left it.
-      _compactPosition = Position;
+      // reopens it where the user left it. Starting in full mode there is none yet.
+      if (!initial) {
+        _compactPosition = Position;
+      }
       SizeToContent = SizeToContent.Manual;
       CanResize = true;
       MinWidth = 1020;

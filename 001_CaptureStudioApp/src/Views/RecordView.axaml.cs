@@ -62,6 +62,10 @@ public partial class RecordView : UserControl
     private void OnViewAttached(object? sender, VisualTreeAttachmentEventArgs e)
     {
         (DataContext as RecordViewModel)?.SetPageVisible(true);
+        // Detaching dropped the view model's handlers; shown again with the same view model, they
+        // are hooked again as for a new TaskbarMap.
+        if (_mapVmListenTarget is null && DataContext is RecordViewModel vm)
+            OnVmPropertyChanged(vm, new System.ComponentModel.PropertyChangedEventArgs(nameof(RecordViewModel.TaskbarMap)));
         Dispatcher.UIThread.Post(RefreshTaskbarMaps, DispatcherPriority.Loaded);
     }
 
@@ -79,13 +83,16 @@ public partial class RecordView : UserControl
             _mapVmListenTarget = vm;
             vm.PropertyChanged += OnVmPropertyChanged;
             vm.Monitors.CollectionChanged += OnMonitorsChanged;
-            if (vm.TaskbarMap != null)
-                vm.TaskbarMap.PropertyChanged += OnTaskbarMapPropertyChanged;
+            _mapListenTarget = vm.TaskbarMap;
+            if (_mapListenTarget != null)
+                _mapListenTarget.PropertyChanged += OnTaskbarMapPropertyChanged;
             Dispatcher.UIThread.Post(RefreshTaskbarMaps, DispatcherPriority.Loaded);
         }
     }
 
     private RecordViewModel? _mapVmListenTarget;
+    /// <summary>The map that was hooked, which the view model may since have replaced.</summary>
+    private TaskbarMapViewModel? _mapListenTarget;
 
     private void UnhookFromMapVm()
     {
@@ -94,10 +101,11 @@ public partial class RecordView : UserControl
         {
             _mapVmListenTarget.PropertyChanged -= OnVmPropertyChanged;
             _mapVmListenTarget.Monitors.CollectionChanged -= OnMonitorsChanged;
-            if (_mapVmListenTarget.TaskbarMap != null)
-                _mapVmListenTarget.TaskbarMap.PropertyChanged -= OnTaskbarMapPropertyChanged;
+            if (_mapListenTarget != null)
+                _mapListenTarget.PropertyChanged -= OnTaskbarMapPropertyChanged;
         }
         _mapVmListenTarget = null;
+        _mapListenTarget = null;
     }
 
     private void OnVmPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
@@ -114,8 +122,9 @@ public partial class RecordView : UserControl
                 _mapVmListenTarget = vm;
                 vm.PropertyChanged += OnVmPropertyChanged;
                 vm.Monitors.CollectionChanged += OnMonitorsChanged;
-                if (vm.TaskbarMap != null)
-                    vm.TaskbarMap.PropertyChanged += OnTaskbarMapPropertyChanged;
+                _mapListenTarget = vm.TaskbarMap;
+                if (_mapListenTarget != null)
+                    _mapListenTarget.PropertyChanged += OnTaskbarMapPropertyChanged;
             }
             if (e.PropertyName is nameof(RecordViewModel.TaskbarMap)
                 or nameof(RecordViewModel.MonitorCountText))

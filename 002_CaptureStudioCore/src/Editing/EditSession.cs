@@ -299,9 +299,10 @@ public sealed class EditSession
                 item.Fill = "#FFFFFF"; item.TextColor = "#111827"; item.FontSize = 0.042; break;
             case AnnotationKind.Step:
                 item.X1 = 0.5; item.Y1 = 0.5; item.X2 = 0.5; item.Y2 = 0.5;
-                // A new step number is one more than the current count of steps.
-                // DuplicateAnnotation instead uses the highest number plus one.
-                item.Number = Document.Annotations.Count(a => a.Kind == AnnotationKind.Step) + 1; break;
+                // A new step number is the highest number plus one, as in DuplicateAnnotation, so a
+                // removed step leaves no number to repeat.
+                item.Number = Document.Annotations.Where(a => a.Kind == AnnotationKind.Step)
+                    .Select(a => a.Number).DefaultIfEmpty(0).Max() + 1; break;
             case AnnotationKind.Blur:
             case AnnotationKind.Dim:
                 item.X1 = 0.35; item.Y1 = 0.35; item.X2 = 0.65; item.Y2 = 0.60; break;

@@ -200,7 +200,19 @@ public sealed class RecordingService
             };
             // Saved while the project is still in Recording status, so a crash mid-capture leaves
             // a manifest describing the source and settings.
-            await _projects.SaveAsync(handle, ct);
+            try
+            {
+                await _projects.SaveAsync(handle, ct);
+            }
+            catch
+            {
+                // The session is already capturing: it is ended and the project removed, so a
+                // failed save leaves nothing recording behind an idle service.
+                session.Faulted -= OnSessionFaulted;
+                await session.DisposeAsync();
+                await TryDeleteAsync(handle.Project.Id);
+                throw;
+            }
 
             // Current is set last, after the manifest save; if anything above throws, the service
             // stays idle and a new start is allowed.

@@ -23,6 +23,12 @@ public sealed class AnnotationGeometryTests
         Assert.Equal(1, AnnotationGeometry.HitTest(items, 241, 49, 3));
         Assert.Equal(-1, AnnotationGeometry.HitTest(items, 240, 20, 3));
         Assert.Equal(2, AnnotationGeometry.HitTest(items, 50, 104, 3));
+
+        // An outlined ellipse is hit on its curve, at a diagonal too, and not in its box's empty corners.
+        Annotation ellipse = new() { Kind = AnnotationKind.Ellipse, X1 = 0, Y1 = 0, X2 = 400, Y2 = 200, Size = 4 };
+        Assert.True(AnnotationGeometry.Hit(ellipse, 200 + 200 * Math.Cos(Math.PI / 4), 100 + 100 * Math.Sin(Math.PI / 4), 3));
+        Assert.False(AnnotationGeometry.Hit(ellipse, 5, 5, 3));
+        Assert.False(AnnotationGeometry.Hit(ellipse, 200, 100, 3));
     }
 
     [Fact]

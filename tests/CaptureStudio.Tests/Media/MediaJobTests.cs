@@ -32,6 +32,19 @@ public sealed class MediaJobTests(MediaFixture media)
     }
 
     [Fact]
+    public void WebMWithSoundNeedsAnOpusEncoder()
+    {
+        var noOpus = media.Toolkit.Encoders! with { Opus = null };
+
+        // WebM cannot hold AAC, so FFmpeg's muxer would fail such a plan.
+        var refused = Assert.Throws<NotSupportedException>(() =>
+            ConversionPlanner.PlanConversion(media.ClipInfo, new ConversionSettings { Format = OutputFormat.WebM }, noOpus));
+        Assert.Equal(ConversionPlanner.NoOpusForWebM, refused.Message);
+        var silent = ConversionPlanner.PlanConversion(media.ClipInfo, new ConversionSettings { Format = OutputFormat.WebM, RemoveAudio = true }, noOpus);
+        Assert.Contains("-an", silent.OutputArguments);
+    }
+
+    [Fact]
     public async Task CompressionToATargetSizeLandsUnderIt()
     {
         const long target = 120_000;

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using CaptureStudio.App;
 using CaptureStudio.App.Platform;
@@ -97,4 +98,22 @@ public sealed class HostFixture : IAsyncLifetime
 
     [DllImport("libc")]
     private static extern int setenv(string name, string value, int overwrite);
+}
+
+/// <summary>One of the program's services with a single call failing as a full disk would fail it; every other call goes through.</summary>
+public class FailingCall : DispatchProxy
+{
+    private object _inner = null!;
+    private string _failing = null!;
+
+    public static T Of<T>(T inner, string failing) where T : class
+    {
+        var proxy = Create<T, FailingCall>();
+        ((FailingCall)(object)proxy)._inner = inner;
+        ((FailingCall)(object)proxy)._failing = failing;
+        return proxy;
+    }
+
+    protected override object? Invoke(MethodInfo? method, object?[]? args) =>
+        method!.Name == _failing ? throw new IOException("There is not enough space on the disk.") : method.Invoke(_inner, args);
 }

@@ -1,10 +1,14 @@
 using System.Diagnostics;
 using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Styling;
+using Avalonia.Threading;
+using CaptureStudio.App.Platform;
 using CaptureStudio.App.Services;
 using CaptureStudio.App.ViewModels;
 using CaptureStudio.Core.Capture;
+using CaptureStudio.Core.Projects;
 using CaptureStudio.Core.Services;
 using CaptureStudio.Core.Settings;
 using CaptureStudio.Media;
@@ -67,6 +71,17 @@ public sealed class PageTests(HostFixture host)
 
         var project = Assert.Single(vm.Projects, p => p.Summary.FolderPath == saved!.FolderPath);
         Assert.True(File.Exists(project.Summary.PrimaryMediaPath));
+
+        // A scan that fails is reported, not thrown out of the command.
+        Window? toast = null;
+        using var opened = Window.WindowOpenedEvent.AddClassHandler<Window>((w, _) => toast = w);
+        var failing = new ProjectsViewModel(FailingCall.Of(host.Get<IProjectService>(), nameof(IProjectService.ScanLibraryAsync)),
+            host.Get<IPlatformIntegration>(), host.Get<DialogService>(), host.Get<ToastService>(), host.Get<ISettingsStore>(),
+            NullLogger<ProjectsViewModel>.Instance);
+        await failing.RescanCommand.ExecuteAsync(null);
+        Dispatcher.UIThread.RunJobs();
+        Assert.NotNull(toast);
+        toast.Close();
     }
 
     [AvaloniaFact]

@@ -2,9 +2,11 @@ using System.Diagnostics;
 using System.Globalization;
 using Avalonia.Headless.XUnit;
 using CaptureStudio.Core.Capture;
+using CaptureStudio.Core.Projects;
 using CaptureStudio.Core.Services;
 using CaptureStudio.Core.Settings;
 using CaptureStudio.Tests.App.Host;
+using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 
 namespace CaptureStudio.Tests.App.Linux;
@@ -38,6 +40,35 @@ public sealed class RecordingTests(HostFixture host)
         {
             settings.MicrophoneId = null;
         }
+    }
+
+    /// <summary>
+    /// A start whose manifest cannot be saved ends the capture it began and leaves no project: the
+    /// session went on recording behind an idle service.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task AStartThatCannotSaveItsProjectEndsTheCapture()
+    {
+        await host.StartAsync();
+        var folder = host.Get<ISettingsStore>().Current.ProjectsDirectory;
+        var before = Directory.Exists(folder) ? Directory.GetDirectories(folder) : [];
+        var recording = new RecordingService(host.Get<IScreenRecorder>(), host.Get<IScreenshotCapturer>(), host.Get<IImageEncoder>(),
+            FailingCall.Of(host.Get<IProjectService>(), nameof(IProjectService.SaveAsync)), host.Get<ISettingsStore>(),
+            NullLogger<RecordingService>.Instance);
+
+        await Assert.ThrowsAsync<IOException>(() =>
+            recording.StartAsync(CaptureTarget.ForMonitor(host.Get<IDisplayService>().GetMonitors()[0])));
+
+        Assert.False(recording.IsRecording);
+        Assert.Equal(before, Directory.GetDirectories(folder));
+        // No FFmpeg is left writing into the projects folder.
+        Assert.DoesNotContain(Process.GetProcessesByName("ffmpeg"), p => CommandLine(p).Contains(folder));
+    }
+
+    private static string CommandLine(Process process)
+    {
+        try { return File.ReadAllText($"/proc/{process.Id}/cmdline"); }
+        catch (IOException) { return string.Empty; }
     }
 
     /// <summary>The length in seconds of each stream in the file, as ffprobe reads it.</summary>

@@ -1,8 +1,13 @@
 using System.Reflection;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using CaptureStudio.App.Controls;
+using CaptureStudio.App.Overlays;
 using CaptureStudio.App.Platform;
 using CaptureStudio.App.Services;
 using CaptureStudio.App.ViewModels;
+using CaptureStudio.App.Views;
 using CaptureStudio.Core.Capture;
 using CaptureStudio.Core.Services;
 using CaptureStudio.Core.Settings;
@@ -17,16 +22,8 @@ public sealed class RecordViewModelTests
     [AvaloniaFact]
     public async Task ChoosingAnAreaTurnsAllDisplaysOff()
     {
-        var settings = new MemorySettings();
-        var display = Nothing.Of<IDisplayService>();
-        var platform = Nothing.Of<IPlatformIntegration>();
-        var recording = new RecordingService(null!, null!, null!, null!, settings, NullLogger<RecordingService>.Instance);
-        var capture = new CaptureCoordinator(recording, null!, display, null!, platform, settings, null!, null!, null!,
-            NullLogger<CaptureCoordinator>.Instance);
-        var vm = new RecordViewModel(capture, display, settings, recording, platform, Nothing.Of<IMediaDeviceService>())
-        {
-            IsAllDisplaysSource = true,
-        };
+        var vm = NewViewModel();
+        vm.IsAllDisplaysSource = true;
 
         var choosing = vm.ChooseAreaCommand.ExecuteAsync(null);
 
@@ -35,6 +32,49 @@ public sealed class RecordViewModelTests
         Assert.False(vm.IsAllDisplaysSource);
         // The headless host has no main window to anchor the area selector to.
         await Assert.ThrowsAsync<InvalidOperationException>(() => choosing);
+    }
+
+    /// <summary>With no display to draw on, the area selector ends as cancelled instead of waiting forever.</summary>
+    [AvaloniaFact]
+    public async Task AnAreaWithNoDisplayToDrawOnIsCancelled()
+    {
+        var anchor = new Window();
+        anchor.Show();
+
+        var selection = RegionSelector.SelectAsync(anchor, [], new RegionSelectorOptions { Hint = "Drag an area" });
+
+        Assert.Null(await selection.WaitAsync(TimeSpan.FromSeconds(10)));
+        anchor.Close();
+    }
+
+    /// <summary>The page's monitor map keeps following its view model after the page is left and shown again.</summary>
+    [AvaloniaFact]
+    public void TheMonitorMapFollowsTheViewModelAfterThePageIsShownAgain()
+    {
+        var vm = NewViewModel();
+        var view = new RecordView { DataContext = vm };
+        var window = new Window { Content = view };
+        window.Show();
+        window.Content = null;
+        window.Content = view;
+        Dispatcher.UIThread.RunJobs();
+
+        vm.TaskbarMap.Show(new MonitorInfo(1, "screen", new PixelRect(0, 0, 1600, 900), true, 1));
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Equal(1600, view.FindControl<TaskbarMapControl>("TaskbarMapEdge")!.ScreenW);
+        window.Close();
+    }
+
+    private static RecordViewModel NewViewModel()
+    {
+        var settings = new MemorySettings();
+        var display = Nothing.Of<IDisplayService>();
+        var platform = Nothing.Of<IPlatformIntegration>();
+        var recording = new RecordingService(null!, null!, null!, null!, settings, NullLogger<RecordingService>.Instance);
+        var capture = new CaptureCoordinator(recording, null!, display, null!, platform, settings, null!, null!, null!,
+            NullLogger<CaptureCoordinator>.Instance);
+        return new RecordViewModel(capture, display, settings, recording, platform, Nothing.Of<IMediaDeviceService>());
     }
 
     private sealed class MemorySettings : ISettingsStore
