@@ -40,13 +40,7 @@ public sealed class ProgramTests(HostFixture host)
     public async Task EndsOnSigterm()
     {
         var home = Directory.CreateTempSubdirectory("capturestudio-sigterm-").FullName;
-        var info = new ProcessStartInfo("dotnet", [Path.Combine(AppContext.BaseDirectory, "CaptureStudio.dll")])
-        {
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-            Environment = { ["HOME"] = home, ["XDG_DATA_HOME"] = Path.Combine(home, ".local/share"), ["XDG_CONFIG_HOME"] = Path.Combine(home, ".config") },
-        };
-        using var program = Process.Start(info)!;
+        using var program = StartProgram(home);
         try
         {
             // The host runs once the program logs that it is starting.
@@ -77,13 +71,7 @@ public sealed class ProgramTests(HostFixture host)
             { "compactMode": true, "screenshot": { "delaySeconds": 3 },
               "hotkeys": { "screenshotFullScreen": { "modifiers": "control, shift", "virtualKey": 120 } } }
             """);
-        var info = new ProcessStartInfo("dotnet", [Path.Combine(AppContext.BaseDirectory, "CaptureStudio.dll")])
-        {
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-            Environment = { ["HOME"] = home, ["XDG_DATA_HOME"] = Path.Combine(home, ".local/share"), ["XDG_CONFIG_HOME"] = Path.Combine(home, ".config") },
-        };
-        using var program = Process.Start(info)!;
+        using var program = StartProgram(home);
         try
         {
             // Pressed until the program holds the shortcut; the history thumbnail is written after the screenshot.
@@ -111,6 +99,15 @@ public sealed class ProgramTests(HostFixture host)
         using var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
         return reader.ReadToEnd();
     }
+
+    /// <summary>The built program, started as a user would, with <paramref name="home"/> as its home.</summary>
+    private static Process StartProgram(string home) =>
+        Process.Start(new ProcessStartInfo("dotnet", [Path.Combine(AppContext.BaseDirectory, "CaptureStudio.dll")])
+        {
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+            Environment = { ["HOME"] = home, ["XDG_DATA_HOME"] = Path.Combine(home, ".local/share"), ["XDG_CONFIG_HOME"] = Path.Combine(home, ".config") },
+        })!;
 
     [DllImport("libc")]
     private static extern int kill(int pid, int signal);
