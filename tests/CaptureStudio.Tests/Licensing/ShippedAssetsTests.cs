@@ -39,7 +39,7 @@ public sealed class ShippedAssetsTests
     {
         var root = new DirectoryInfo(AppContext.BaseDirectory);
         while (!File.Exists(Path.Combine(root.FullName, "CaptureStudio.sln"))) root = root.Parent!;
-        return root.EnumerateDirectories("00*").Append(new DirectoryInfo(Path.Combine(root.FullName, "stubs")))
+        return new[] { "src", "stubs" }.Select(d => new DirectoryInfo(Path.Combine(root.FullName, d)))
             .SelectMany(d => d.EnumerateFiles("*.cs", SearchOption.AllDirectories))
             .SelectMany(f => Regex.Matches(File.ReadAllText(f.FullName), @"\b(?:IsEnabled|Has|RequireAsync)\(\s*""([^""]+)""").Select(m => m.Groups[1].Value))
             .ToHashSet();
