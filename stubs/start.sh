@@ -22,8 +22,8 @@ trap 'kill "$server" "$feed" 2>/dev/null; rm -f "$cert"' EXIT
 export PATH="$root/stubs/ffmpeg:$PATH"
 # Built first, so SSL_CERT_FILE (where .NET on Linux reads trusted roots) reaches the program alone,
 # not NuGet's restore; the program reads it at its first https request, long after the feed wrote it.
-dotnet build "$root/001_CaptureStudioApp" -v q
+dotnet build "$root/src/CaptureStudio.App" -v q
 # Avalonia looks up the CLIPBOARD atom once, at start, and only if it exists; a desktop session has
 # always made it, a new X server has not, so xclip makes it (a read, which leaves the clipboard as is).
 xclip -o -selection clipboard >/dev/null 2>&1 || true
-SSL_CERT_FILE="$cert" dotnet run --no-build --project "$root/001_CaptureStudioApp" -- "$@"
+SSL_CERT_FILE="$cert" dotnet run --no-build --project "$root/src/CaptureStudio.App" -- "$@"
