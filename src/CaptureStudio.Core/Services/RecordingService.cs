@@ -379,7 +379,7 @@ public sealed class RecordingService
 
             // The thumbnail is at most 480 pixels wide, at full PNG quality.
             var thumbnail = _encoder.CreateThumbnail(_capturer.CaptureRect(bounds), maxWidth: 480);
-            using var stream = File.Create(handle.Resolve("thumbnails/thumbnail.png"));
+            using var stream = File.Create(handle.Resolve(ProjectLayout.ThumbnailPath));
             _encoder.Encode(thumbnail, ImageFormat.Png, quality: 100, stream);
         }
         catch (Exception ex)
