@@ -142,7 +142,7 @@ public static class SelectionMath
         var horizontal = movesLeft ? -1 : movesRight ? 1 : 0;
         var vertical = movesTop ? -1 : movesBottom ? 1 : 0;
         // A centred axis gets twice the distance to the nearer bound, so both halves fit.
-        var room = horizontal switch
+        var roomX = horizontal switch
         {
             -1 => anchorX - bounds.X,
             1 => bounds.Right - anchorX,
@@ -157,15 +157,15 @@ public static class SelectionMath
         };
 
         // Scale never exceeds 1, so fitting only shrinks and the aspect ratio is kept.
-        var scale = Math.Min(1, Math.Min(room / width, roomY / height));
+        var scale = Math.Min(1, Math.Min(roomX / width, roomY / height));
         width *= scale;
         height *= scale;
-        // Growing back to min is capped by room and roomY, so near a bound the result may be
+        // Growing back to min is capped by roomX and roomY, so near a bound the result may be
         // smaller than min or lose the exact ratio.
         if (width < min || height < min)
         {
             var grow = Math.Max(min / width, min / height);
-            width = Math.Min(width * grow, room);
+            width = Math.Min(width * grow, roomX);
             height = Math.Min(height * grow, roomY);
         }
 
