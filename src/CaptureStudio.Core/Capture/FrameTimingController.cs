@@ -8,7 +8,7 @@ namespace CaptureStudio.Core.Capture;
 ///
 /// Two kinds of sample time are handled: video frames arrive with their OWN
 /// capture timestamps (<see cref="TryAccept"/>), while other samples are placed
-/// at the elapsed media time now (<see cref="GetOutputTime"/>). The final tile
+/// at the elapsed media time now (<see cref="GetOutputTime"/>). The final frame
 /// before a stop is kept separately via <see cref="TryAcceptFinal"/>, so the
 /// cursor's last position before stopping isn't lost.
 /// </summary>
@@ -116,7 +116,7 @@ public sealed class FrameTimingController
     }
 
     /// <summary>
-    /// Accepts the final tile — elapsed media time now — if a frame has already
+    /// Accepts the final frame — elapsed media time now — if a frame has already
     /// been accepted and this is more than a millisecond after it. Unlike
     /// <see cref="TryAccept"/> this isn't subject to the minimum interval, so the
     /// cursor's final position isn't dropped when it falls within one
