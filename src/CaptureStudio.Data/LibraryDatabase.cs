@@ -9,8 +9,7 @@ namespace CaptureStudio.Data;
 /// <para>
 /// Migrations are forward-only, applied in order and tracked by SQLite's <c>PRAGMA user_version</c>.
 /// Every migration must be idempotent-safe against a fresh database and must never require
-/// dropping user data. Data migration is deliberately left to a later phase — this file holds
-/// only schema.
+/// dropping user data. This file holds only schema; it does not migrate data.
 /// </para>
 /// </summary>
 public sealed class LibraryDatabase
@@ -173,11 +172,11 @@ public sealed class LibraryDatabase
 
     /// <summary>
     /// Ordered, append-only migration list (schema version = index + 1).
-    /// Later phases append further entries rather than editing these.
+    /// New schema versions append further entries rather than editing these.
     /// </summary>
     private static readonly string[] Migrations =
     [
-        // v1 : projects and screenshots
+        // Schema version 1: projects and screenshots
         """
         CREATE TABLE projects (
             id                  TEXT PRIMARY KEY,

@@ -20,7 +20,7 @@ public sealed class SqliteProjectRepository : IProjectRepository
     /// with the same folder but another id is removed first, so each folder is tracked by one
     /// project.
     /// </summary>
-    public async Task UpsertAsync(ProjectSummary s, CancellationToken ct = default)
+    public async Task UpsertAsync(ProjectSummary summary, CancellationToken ct = default)
     {
         await using var connection = await _db.OpenAsync(ct);
         await using var tx = (SqliteTransaction)await connection.BeginTransactionAsync(ct);
@@ -36,8 +36,8 @@ public sealed class SqliteProjectRepository : IProjectRepository
             // one is written together or neither is.
             clear.Transaction = tx;
             clear.CommandText = @"DELETE FROM projects WHERE folder_path = $folder AND id <> $id;";
-            clear.Parameters.AddWithValue("$folder", s.FolderPath);
-            clear.Parameters.AddWithValue("$id", s.Id.ToString());
+            clear.Parameters.AddWithValue("$folder", summary.FolderPath);
+            clear.Parameters.AddWithValue("$id", summary.Id.ToString());
             await clear.ExecuteNonQueryAsync(ct);
         }
 
@@ -55,20 +55,20 @@ ON CONFLICT(id) DO UPDATE SET
     duration_ms = excluded.duration_ms, thumbnail_path = excluded.thumbnail_path,
     primary_media_path = excluded.primary_media_path, size_bytes = excluded.size_bytes,
     missing_media_count = excluded.missing_media_count;";
-            cmd.Parameters.AddWithValue("$id", s.Id.ToString());
-            cmd.Parameters.AddWithValue("$name", s.Name);
-            cmd.Parameters.AddWithValue("$folder", s.FolderPath);
-            cmd.Parameters.AddWithValue("$status", s.Status.ToString());
-            cmd.Parameters.AddWithValue("$created", Db.ToText(s.CreatedUtc));
-            cmd.Parameters.AddWithValue("$modified", Db.ToText(s.ModifiedUtc));
+            cmd.Parameters.AddWithValue("$id", summary.Id.ToString());
+            cmd.Parameters.AddWithValue("$name", summary.Name);
+            cmd.Parameters.AddWithValue("$folder", summary.FolderPath);
+            cmd.Parameters.AddWithValue("$status", summary.Status.ToString());
+            cmd.Parameters.AddWithValue("$created", Db.ToText(summary.CreatedUtc));
+            cmd.Parameters.AddWithValue("$modified", Db.ToText(summary.ModifiedUtc));
             // The cast truncates fractional milliseconds, so 1234.9 ms is stored as 1234. A read
             // back yields a Duration that can be slightly shorter than the one written.
-            cmd.Parameters.AddWithValue("$duration", (long)s.Duration.TotalMilliseconds);
+            cmd.Parameters.AddWithValue("$duration", (long)summary.Duration.TotalMilliseconds);
             // A null path has to be sent as DBNull.Value so the column is stored as SQL NULL.
-            cmd.Parameters.AddWithValue("$thumb", (object?)s.ThumbnailPath ?? DBNull.Value);
-            cmd.Parameters.AddWithValue("$media", (object?)s.PrimaryMediaPath ?? DBNull.Value);
-            cmd.Parameters.AddWithValue("$size", s.SizeBytes);
-            cmd.Parameters.AddWithValue("$missing", s.MissingMediaCount);
+            cmd.Parameters.AddWithValue("$thumb", (object?)summary.ThumbnailPath ?? DBNull.Value);
+            cmd.Parameters.AddWithValue("$media", (object?)summary.PrimaryMediaPath ?? DBNull.Value);
+            cmd.Parameters.AddWithValue("$size", summary.SizeBytes);
+            cmd.Parameters.AddWithValue("$missing", summary.MissingMediaCount);
             await cmd.ExecuteNonQueryAsync(ct);
         }
 

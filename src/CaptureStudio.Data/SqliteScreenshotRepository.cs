@@ -10,22 +10,22 @@ public sealed class SqliteScreenshotRepository : IScreenshotRepository
 
     public SqliteScreenshotRepository(LibraryDatabase db) => _db = db;
 
-    public async Task AddAsync(ScreenshotRecord r, CancellationToken ct = default)
+    public async Task AddAsync(ScreenshotRecord record, CancellationToken ct = default)
     {
         await using var connection = await _db.OpenAsync(ct);
         await using var cmd = connection.CreateCommand();
         cmd.CommandText = @"INSERT INTO screenshots (id, file_path, thumbnail_path, width, height, format, size_bytes,
                       created_utc, source_description)
 VALUES ($id, $file, $thumb, $width, $height, $format, $size, $created, $source);";
-        cmd.Parameters.AddWithValue("$id", r.Id.ToString());
-        cmd.Parameters.AddWithValue("$file", r.FilePath);
-        cmd.Parameters.AddWithValue("$thumb", (object?)r.ThumbnailPath ?? DBNull.Value);
-        cmd.Parameters.AddWithValue("$width", r.Width);
-        cmd.Parameters.AddWithValue("$height", r.Height);
-        cmd.Parameters.AddWithValue("$format", r.Format.ToString());
-        cmd.Parameters.AddWithValue("$size", r.SizeBytes);
-        cmd.Parameters.AddWithValue("$created", Db.ToText(r.CreatedUtc));
-        cmd.Parameters.AddWithValue("$source", r.SourceDescription);
+        cmd.Parameters.AddWithValue("$id", record.Id.ToString());
+        cmd.Parameters.AddWithValue("$file", record.FilePath);
+        cmd.Parameters.AddWithValue("$thumb", (object?)record.ThumbnailPath ?? DBNull.Value);
+        cmd.Parameters.AddWithValue("$width", record.Width);
+        cmd.Parameters.AddWithValue("$height", record.Height);
+        cmd.Parameters.AddWithValue("$format", record.Format.ToString());
+        cmd.Parameters.AddWithValue("$size", record.SizeBytes);
+        cmd.Parameters.AddWithValue("$created", Db.ToText(record.CreatedUtc));
+        cmd.Parameters.AddWithValue("$source", record.SourceDescription);
         await cmd.ExecuteNonQueryAsync(ct);
     }
 
