@@ -136,7 +136,7 @@ public static class AnnotationGeometry
             case AnnotationKind.Spotlight:
                 return Array.Empty<(MarkHandle, double, double)>();
             case AnnotationKind.Callout:
-                var list = new List<(MarkHandle, double, double)>
+                return new List<(MarkHandle, double, double)>
                 {
                     (MarkHandle.TopLeft, a.Bounds.X, a.Bounds.Y),
                     (MarkHandle.TopRight, a.Bounds.Right, a.Bounds.Y),
@@ -144,7 +144,6 @@ public static class AnnotationGeometry
                     (MarkHandle.BottomRight, a.Bounds.Right, a.Bounds.Bottom),
                     (MarkHandle.Tail, a.TailX, a.TailY),
                 };
-                return list;
         }
         RectD b = a.Bounds;
         return new[]

@@ -43,7 +43,7 @@ public static class BubblePath
         };
         // These are each side's clockwise running direction, not outward normals; the wedge
         // offsets along the side with them.
-        SKPoint[] normals = { new(1f, 0f), new(0f, 1f), new(-1f, 0f), new(0f, -1f) };
+        SKPoint[] directions = { new(1f, 0f), new(0f, 1f), new(-1f, 0f), new(0f, -1f) };
         // Indexed by corner; side i ends at corner (i + 1) % 4, whose arc is drawn after it.
         float[] arcStart = { 180f, 270f, 0f, 90f };    // where each corner's quarter arc begins
 
@@ -55,9 +55,9 @@ public static class BubblePath
         {
             var start = corners[i];
             var end = corners[(i + 1) % 4];
-            var n = normals[i];
+            var dir = directions[i];
             var span = i % 2 == 0 ? box.Width : box.Height;
-            var endCut = new SKPoint(end.X - n.X * radius, end.Y - n.Y * radius);
+            var endCut = new SKPoint(end.X - dir.X * radius, end.Y - dir.Y * radius);
 
             // Side's member order must match the side index i (Top 0, Right 1, Bottom 2, Left 3).
             if (i == (int)attached)
@@ -88,18 +88,18 @@ public static class BubblePath
                 var baseMid = i % 2 == 0 ? new SKPoint(baseAlong, start.Y) : new SKPoint(start.X, baseAlong);
                 // baseM comes first in clockwise order, so the outline runs baseM, tip, baseP
                 // without crossing itself.
-                var baseM = new SKPoint(baseMid.X - n.X * bh, baseMid.Y - n.Y * bh);
-                var baseP = new SKPoint(baseMid.X + n.X * bh, baseMid.Y + n.Y * bh);
+                var baseM = new SKPoint(baseMid.X - dir.X * bh, baseMid.Y - dir.Y * bh);
+                var baseP = new SKPoint(baseMid.X + dir.X * bh, baseMid.Y + dir.Y * bh);
 
                 // Neck: each side of the base leaves along the wall first, and only then curves
                 // in to the mouth. The neck length scales with the base width.
                 float neck = bh * 0.4f;
                 path.LineTo(baseM);
-                path.CubicTo(baseM.X + n.X * neck, baseM.Y + n.Y * neck,
+                path.CubicTo(baseM.X + dir.X * neck, baseM.Y + dir.Y * neck,
                              baseM.X + (tip.X - baseM.X) * 0.55f, baseM.Y + (tip.Y - baseM.Y) * 0.55f,
                              tip.X, tip.Y);
                 path.CubicTo(baseP.X + (tip.X - baseP.X) * 0.55f, baseP.Y + (tip.Y - baseP.Y) * 0.55f,
-                             baseP.X - n.X * neck, baseP.Y - n.Y * neck,
+                             baseP.X - dir.X * neck, baseP.Y - dir.Y * neck,
                              baseP.X, baseP.Y);
             }
 

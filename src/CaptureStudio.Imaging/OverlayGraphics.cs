@@ -228,10 +228,10 @@ public static class OverlayGraphics
         float stroke)
     {
         var tip = new SKPoint((float)(a.TailX * width), (float)(a.TailY * height));
-        // The bubble tail width is 22% of the shorter side of the box, so it scales with the
+        // The corner radius is 22% of the shorter side of the box, so it scales with the
         // bubble.
-        float tail = Math.Min(rect.Height, rect.Width) * 0.22f;
-        using var path = BubblePath.Build(rect, tail, tip);
+        float corner = Math.Min(rect.Height, rect.Width) * 0.22f;
+        using var path = BubblePath.Build(rect, corner, tip);
 
         using var shadow = new SKPaint { Color = new SKColor(0, 0, 0, 96), IsAntialias = true,
             MaskFilter = SKMaskFilter.CreateBlur(SKBlurStyle.Normal, height * 0.008f) };
@@ -281,8 +281,8 @@ public static class OverlayGraphics
         using var font = new SKFont(typeface, radius * (label.Length > 2 ? 0.7f : 1.05f));
         var bg = ParseColor(a.Color);
         // Contrast pick against the chip's own colour.
-        bool darkChip = 0.299 * bg.Red + 0.587 * bg.Green + 0.114 * bg.Blue > 186;
-        using var contrast = new SKPaint { Color = darkChip ? new SKColor(17, 24, 39) : SKColors.White, IsAntialias = true };
+        bool lightChip = 0.299 * bg.Red + 0.587 * bg.Green + 0.114 * bg.Blue > 186;
+        using var contrast = new SKPaint { Color = lightChip ? new SKColor(17, 24, 39) : SKColors.White, IsAntialias = true };
         float width = Measure(font, label);
         canvas.DrawText(label, centre.X - width / 2, centre.Y + font.Size * 0.36f, font, contrast);
     }
@@ -382,7 +382,7 @@ public static class OverlayGraphics
         using var normalTypeface = Typeface(SKFontStyle.Normal);
         using var nameFont = new SKFont(boldTypeface, nameSize);
         using var roleFont = new SKFont(normalTypeface, roleSize);
-        float width_ = Math.Max(Measure(nameFont, lower.Name), Measure(roleFont, lower.Role));
+        float textWidth = Math.Max(Measure(nameFont, lower.Name), Measure(roleFont, lower.Role));
         float pad = nameSize * 0.6f;
         // An empty role adds no height, so the plate shrinks to the name alone.
         float blockHeight = nameSize + (string.IsNullOrWhiteSpace(lower.Role) ? 0 : roleSize * 1.4f) + pad * 1.4f;
@@ -390,7 +390,7 @@ public static class OverlayGraphics
         float y = height * 0.86f - blockHeight;
         // The plate width leaves room for the accent stripe (0.18 of the name size) inside its
         // 0.25 allowance, plus padding on both sides.
-        var plate = SKRect.Create(x, y, width_ + pad * 2 + nameSize * 0.25f, blockHeight);
+        var plate = SKRect.Create(x, y, textWidth + pad * 2 + nameSize * 0.25f, blockHeight);
         using (var backing = new SKPaint { Color = ParseColor(template.Background).WithAlpha(230), IsAntialias = true })
             canvas.DrawRoundRect(plate, nameSize * 0.2f, nameSize * 0.2f, backing);
         using (var stripe = new SKPaint { Color = ParseColor(template.Accent), IsAntialias = true })
