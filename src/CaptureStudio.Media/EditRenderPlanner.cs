@@ -330,7 +330,7 @@ public static class EditRenderPlanner
         foreach (var region in zooms)
         {
             double start = region.Start.TotalSeconds, end = region.End.TotalSeconds;
-            double ease = Math.Min(0.5, (end - start) / 2); // ease in and out over up to half a second each
+            double ease = Math.Min(ZoomEase, (end - start) / 2); // ease in and out over up to half a second each
             // Each region adds a raised-cosine bump of height Scale-1 that is zero outside it, so
             // regions that don't overlap leave the base zoom at 1. For example, a region from 2 s
             // to 5 s with Scale 2 has ease 0.5; at it=2.25 the clip value is 0.5, (1-cos(PI/2))/2

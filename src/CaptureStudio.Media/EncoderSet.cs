@@ -34,7 +34,7 @@ public sealed record EncoderSet
     /// </summary>
     public static async Task<EncoderSet> DetectAsync(FfmpegInfo ffmpeg, CancellationToken ct = default)
     {
-        async Task<string?> firstWorking(IEnumerable<string> candidates)
+        async Task<string?> FirstWorkingAsync(IEnumerable<string> candidates)
         {
             // Only candidates listed in ffmpeg.Encoders are tried, so encoders missing from the
             // build cost no trial run; the list order sets the preference.
@@ -49,8 +49,8 @@ public sealed record EncoderSet
 
         return new EncoderSet
         {
-            H264 = await firstWorking(H264Candidates),
-            Hevc = await firstWorking(HevcCandidates),
+            H264 = await FirstWorkingAsync(H264Candidates),
+            Hevc = await FirstWorkingAsync(HevcCandidates),
             Vp9 = ffmpeg.Encoders.Contains("libvpx-vp9") ? "libvpx-vp9" : null,
             Opus = ffmpeg.Encoders.Contains("libopus") ? "libopus" : null,
             Mp3 = ffmpeg.Encoders.Contains("libmp3lame") ? "libmp3lame" : null,

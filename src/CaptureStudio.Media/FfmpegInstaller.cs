@@ -82,9 +82,9 @@ public sealed partial class FfmpegInstaller
 
         try
         {
-            var signature = await DownloadAsync(downloadUrl, archivePath, progress, ct);
+            var actual = await DownloadAsync(downloadUrl, archivePath, progress, ct);
             // Both sides are lowercase hex, but the comparison ignores case anyway.
-            if (!string.Equals(signature, expected, StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(actual, expected, StringComparison.OrdinalIgnoreCase))
             {
                 throw new InvalidDataException("The downloaded file does not match its published checksum and was deleted. Please try again.");
             }
@@ -113,7 +113,7 @@ public sealed partial class FfmpegInstaller
                     {
                         release = chosen,
                         downloadUrl,
-                        sha256 = signature,
+                        sha256 = actual,
                         sourceCode = ProjectPage,
                         installedAtUtc = DateTimeOffset.UtcNow,
                     },
