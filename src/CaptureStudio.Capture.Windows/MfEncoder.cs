@@ -282,7 +282,7 @@ internal sealed class MfEncoder : IDisposable
             // in step with Shutdown.
             if (s_startups++ == 0)
             {
-                MediaFactory.MFStartup(fastStartup: false).CheckError();
+                MediaFactory.MFStartup(useLightVersion: false).CheckError();
             }
         }
     }

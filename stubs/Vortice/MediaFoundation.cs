@@ -18,7 +18,7 @@ public enum H264VideoProfile
 
 public static class MediaFactory
 {
-    public static Result MFStartup(bool fastStartup = false) => throw new PlatformNotSupportedException();
+    public static Result MFStartup(bool useLightVersion = false) => throw new PlatformNotSupportedException();
 
     public static Result MFShutdown() => throw new PlatformNotSupportedException();
 
