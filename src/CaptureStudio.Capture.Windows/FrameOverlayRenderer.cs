@@ -62,9 +62,9 @@ internal sealed class FrameOverlayRenderer : IDisposable
         _context = _device.CreateDeviceContext(DeviceContextOptions.None);
         // Packed as ARGB; this halo colour is replaced by the configured pointer colour in
         // ConfigurePointer.
-        _halo = _context.CreateSolidColorBrush(ToColor(0x61FFD91Au));
-        _left = _context.CreateSolidColorBrush(ToColor(0xFF22D3EE));
-        _right = _context.CreateSolidColorBrush(ToColor(0xFFEF4444));
+        _halo = _context.CreateSolidColorBrush(ToColor(PointerEffectOptions.DefaultHaloColor));
+        _left = _context.CreateSolidColorBrush(ToColor(PointerEffectOptions.DefaultLeftClickColor));
+        _right = _context.CreateSolidColorBrush(ToColor(PointerEffectOptions.DefaultRightClickColor));
         _ring = _context.CreateSolidColorBrush(new Color4(1f, 1f, 1f, 0.9f));
         _shade = _context.CreateSolidColorBrush(new Color4(0f, 0f, 0f, 0.5f));
     }
@@ -192,12 +192,12 @@ internal sealed class FrameOverlayRenderer : IDisposable
             && px >= -haloRadius && py >= -haloRadius
             && px <= description.Width + haloRadius
             && py <= description.Height + haloRadius;
-        var cursor_ = DrawsCursor && gotCursor ? _cursorReader.Current() : null;
+        var customCursor = DrawsCursor && gotCursor ? _cursorReader.Current() : null;
         var webcam = _webcam?.Latest;
         // Skipping the draw batch when nothing is visible saves wrapping the target and starting
         // BeginDraw.
         if (ripples.Count == 0 && !(_highlight && onCanvas)
-            && webcam == null && cursor_ == null) return;
+            && webcam == null && customCursor == null) return;
 
         using var targetBitmap = TargetBitmap(target);
         _context.Target = targetBitmap;
@@ -244,9 +244,9 @@ internal sealed class FrameOverlayRenderer : IDisposable
                     new Ellipse(new Vector2((float)ripple.X, (float)ripple.Y), radius, radius),
                     brush, 3f * scale);
             }
-            if (cursor_ != null)
+            if (customCursor != null)
             {
-                var (image, cx, cy) = cursor_.Value;
+                var (image, cx, cy) = customCursor.Value;
                 // The cursor is placed from its own reported position rather than the GetCursorPos
                 // sample taken earlier.
                 float drawX = (float)((cx - origin.X) * pointerScale);

@@ -248,8 +248,7 @@ internal sealed class WgcRecordingSession : IRecordingSession, IAsyncDisposable
 
 		if (_options.WebcamId is not null)
 		{
-			var feed = await WebcamSource.StartAsync(_options.WebcamId, ct);
-			_webcam = feed;
+			_webcam = await WebcamSource.StartAsync(_options.WebcamId, ct);
 			_overlay.ConfigureWebcam(_webcam, _options.Webcam);
 		}
 	}
@@ -784,8 +783,6 @@ internal sealed class WgcRecordingSession : IRecordingSession, IAsyncDisposable
 	/// </summary>
 	private (int X, int Y) CaptureOrigin()
 	{
-		const int DwmwaExtendedFrameBounds = 9;
-
 		var target = _options.Target;
 		if (_composite)
 			return _compositeOrigin;
@@ -796,7 +793,7 @@ internal sealed class WgcRecordingSession : IRecordingSession, IAsyncDisposable
 			// invisible resize border. Fall back to the picker's bounds when the frame cannot
 			// be queried.
 			if (NativeMethods.DwmGetWindowAttribute(
-					window.Handle, DwmwaExtendedFrameBounds, out var frame,
+					window.Handle, NativeMethods.DWMWA_EXTENDED_FRAME_BOUNDS, out var frame,
 					Marshal.SizeOf<NativeMethods.RECT>()) == 0)
 				return (frame.Left, frame.Top);
 
@@ -841,7 +838,7 @@ internal sealed class WgcRecordingSession : IRecordingSession, IAsyncDisposable
 	private static TimeSpan Now()
 	{
 		var ticks = Stopwatch.GetTimestamp();
-		return TimeSpan.FromTicks((long)(ticks * (10_000_000.0 / Stopwatch.Frequency)));
+		return TimeSpan.FromTicks((long)(ticks * ((double)TimeSpan.TicksPerSecond / Stopwatch.Frequency)));
 	}
 
 	private sealed class CaptureSource(

@@ -84,7 +84,7 @@ internal sealed class AudioMixer : IAudioMeter, IDisposable
         if (microphoneId is not null)
         {
             using var enumerator = new MMDeviceEnumerator();
-            var device = microphoneId == "default"
+            var device = microphoneId == AudioDevice.DefaultId
                 ? enumerator.GetDefaultAudioEndpoint(DataFlow.Capture, Role.Communications)
                 : enumerator.GetDevice(microphoneId);
             // Event-driven capture with 50 ms of latency. "default" picks the Communications-role
