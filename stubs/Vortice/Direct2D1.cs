@@ -1,7 +1,7 @@
 // Stands in for Vortice.Direct2D1 3.8.3 (Direct2D bindings over d2d1.dll), which is not served
 // here. Only the members FrameOverlayRenderer calls, in the shape it calls them (CopyFromMemory
 // takes an int pitch); the structs carry their values, and every call into Direct2D throws, since
-// it wraps a Windows DLL and the capture part never reaches it off Windows.
+// it wraps a Windows DLL and Capture.Windows never reaches it off Windows.
 using System.Numerics;
 using SharpGen.Runtime;
 using Vortice.DCommon;

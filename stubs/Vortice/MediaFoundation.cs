@@ -1,7 +1,7 @@
 // Stands in for Vortice.MediaFoundation 3.8.3 (Media Foundation bindings over mfplat.dll and
 // mfreadwrite.dll), which is not served here. Only the members MfEncoder calls, in the shape it
 // calls them (int stream indices and lengths, SetUInt32/SetUInt64); every body throws, since they
-// wrap Windows DLLs and the capture part never reaches them off Windows.
+// wrap Windows DLLs and Capture.Windows never reaches them off Windows.
 using SharpGen.Runtime;
 
 namespace Vortice.MediaFoundation;
