@@ -1090,8 +1090,8 @@ public sealed partial class EditorViewModel : ObservableObject
                     ? new CardClip("outro.png", TimeSpan.FromSeconds(outro.Seconds))
                     : null
             };
-            // Only the second element of the plan result is needed for the description and size.
-            var plan = EditRenderPlanner.Plan(SourcePath!, Info, Session.Document, ExportSettings(), _toolkit.Encoders, extras).Item2;
+            // Only the plan is needed for the description and size, not its input arguments.
+            var plan = EditRenderPlanner.Plan(SourcePath!, Info, Session.Document, ExportSettings(), _toolkit.Encoders, extras).Plan;
             var total = EditRenderPlanner.TotalDuration(Session.Document, extras);
             ExportEstimate = plan.Description + " · " + TimelineControl.FormatTime(total.TotalSeconds)
                 + (plan.EstimatedBytes is { } bytes ? " · about " + FileSystemHelper.FormatBytes(bytes) : string.Empty);
