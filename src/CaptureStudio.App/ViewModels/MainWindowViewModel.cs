@@ -64,7 +64,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     public string Version { get; } = typeof(MainWindowViewModel).Assembly
         .GetName().Version?.ToString(3) ?? "0.1.0";
 
-    public MainWindowViewModel(HomeViewModel home, RecordViewModel @record, ScreenshotViewModel screenshot,
+    public MainWindowViewModel(HomeViewModel home, RecordViewModel record, ScreenshotViewModel screenshot,
         ProjectsViewModel projects, SettingsViewModel settings, EditorViewModel editor,
         TemplatesViewModel templates, ConverterViewModel converter, CompressorViewModel compressor,
         LicenceViewModel licence, AboutViewModel about, RecordingService recording,
@@ -74,14 +74,14 @@ public sealed partial class MainWindowViewModel : ObservableObject
         _capture = capture;
         IsMac = platform.IsMac;
         Licence = licence;
-        Record = @record;
+        Record = record;
         Screenshot = screenshot;
         Settings = settings;
 
         NavItems =
         [
             new NavItem("home", Strings.Nav_Home, "Icon.Home", home),
-            new NavItem("record", Strings.Nav_Record, "Icon.Record", @record),
+            new NavItem("record", Strings.Nav_Record, "Icon.Record", record),
             new NavItem("screenshot", Strings.Nav_Screenshot, "Icon.Camera", screenshot),
             new NavItem("editor", Strings.Nav_Editor, "Icon.Edit", editor),
             new NavItem("converter", Strings.Nav_Converter, "Icon.Convert", converter),
