@@ -93,7 +93,7 @@ public sealed partial class ScreenshotViewModel : ObservableObject, IScreenshotA
         // Reloads whenever a ScreenshotsChangedMessage arrives. The weak registration keeps the
         // messenger from holding this view model alive, and the static lambda keeps "this" out of
         // the closure.
-        WeakReferenceMessenger.Default.Register<ScreenshotViewModel, ScreenshotsChangedMessage>(this, static (vm, _msg) => vm.LoadAsync());
+        WeakReferenceMessenger.Default.Register<ScreenshotViewModel, ScreenshotsChangedMessage>(this, static (vm, _) => vm.LoadAsync());
     }
 
     public bool ShowQuality => SelectedFormat.Value != ImageFormat.Png;
