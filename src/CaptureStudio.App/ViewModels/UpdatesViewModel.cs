@@ -73,14 +73,14 @@ public sealed partial class UpdatesViewModel : ObservableObject
     /// <summary>Run the check on startup, at most once a day.</summary>
     public async Task CheckOnStartupAsync()
     {
-        UpdateSettings u = _settings.Current.Updates;
-        if (!IsAvailable || !u.CheckAutomatically)
+        UpdateSettings updates = _settings.Current.Updates;
+        if (!IsAvailable || !updates.CheckAutomatically)
         {
             return;
         }
         // Startup checks are spaced by a full day: a check 23 hours ago skips, one 25 hours ago
         // runs. If the clock moved back, the difference is negative and the check is skipped.
-        if (u.LastCheckUtc is { } last && DateTimeOffset.UtcNow - last < TimeSpan.FromDays(1))
+        if (updates.LastCheckUtc is { } last && DateTimeOffset.UtcNow - last < TimeSpan.FromDays(1))
         {
             return;
         }
