@@ -29,7 +29,7 @@ public partial class EditorView : UserControl
     {
         InitializeComponent();
 
-        // The list rows are built in code (EditorView.2 and .3); each list takes its builder as its item template.
+        // The list rows are built in code (EditorView.ShapeRow.cs and EditorView.ItemTemplates.cs); each list takes its builder as its item template.
         ShapeList.ItemTemplate = new FuncDataTemplate<AnnotationRow>((_, _) => BuildShapeRow());
         ZoomList.ItemTemplate = new FuncDataTemplate<ZoomRow>((_, _) => ItemTemplates.BuildZoomItem());
         CaptionList.ItemTemplate = new FuncDataTemplate<CaptionRow>((_, _) => ItemTemplates.BuildCaptionItem());
