@@ -22,8 +22,8 @@ using Serilog;
 namespace CaptureStudio.App;
 
 /// <summary>
-/// Composition root (spec 3.2). Core/Data are framework-agnostic per spec 4.1, so the App project
-/// wires services + ViewModels together and is the single host for the Generic Host.
+/// Composition root. Core/Data are framework-agnostic, so the App project wires services +
+/// ViewModels together and is the single host for the Generic Host.
 /// </summary>
 public static class AppHost
 {
@@ -90,7 +90,7 @@ public static class AppHost
                 AppPaths.ScreenshotThumbnailsDirectory,
                 sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<ScreenshotService>>()));
 
-        // Unit 14: a single platform port behind one seam, chosen by the system the app runs on.
+        // A single platform port behind one seam, chosen by the system the app runs on.
         if (OperatingSystem.IsWindows()) { services.AddWindowsCapture(); services.AddSingleton<IPlatformIntegration, WindowsPlatformIntegration>(); }
         else if (OperatingSystem.IsMacOS()) { services.AddMacCapture(); services.AddSingleton<IPlatformIntegration, MacPlatformIntegration>(); }
         else services.AddX11Desktop();
@@ -105,7 +105,7 @@ public static class AppHost
         services.AddSingleton(_ => new TemplateStore(AppPaths.TemplatesDirectory));
         services.AddSingleton<EditExportService>();
 
-        // Unit 9 — the ONE shared media toolkit instance.
+        // The ONE shared media toolkit instance.
         services.AddSingleton(sp =>
         {
             var settings = sp.GetRequiredService<ISettingsStore>();
@@ -120,8 +120,8 @@ public static class AppHost
             return toolkit;
         });
 
-        // Unit 11/12 — licensing (public keys embedded), the licence lifecycle sync, the
-        // Pro gate and the update checker.
+        // Licensing (public keys embedded), the licence lifecycle sync, the Pro gate and the
+        // update checker.
         services.AddSingleton(sp =>
         {
             var platform = sp.GetRequiredService<IPlatformIntegration>();
@@ -143,7 +143,7 @@ public static class AppHost
         services.AddSingleton<ScreenshotViewModel>();
         services.AddSingleton<ProjectsViewModel>();
         services.AddSingleton<SettingsViewModel>();
-        // Unit 9 — Media objective views.
+        // The media pages.
         services.AddSingleton<FfmpegSetupViewModel>();
         services.AddSingleton<MediaQueueViewModel>();
         services.AddSingleton<ConverterViewModel>();

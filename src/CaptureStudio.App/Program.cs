@@ -9,7 +9,7 @@ internal static class Program
     [STAThread]
     public static int Main(string[] args)
     {
-        // Spec 2.7 — second launch acts on the running copy instead of a new one.
+        // A second launch acts on the running copy instead of starting a new one.
         using var instanceLock = new System.Threading.Mutex(true, "MelvoroLabs.CaptureStudio.SingleInstance", out var primary);
         // A second launch exits with code 0 without starting Avalonia.
         if (!primary)
