@@ -58,10 +58,10 @@ public static class AppHost
         // above.
         services.AddSerilog();
 
-        services.AddSingleton<ISettingsStore>(_ =>
-            new JsonSettingsStore(AppPaths.SettingsFile, _.GetRequiredService<Microsoft.Extensions.Logging.ILogger<JsonSettingsStore>>()));
-        services.AddSingleton(_ =>
-            new LibraryDatabase(AppPaths.DatabaseFile, _.GetRequiredService<Microsoft.Extensions.Logging.ILogger<LibraryDatabase>>()));
+        services.AddSingleton<ISettingsStore>(sp =>
+            new JsonSettingsStore(AppPaths.SettingsFile, sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<JsonSettingsStore>>()));
+        services.AddSingleton(sp =>
+            new LibraryDatabase(AppPaths.DatabaseFile, sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<LibraryDatabase>>()));
         services.AddSingleton<IProjectRepository, SqliteProjectRepository>();
         services.AddSingleton<IScreenshotRepository, SqliteScreenshotRepository>();
         // The projects directory is read through a delegate on each use, so a changed setting
