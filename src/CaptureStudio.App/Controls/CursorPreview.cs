@@ -52,9 +52,9 @@ public sealed class CursorPreview : Control
         {
             var (fill, outline) = CursorShapes.Colours(style, colour);
             // DrawEllipse takes radii, so the ball spans 18 units across, 28.8 at s = 1.6.
-            var diameter = 9 * s;
+            var radius = 9 * s;
             context.DrawEllipse(new SolidColorBrush(Color.FromUInt32(fill)),
-                new Pen(new SolidColorBrush(Color.FromUInt32(outline)), 1.6 * s), hotspot, diameter, diameter);
+                new Pen(new SolidColorBrush(Color.FromUInt32(outline)), 1.6 * s), hotspot, radius, radius);
             return;
         }
 
