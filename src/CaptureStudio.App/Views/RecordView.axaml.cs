@@ -167,12 +167,12 @@ public partial class RecordView : UserControl
                 foreach (var item in vm.Monitors)
                 {
                     // Rows without a container yet are skipped; a later refresh picks them up.
-                    var cc = rows.ContainerFromItem(item) as ContentPresenter;
-                    if (cc == null)
+                    var container = rows.ContainerFromItem(item) as ContentPresenter;
+                    if (container == null)
                         continue;
-                    var mapC = FindDescendantByName<TaskbarMapControl>(cc, "MonitorRowMap");
-                    if (mapC != null)
-                        BindMapControl(mapC, map);
+                    var mapControl = FindDescendantByName<TaskbarMapControl>(container, "MonitorRowMap");
+                    if (mapControl != null)
+                        BindMapControl(mapControl, map);
                 }
                 // When per-monitor rows exist, the single edge map is left unchanged.
                 return;
@@ -188,20 +188,20 @@ public partial class RecordView : UserControl
         }
     }
 
-    private static void BindMapControl(TaskbarMapControl mapC, TaskbarMapViewModel map)
+    private static void BindMapControl(TaskbarMapControl mapControl, TaskbarMapViewModel map)
     {
-        mapC.ScreenW = map.ScreenW;
-        mapC.ScreenH = map.ScreenH;
-        mapC.OriginX = map.OriginX;
-        mapC.Edge = map.Edge;
-        mapC.HLeft = map.HLeft;
-        mapC.HRight = map.HRight;
-        mapC.VTop = map.VTop;
-        mapC.VBottom = map.VBottom;
-        mapC.FocusX = map.FocusX;
-        mapC.FocusY = map.FocusY;
+        mapControl.ScreenW = map.ScreenW;
+        mapControl.ScreenH = map.ScreenH;
+        mapControl.OriginX = map.OriginX;
+        mapControl.Edge = map.Edge;
+        mapControl.HLeft = map.HLeft;
+        mapControl.HRight = map.HRight;
+        mapControl.VTop = map.VTop;
+        mapControl.VBottom = map.VBottom;
+        mapControl.FocusX = map.FocusX;
+        mapControl.FocusY = map.FocusY;
         // Redraw once, after every value has been copied.
-        mapC.InvalidateVisual();
+        mapControl.InvalidateVisual();
     }
 
     /// <summary>
