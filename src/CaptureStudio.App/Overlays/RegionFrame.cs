@@ -38,46 +38,46 @@ internal sealed class RegionFrame
         // The region is in capture pixels; map it onto the screen's desktop coordinates.
         var ratio = (double)screen.Bounds.Width / monitor.Bounds.Width;
         var scale = screen.Scaling;
-        var xDip = screen.Bounds.X + (region.X - monitor.Bounds.X) * ratio;
-        var yDip = screen.Bounds.Y + (region.Y - monitor.Bounds.Y) * ratio;
-        var widthDip = region.Width * ratio;
-        var heightDip = region.Height * ratio;
+        var x = screen.Bounds.X + (region.X - monitor.Bounds.X) * ratio;
+        var y = screen.Bounds.Y + (region.Y - monitor.Bounds.Y) * ratio;
+        var width = region.Width * ratio;
+        var height = region.Height * ratio;
 
         // Band sizes are in device-independent units inside the canvas but the windows are placed
         // in desktop pixels, so each value is multiplied or divided by the screen scaling as it
         // crosses over.
         var band = Band * scale;
-        var wd = widthDip / scale;
-        var hd = heightDip / scale;
+        var widthInDips = width / scale;
+        var heightInDips = height / scale;
         // Top and bottom bands span the region's width plus both side bands so the corners are
         // covered; side bands span only the region's height and sit between them.
-        Add(screen, platform, new Rect(xDip - band, yDip - band, widthDip + 2 * band, band), canvas =>
+        Add(screen, platform, new Rect(x - band, y - band, width + 2 * band, band), canvas =>
         {
-            Bar(canvas, 8.5, 8.5, wd + 3, Line);
+            Bar(canvas, 8.5, 8.5, widthInDips + 3, Line);
             Bar(canvas, 6, 6, BracketLength, Bracket, bold: true);
-            // Right bracket ends at Band + wd + Bracket, four units into the right band, matching
-            // the left bracket that starts six units in.
-            Bar(canvas, Band + wd + Bracket - BracketLength, 6, BracketLength, Bracket, bold: true);
+            // Right bracket ends at Band + widthInDips + Bracket, four units into the right band,
+            // matching the left bracket that starts six units in.
+            Bar(canvas, Band + widthInDips + Bracket - BracketLength, 6, BracketLength, Bracket, bold: true);
         });
-        Add(screen, platform, new Rect(xDip - band, yDip + heightDip, widthDip + 2 * band, band), canvas =>
+        Add(screen, platform, new Rect(x - band, y + height, width + 2 * band, band), canvas =>
         {
-            Bar(canvas, 8.5, 0, wd + 3, Line);
+            Bar(canvas, 8.5, 0, widthInDips + 3, Line);
             Bar(canvas, 6, 0, BracketLength, Bracket, bold: true);
-            Bar(canvas, Band + wd + Bracket - BracketLength, 0, BracketLength, Bracket, bold: true);
+            Bar(canvas, Band + widthInDips + Bracket - BracketLength, 0, BracketLength, Bracket, bold: true);
         });
-        Add(screen, platform, new Rect(xDip - band, yDip, band, heightDip), canvas =>
+        Add(screen, platform, new Rect(x - band, y, band, height), canvas =>
         {
-            Bar(canvas, 8.5, 0, Line, hd);
+            Bar(canvas, 8.5, 0, Line, heightInDips);
             Bar(canvas, 6, 0, Bracket, 22, bold: true);
             // Lower bracket is placed to end Bracket units short of the band's end so it meets the
             // bottom band's bracket at the corner.
-            Bar(canvas, 6, hd - BracketLength + Bracket, Bracket, 22, bold: true);
+            Bar(canvas, 6, heightInDips - BracketLength + Bracket, Bracket, 22, bold: true);
         });
-        Add(screen, platform, new Rect(xDip + widthDip, yDip, band, heightDip), canvas =>
+        Add(screen, platform, new Rect(x + width, y, band, height), canvas =>
         {
-            Bar(canvas, 0, 0, Line, hd);
+            Bar(canvas, 0, 0, Line, heightInDips);
             Bar(canvas, 0, 0, Bracket, 22, bold: true);
-            Bar(canvas, 0, hd - BracketLength + Bracket, Bracket, 22, bold: true);
+            Bar(canvas, 0, heightInDips - BracketLength + Bracket, Bracket, 22, bold: true);
         });
 
         var dot = new Ellipse { Width = 8, Height = 8, Fill = BracketBrush, VerticalAlignment = VerticalAlignment.Center };
@@ -118,12 +118,12 @@ internal sealed class RegionFrame
         pillWindow.SizeToContent = SizeToContent.WidthAndHeight;
         pillWindow.Content = pill;
         // Just above the frame's top-left corner if there is room, else just inside it.
-        var pillTop = yDip - band - BracketLength * scale - 2 * scale >= screen.Bounds.Y
-            ? yDip - band - BracketLength * scale - 2 * scale
-            : yDip + 8 * scale;
+        var pillTop = y - band - BracketLength * scale - 2 * scale >= screen.Bounds.Y
+            ? y - band - BracketLength * scale - 2 * scale
+            : y + 8 * scale;
         // When moved inside, it also shifts right past the band and eight units so it clears the
         // left bracket; the Math.Max keeps it from starting left of the screen.
-        var pillLeft = Math.Max(screen.Bounds.X, xDip - band + (yDip - band - BracketLength * scale - 2 * scale >= screen.Bounds.Y ? 0 : 8 * scale + band));
+        var pillLeft = Math.Max(screen.Bounds.X, x - band + (y - band - BracketLength * scale - 2 * scale >= screen.Bounds.Y ? 0 : 8 * scale + band));
         pillWindow.Position = new PixelPoint((int)Math.Round(pillLeft), (int)Math.Round(pillTop));
         pillWindow.Show();
         platform.ExcludeFromCapture(pillWindow);
