@@ -69,16 +69,16 @@ internal sealed class PointerOverlay
                                                               && nativePos.Y >= m.Bounds.Y && nativePos.Y < m.Bounds.Y + m.Bounds.Height)
                                      ?? _monitors.FirstOrDefault();
         // With no matching screen, the native position is used unchanged at scaling 1.
-        Avalonia.Platform.Screen? monitor = nativeMonitor is null ? null : ScreenMap.Find(_window.Screens, nativeMonitor);
+        Avalonia.Platform.Screen? screen = nativeMonitor is null ? null : ScreenMap.Find(_window.Screens, nativeMonitor);
         double avX = nativePos.X;
         double avY = nativePos.Y;
-        double scaling = monitor?.Scaling ?? 1.0;
-        if (nativeMonitor is not null && monitor is not null)
+        double scaling = screen?.Scaling ?? 1.0;
+        if (nativeMonitor is not null && screen is not null)
         {
             // The ratio of the two bounds widths converts a native offset into Avalonia's screen coordinates.
-            double matchScale = (double)monitor.Bounds.Width / nativeMonitor.Bounds.Width;
-            avX = monitor.Bounds.X + (nativePos.X - nativeMonitor.Bounds.X) * matchScale;
-            avY = monitor.Bounds.Y + (nativePos.Y - nativeMonitor.Bounds.Y) * matchScale;
+            double matchScale = (double)screen.Bounds.Width / nativeMonitor.Bounds.Width;
+            avX = screen.Bounds.X + (nativePos.X - nativeMonitor.Bounds.X) * matchScale;
+            avY = screen.Bounds.Y + (nativePos.Y - nativeMonitor.Bounds.Y) * matchScale;
         }
 
         _window.Opacity = 1;
