@@ -70,8 +70,8 @@ internal static class Toast
             VerticalAlignment = VerticalAlignment.Center,
             Children =
             {
-                new TextBlock { Text = title, FontWeight = FontWeight.SemiBold, FontSize = 14, Foreground = isError ? (IBrush)Brush.Parse("#FB7185") : Brushes.White },
-                new TextBlock { Text = message, FontSize = 12, Foreground = (IBrush)Brush.Parse("#C3CAE0"), TextWrapping = TextWrapping.Wrap },
+                new TextBlock { Text = title, FontWeight = FontWeight.SemiBold, FontSize = 14, Foreground = isError ? Brush.Parse("#FB7185") : Brushes.White },
+                new TextBlock { Text = message, FontSize = 12, Foreground = Brush.Parse("#C3CAE0"), TextWrapping = TextWrapping.Wrap },
             },
         };
 
