@@ -195,7 +195,7 @@ internal sealed partial class RegionSelectorWindow : Window
     /// <summary>One rounded panel holding a single row: shapes, sizes, full display and actions.</summary>
     Border BuildToolbar()
     {
-        var shapes = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 };
+        var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 };
         foreach (var (name, aspect) in Aspects)
         {
             var button = Chip(name, aspect is null ? "Any shape" : $"Lock to {name}");
@@ -215,10 +215,10 @@ internal sealed partial class RegionSelectorWindow : Window
                 _surface.Focus();
             };
             _aspectButtons.Add((button, aspect));
-            shapes.Children.Add(button);
+            row.Children.Add(button);
         }
 
-        shapes.Children.Add(Divider());
+        row.Children.Add(Divider());
 
         foreach (var (name, detail, width, height) in Sizes)
         {
@@ -229,7 +229,7 @@ internal sealed partial class RegionSelectorWindow : Window
             // Sizes are in monitor pixels and the surface works in window units, so each is
             // divided by _scale.
             button.Click += (_, _) => ApplySize(width / _scale, height / _scale);
-            shapes.Children.Add(button);
+            row.Children.Add(button);
         }
 
         var full = Chip("Full display", "Select the whole display");
@@ -241,13 +241,13 @@ internal sealed partial class RegionSelectorWindow : Window
             PlaceToolbar();
             _surface.Focus();
         };
-        shapes.Children.Add(full);
+        row.Children.Add(full);
 
-        shapes.Children.Add(Divider());
+        row.Children.Add(Divider());
 
         var cancel = Chip("Cancel", "Esc");
         cancel.Click += (_, _) => Completed?.Invoke(null);
-        shapes.Children.Add(cancel);
+        row.Children.Add(cancel);
 
         var confirm = new Button
         {
@@ -267,21 +267,20 @@ internal sealed partial class RegionSelectorWindow : Window
         };
         ToolTip.SetTip(confirm, "Enter, or double-click inside the area");
         confirm.Click += (_, _) => Confirm();
-        shapes.Children.Add(confirm);
+        row.Children.Add(confirm);
 
         UpdateAspectButtons();
 
-        var panel = new Border
+        return new Border
         {
             Background = Ui.PanelBrush,
             BorderBrush = Ui.PanelBorder,
             BorderThickness = new Thickness(1),
             CornerRadius = new CornerRadius(10),
             Padding = new Thickness(6),
-            Child = shapes,
+            Child = row,
             Cursor = new Cursor(StandardCursorType.Arrow)
         };
-        return panel;
     }
 
     void ApplySize(double width, double height)
