@@ -188,8 +188,7 @@ public sealed class AnnotationLayer : Control
                 // Move the whole annotation, keeping it inside the picture.
                 dx = System.Math.Clamp(dx, -System.Math.Min(x1, x2), 1 - System.Math.Max(x1, x2));
                 dy = System.Math.Clamp(dy, -System.Math.Min(y1, y2), 1 - System.Math.Max(y1, y2));
-                var nx1 = x1 + dx; var ny1 = y1 + dy; var nx2 = x2 + dx; var ny2 = y2 + dy;
-                x2 = nx2; y2 = ny2; x1 = nx1; y1 = ny1;
+                x1 += dx; y1 += dy; x2 += dx; y2 += dy;
                 // A callout's tail moves by the same clamped delta so it stays attached to the
                 // body; it is never reported as the first move, since Moved carries that flag for
                 // this drag.
@@ -237,23 +236,23 @@ public sealed class AnnotationLayer : Control
         if (r.Width <= 0) return (null, DragMode.None);
         // Candidates are ordered with the selected annotation first, then by descending Start, so
         // the selected one wins overlaps and later-starting ones beat earlier ones.
-        var selected = Items.OrderByDescending(a => a.Id == SelectedId).ThenByDescending(a => a.Start).ToList();
+        var candidates = Items.OrderByDescending(a => a.Id == SelectedId).ThenByDescending(a => a.Start).ToList();
         // The callout tail is only grabbable on the selected callout, and it is tested before
         // endpoint handles so a tail lying on a corner can still be dragged.
-        if (selected.FirstOrDefault(a => a.Id == SelectedId && a.Kind == AnnotationKind.Bubble) is { } callout
+        if (candidates.FirstOrDefault(a => a.Id == SelectedId && a.Kind == AnnotationKind.Bubble) is { } callout
             && Distance(p, TailPoint(callout, r)) <= HandleRadius + 3)
         {
             return (callout, DragMode.Tail);
         }
         // Endpoint handles take precedence over bodies.
-        foreach (var a in selected.Where(a => a.Kind != AnnotationKind.Step))
+        foreach (var a in candidates.Where(a => a.Kind != AnnotationKind.Step))
         {
             var (p1, p2) = Points(a, r);
             if (Distance(p, p1) <= HandleRadius + 3) return (a, DragMode.Start);
             if (Distance(p, p2) <= HandleRadius + 3) return (a, DragMode.End);
         }
         // Then the bodies.
-        foreach (var a in selected)
+        foreach (var a in candidates)
         {
             var (p1, p2) = Points(a, r);
             var didHit = a.Kind switch
