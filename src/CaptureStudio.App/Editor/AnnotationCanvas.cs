@@ -542,11 +542,11 @@ internal sealed class AnnotationCanvas : Control
             foreach (var (handle, hx, hy) in AnnotationGeometry.Handles(selected))
             {
                 var p = ToView(new Point(hx, hy));
-                var hit = new Rect(p.X - 4.5, p.Y - 4.5, 9, 9);
+                var square = new Rect(p.X - 4.5, p.Y - 4.5, HandleSize, HandleSize);
                 if (handle is MarkHandle.Start or MarkHandle.End or MarkHandle.Tail)
                     context.DrawEllipse(Brushes.White, HandlePen, p, 5.5, 5.5);
                 else
-                    context.DrawRectangle(Brushes.White, HandlePen, hit, 2, 2);
+                    context.DrawRectangle(Brushes.White, HandlePen, square, 2, 2);
             }
         }
     }
