@@ -1075,10 +1075,10 @@ internal sealed partial class AnnotationEditorWindow : Window
 
     private static Control Divider(Orientation o = Orientation.Vertical)
     {
-        Layoutable rule = o == Orientation.Vertical
+        var rule = o == Orientation.Vertical
             ? new Border { Width = 1, Margin = new Thickness(4, 6) }
             : new Border { Height = 1, Margin = new Thickness(0, 6) };
-        return ((Border)rule).Themed(Border.BackgroundProperty, "Brush.Border");
+        return rule.Themed(Border.BackgroundProperty, "Brush.Border");
     }
 
     private Control BuildTopBar()
@@ -1362,8 +1362,7 @@ internal sealed partial class AnnotationEditorWindow : Window
         arrangeRow.Children.Add(duplicateButton);
         arrangeRow.Children.Add(deleteButton);
 
-        var frameChip = FrameChip("None", null);
-        _framePresets.Children.Add(frameChip);
+        _framePresets.Children.Add(FrameChip("None", null));
         foreach (var (name, colors) in FramePresets)
             _framePresets.Children.Add(FrameChip(name, colors));
         var custom = new ColorButton("Custom background", false, true);
