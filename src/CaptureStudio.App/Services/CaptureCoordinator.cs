@@ -431,7 +431,7 @@ public sealed class CaptureCoordinator
 			}
 
 			string details = FileSystemHelper.FormatDuration(handle.Project.Duration) + "  ·  " + FileSystemHelper.FormatBytes(video?.SizeBytes ?? 0);
-			var thumbnail = await ImageHelpers.LoadThumbnailAsync(handle.Resolve("thumbnails/thumbnail.png"), 240);
+			var thumbnail = await ImageHelpers.LoadThumbnailAsync(handle.Resolve(ProjectLayout.ThumbnailPath), 240);
 
 			var actions = new List<ToastAction>();
 			if (mediaPath is not null)
