@@ -7,8 +7,8 @@ using CaptureStudio.App.ViewModels;
 namespace CaptureStudio.App.Views;
 
 /// <summary>
-/// Zone "lâchez vos vidéos/images ici" réutilisable : attache les événements de drag & drop sur une
-/// bordure (ex. <c>drop-zone</c>) et transmet les fichiers déposés à une page via <see cref="MediaPageViewModel.AddFiles"/>.
+/// A reusable "drop your videos or images here" zone: attaches the drag and drop events to a
+/// border (e.g. <c>drop-zone</c>) and hands the dropped files to a page through <see cref="MediaPageViewModel.AddFiles"/>.
 /// </summary>
 internal static class MediaDrop
 {
