@@ -288,8 +288,8 @@ public sealed partial class EditorViewModel : ObservableObject
             }
 
             // Load the saved document BEFORE touching any displayed state: a corrupt sidecar throwing after the
-            // session/title were already set left the editor showing the project but backed by the wrong one, and
-            // a save then overwrote it (data loss). Now a load failure happens while the prior project is intact.
+            // session/title were already set would leave the editor showing the project but backed by the wrong one,
+            // and a save would then overwrite it (data loss). So a load failure happens while the prior project is intact.
             EditDocument? document = null;
             var title = Path.GetFileNameWithoutExtension(path);
             if (projectFolder is not null)
